@@ -1,14 +1,9 @@
 using System;
-using Brimevan.Rm.Report.CrystalReport.DataInterface;
 
 namespace Brimevan.Rm.MobileHub.Service
 {
     public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
-        private const int TextObjectKind = 2;
-
-        private readonly dynamic _report;
-
         public int SectionBackColor(string section)
         {
             // Both handles start null so the finally block can release whichever were obtained; if
@@ -77,7 +72,7 @@ namespace Brimevan.Rm.MobileHub.Service
             {
                 // Both names are trimmed and compared ignoring case, so " Title " matches "title";
                 // only the first matching text element is changed.
-                if ((int)obj.Kind == TextObjectKind &&
+                if ((int)obj.Kind == TextObject &&
                     string.Equals(((string)obj.Name).Trim(), objectName.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     obj.SetText(text);

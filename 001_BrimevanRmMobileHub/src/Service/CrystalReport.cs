@@ -1,5 +1,3 @@
-using WindowsPrinters;
-
 namespace Brimevan.Rm.MobileHub.Service;
 
 // Crystal Reports, driven through late binding against the Crystal Report Engine's COM objects.

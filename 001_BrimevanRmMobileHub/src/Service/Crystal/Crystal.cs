@@ -7,6 +7,48 @@ using CCE = Brimevan.Rm.MobileHub.Service.CrystalPrinterException;
 namespace Brimevan.Rm.MobileHub.Service.Crystal;
 
 /// <summary>
+///     A job the Hub leaves for the Crystal program as job.json in the job's folder: the report,
+///     the calls to make against it, and what to do with it afterwards.
+/// </summary>
+public sealed class CrystalJob
+{
+    /// <summary>
+    /// How job.json is read and result.json written: camelCase names, read ignoring case, nulls
+    /// left out.
+    /// </summary>
+    public static JsonSerializerOptions Json { get; } = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+    };
+
+    /// <summary>
+    /// Only 1 is accepted; a missing version reads as 0, so an empty job is never taken as valid.
+    /// </summary>
+    public int Version { get; set; }
+    public string Report { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public bool Quiet { get; set; } = true;
+    public List<CrystalStep> Steps { get; set; } = new();
+    /// <summary>
+    /// "print", "none", or anything else (or nothing) for a PDF in the job's folder.
+    /// </summary>
+    public string? Output { get; set; }
+    public int Copies { get; set; } = 1;
+    public int CloseDialogsAfterSeconds { get; set; }
+
+    /// <summary>
+    /// Whether an environment variable is switched on: "1" or "true", in any case.
+    /// </summary>
+    public static bool Switch(string environmentVariable)
+    {
+        var value = Environment.GetEnvironmentVariable(environmentVariable);
+        return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+    }
+}
+
+/// <summary>
 ///     One call against a report, as the Hub asks the Crystal program to make it. Op names the
 ///     call; the other members carry its arguments.
 /// </summary>
