@@ -184,7 +184,8 @@ public class CustomerService
 
             // Updates use the caller's token directly rather than a linked cancellable one, so
             // this job cannot be cancelled from the activity monitor.
-            var (updated, missing, skipped) = CustomerDbHelper.UpdateCustomersAsync(shopfrontId, items, cancellationToken);
+            var counts = CustomerDbHelper.UpdateCustomersAsync(shopfrontId, items, cancellationToken);
+            var (updated, missing, skipped) = (counts.Updated, counts.Failed, counts.Missing); // no such row = not found; id <= 0 = skipped
 
             response.Updated = updated;
             response.Missing = missing;
@@ -205,7 +206,8 @@ public class CustomerService
             // at zero.
             if (addresses.Count > 0)
             {
-                var (addrUpdated, addrMissing) = CustomerDbHelper.UpdateCustomerAddressesAsync(shopfrontId, addresses, cancellationToken);
+                var addrCounts = CustomerDbHelper.UpdateCustomerAddressesAsync(shopfrontId, addresses, cancellationToken);
+                var (addrUpdated, addrMissing) = (addrCounts.Updated, addrCounts.Failed);
                 response.AddressesUpdated = addrUpdated;
                 response.AddressesMissing = addrMissing;
             }

@@ -42,7 +42,7 @@ public static class Program
         bool showConsole = args.Contains("--console") || args.Contains("-c");
 
         nint consoleWindow = GetConsoleWindow();
-        if (consoleWindow != nint.Zero)
+        if (consoleWindow != IntPtr.Zero)
         {
             // An attached console is hidden unless --console or -c was given; without one, a new
             // console is created only on request.
@@ -55,7 +55,6 @@ public static class Program
 
         WriteStartupLog($"Args=[{string.Join(", ", args)}], ShowConsole={showConsole}, ConsoleHandle={consoleWindow}");
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -94,14 +93,14 @@ public static class Program
                     continue;
 
                 // ممكن البروسيس لسه بيحمل الـ UI
-                if (proc.MainWindowHandle == nint.Zero)
+                if (proc.MainWindowHandle == IntPtr.Zero)
                 {
                     // استنى شوية يجهز
                     proc.WaitForInputIdle(2000);
                 }
 
                 nint hWnd = proc.MainWindowHandle;
-                if (hWnd != nint.Zero)
+                if (hWnd != IntPtr.Zero)
                 {
                     if (IsIconic(hWnd))
                         ShowWindow(hWnd, SW_RESTORE);

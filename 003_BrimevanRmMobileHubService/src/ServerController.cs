@@ -40,7 +40,7 @@ public class ServerController : ControllerBase
         var clientIp = GetClientIpAddress();
         if (AuthRateLimiter.IsBlocked("pair", clientIp, out var retryAfterSeconds))
         {
-            Response.Headers.RetryAfter = retryAfterSeconds.ToString();
+            Response.Headers["Retry-After"] = retryAfterSeconds.ToString();
             return StatusCode(StatusCodes.Status429TooManyRequests, new PairResponse
             {
                 Success = false,
@@ -90,7 +90,7 @@ public class ServerController : ControllerBase
                     Logger.LogWarning($"Pairing failed: Code {request.PairingCode} has expired");
                     ActivityMonitor.TaskFailed(taskId, "Pairing code expired");
                     AuthRateLimiter.RecordFailure("pair", clientIp); // expired code = failed guess
-                    return Unauthorized(new PairResponse
+                    return StatusCode(401, new PairResponse
                     {
                         Success = false,
                         Message = "Pairing code has expired. Please generate a new code from the server application."
@@ -130,7 +130,7 @@ public class ServerController : ControllerBase
             ActivityMonitor.TaskFailed(taskId, "Invalid pairing code");
             AuthRateLimiter.RecordFailure("pair", clientIp);
             
-            return Unauthorized(new PairResponse
+            return StatusCode(401, new PairResponse
             {
                 Success = false,
                 Message = "Invalid or expired pairing code. Please generate a new code from the server application."
@@ -160,12 +160,12 @@ public class ServerController : ControllerBase
         var clientIp = GetClientIpAddress();
         if (AuthRateLimiter.IsBlocked("validate", clientIp, out var retryAfterSeconds))
         {
-            Response.Headers.RetryAfter = retryAfterSeconds.ToString();
+            Response.Headers["Retry-After"] = retryAfterSeconds.ToString();
             return StatusCode(StatusCodes.Status429TooManyRequests, new { Success = false, Message = "Too many attempts. Please try again later." });
         }
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            return Unauthorized(new { Success = false, Message = "API key is required" });
+            return StatusCode(401, new { Success = false, Message = "API key is required" });
         }
 
         var config = AppConfig.Instance;
@@ -175,7 +175,7 @@ public class ServerController : ControllerBase
         {
             Logger.LogWarning($"Invalid API key validation attempt");
             AuthRateLimiter.RecordFailure("validate", clientIp);
-            return Unauthorized(new { Success = false, Message = "Invalid or disabled API key" });
+            return StatusCode(401, new { Success = false, Message = "Invalid or disabled API key" });
         }
 
         AuthRateLimiter.RecordSuccess("validate", clientIp);
@@ -218,7 +218,7 @@ public class ServerController : ControllerBase
         // Check API key first
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new ApiResponse
+            return StatusCode(401, new ApiResponse
             {
                 Status = "Error",
                 Data = "Invalid or missing API key"
@@ -452,7 +452,7 @@ public class ServerController : ControllerBase
         var clientIp = GetClientIpAddress();
         if (AuthRateLimiter.IsBlocked("paircode", clientIp, out var retryAfterSeconds))
         {
-            Response.Headers.RetryAfter = retryAfterSeconds.ToString();
+            Response.Headers["Retry-After"] = retryAfterSeconds.ToString();
             return StatusCode(StatusCodes.Status429TooManyRequests, new { Success = false, Message = "Too many pairing code requests. Please try again later." });
         }
         AuthRateLimiter.RecordFailure("paircode", clientIp);
@@ -529,7 +529,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var taskId = ActivityMonitor.TaskStarted("GetShopfronts", $"Device: {device!.DeviceName}");
@@ -592,7 +592,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var taskId = ActivityMonitor.TaskStarted("ConnectShopfront", $"Device: {device!.DeviceName}, Shopfront: {shopfrontId}");
@@ -674,7 +674,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockLookupResponse 
+            return StatusCode(401, new StockLookupResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -739,7 +739,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockLookupResponse 
+            return StatusCode(499, new StockLookupResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -769,7 +769,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockActivityResponse 
+            return StatusCode(401, new StockActivityResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -834,7 +834,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockActivityResponse 
+            return StatusCode(499, new StockActivityResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -864,7 +864,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new LastSoldPriceResponse
+            return StatusCode(401, new LastSoldPriceResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -930,7 +930,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new LastSoldPriceResponse
+            return StatusCode(499, new LastSoldPriceResponse
             {
                 Success = false,
                 StockId = stockId,
@@ -961,7 +961,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockSyncMetadataResponse 
+            return StatusCode(401, new StockSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1015,7 +1015,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockSyncMetadataResponse 
+            return StatusCode(499, new StockSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1045,7 +1045,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockIdsRangeResponse 
+            return StatusCode(401, new StockIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1119,7 +1119,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockIdsRangeResponse 
+            return StatusCode(499, new StockIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1157,7 +1157,7 @@ public class ServerController : ControllerBase
             if (bytes == null)
                 return NotFound();
             
-            Response.Headers.CacheControl = "public, max-age=3600";
+            Response.Headers["Cache-Control"] = "public, max-age=3600";
             return File(bytes, contentType, etag);
         }
         catch (Exception ex)
@@ -1186,7 +1186,7 @@ public class ServerController : ControllerBase
             if (bytes == null)
                 return NotFound();
             
-            Response.Headers.CacheControl = "public, max-age=3600";
+            Response.Headers["Cache-Control"] = "public, max-age=3600";
             return File(bytes, contentType, etag);
         }
         catch (Exception ex)
@@ -1207,7 +1207,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockUpdateResponse 
+            return StatusCode(401, new StockUpdateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1275,7 +1275,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockUpdateResponse 
+            return StatusCode(499, new StockUpdateResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1308,7 +1308,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StockImageUploadResponse 
+            return StatusCode(401, new StockImageUploadResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1390,7 +1390,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StockImageUploadResponse 
+            return StatusCode(499, new StockImageUploadResponse 
             { 
                 Success = false, 
                 StockId = stockId,
@@ -1426,7 +1426,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StocktakeAuditResponse 
+            return StatusCode(401, new StocktakeAuditResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1476,7 +1476,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StocktakeAuditResponse 
+            return StatusCode(499, new StocktakeAuditResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1504,7 +1504,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StocktakeCommitResponse 
+            return StatusCode(401, new StocktakeCommitResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1612,7 +1612,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StocktakeBackupSaveResponse 
+            return StatusCode(401, new StocktakeBackupSaveResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1657,7 +1657,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StocktakeBackupSaveResponse 
+            return StatusCode(499, new StocktakeBackupSaveResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1690,7 +1690,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StocktakeBackupListResponse 
+            return StatusCode(401, new StocktakeBackupListResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1731,7 +1731,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StocktakeBackupListResponse 
+            return StatusCode(499, new StocktakeBackupListResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1759,7 +1759,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new StocktakeBackupGetResponse 
+            return StatusCode(401, new StocktakeBackupGetResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1800,7 +1800,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new StocktakeBackupGetResponse 
+            return StatusCode(499, new StocktakeBackupGetResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -1828,7 +1828,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var config = AppConfig.Instance;
@@ -1861,7 +1861,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
         }
 
         if (!string.IsNullOrEmpty(device!.AllowedShopfrontId) && device.AllowedShopfrontId != shopfrontId)
@@ -1890,7 +1890,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new SecurityGroupsResponse
+            return StatusCode(401, new SecurityGroupsResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -1927,7 +1927,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new SecurityStaffResponse
+            return StatusCode(401, new SecurityStaffResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -1965,7 +1965,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new SecurityStaffDetailResponse
+            return StatusCode(401, new SecurityStaffDetailResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2003,7 +2003,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new SecurityStaffDetailResponse
+            return StatusCode(401, new SecurityStaffDetailResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2041,7 +2041,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new SecurityAuthResponse
+            return StatusCode(401, new SecurityAuthResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2068,7 +2068,7 @@ public class ServerController : ControllerBase
         device.IpAddress = GetClientIpAddress();
         AppConfig.Instance.Save();
 
-        return result.Success ? Ok(result) : Unauthorized(result);
+        return result.Success ? Ok(result) : StatusCode(401, result);
     }
 
     // ==================== CUSTOMER SYNC ENDPOINTS ====================
@@ -2084,7 +2084,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerSyncMetadataResponse 
+            return StatusCode(401, new CustomerSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2127,7 +2127,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerSyncMetadataResponse 
+            return StatusCode(499, new CustomerSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2156,7 +2156,7 @@ public class ServerController : ControllerBase
         
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerIdsRangeResponse 
+            return StatusCode(401, new CustomerIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2227,7 +2227,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerIdsRangeResponse 
+            return StatusCode(499, new CustomerIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2256,7 +2256,7 @@ public class ServerController : ControllerBase
         
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerLookupResponse 
+            return StatusCode(401, new CustomerLookupResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2308,7 +2308,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerLookupResponse 
+            return StatusCode(499, new CustomerLookupResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2336,7 +2336,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerUpdateResponse 
+            return StatusCode(401, new CustomerUpdateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2414,7 +2414,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerUpdateResponse 
+            return StatusCode(499, new CustomerUpdateResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2446,7 +2446,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerCreateResponse 
+            return StatusCode(401, new CustomerCreateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2524,7 +2524,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerCreateResponse 
+            return StatusCode(499, new CustomerCreateResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2557,7 +2557,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CustomerBalanceResponse 
+            return StatusCode(401, new CustomerBalanceResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2624,7 +2624,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CustomerBalanceResponse 
+            return StatusCode(499, new CustomerBalanceResponse 
             { 
                 Success = false, 
                 CustomerId = customerId,
@@ -2656,7 +2656,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new TransactionResponse 
+            return StatusCode(401, new TransactionResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2713,7 +2713,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new TransactionResponse 
+            return StatusCode(499, new TransactionResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2743,7 +2743,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CreateInvoiceResponse 
+            return StatusCode(401, new CreateInvoiceResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2825,7 +2825,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CreateInvoiceResponse 
+            return StatusCode(499, new CreateInvoiceResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -2885,7 +2885,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CreateSalesOrderResponse 
+            return StatusCode(401, new CreateSalesOrderResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2967,7 +2967,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CreateSalesOrderResponse 
+            return StatusCode(499, new CreateSalesOrderResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 
@@ -3001,7 +3001,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return Unauthorized(new CreateLaybyResponse 
+            return StatusCode(401, new CreateLaybyResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -3083,7 +3083,7 @@ public class ServerController : ControllerBase
         }
         catch (OperationCanceledException)
         {
-            return StatusCode(StatusCodes.Status499ClientClosedRequest, new CreateLaybyResponse 
+            return StatusCode(499, new CreateLaybyResponse 
             { 
                 Success = false, 
                 Message = "Request cancelled" 

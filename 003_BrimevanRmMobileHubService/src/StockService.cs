@@ -11,6 +11,7 @@ using Brimevan.Rm.MobileHub.Service.Model;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Processing;
+using Image = SixLabors.ImageSharp.Image;
 
 
 namespace Brimevan.Rm.MobileHub.Service
@@ -394,7 +395,7 @@ namespace Brimevan.Rm.MobileHub.Service
                 memStream.Position = 0;
                 // FileMode.Create truncates an existing file. FileShare.None blocks concurrent
                 // readers during the write.
-                await using (var fileStream = new FileStream(fullPicturePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var fileStream = new FileStream(fullPicturePath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await memStream.CopyToAsync(fileStream, cancellationToken);
                 }

@@ -111,8 +111,8 @@ namespace Brimevan.Rm.MobileHub.Service
             var result = WriteTransactionDbHelper.SaveInvoice(
                shopfrontId,
                invoice,
-               updateGp: true,
-               ct: linkedToken);
+               calculatePrices: true,
+               cancellationToken: linkedToken);
 
             // The helper's outcome is copied through as is, so a failed save still returns a
             // response rather than throwing.
@@ -446,8 +446,8 @@ namespace Brimevan.Rm.MobileHub.Service
             var result = WriteTransactionDbHelper.SaveSalesOrder(
                shopfrontId,
                salesOrder,
-               updateGp: true,
-               ct: linkedToken);
+               calculatePrices: true,
+               cancellationToken: linkedToken);
 
             response.Success = result.Success;
             response.Message = result.Message;
@@ -627,7 +627,7 @@ namespace Brimevan.Rm.MobileHub.Service
                Audit_Date = orderDate,
                Stock_Id = line.StockId,
                Movement = -line.Quantity,
-               Stock_Value = line.CostEx * line.Quantity,
+               Stock_Value = line.CostEx * (decimal)line.Quantity,
                Drawer = drawer
             };
          }
@@ -704,8 +704,8 @@ namespace Brimevan.Rm.MobileHub.Service
             var result = WriteTransactionDbHelper.SaveLayby(
                shopfrontId,
                layby,
-               updateGp: true,
-               ct: linkedToken);
+               calculatePrices: true,
+               cancellationToken: linkedToken);
 
             response.Success = result.Success;
             response.Message = result.Message;

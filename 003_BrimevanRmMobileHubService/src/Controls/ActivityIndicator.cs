@@ -46,7 +46,7 @@ namespace Brimevan.Rm.MobileHub.Service.Controls
                      ControlStyles.SupportsTransparentBackColor, true);
 
             // Get DPI scale
-            _dpiScale = DeviceDpi / 96f;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) _dpiScale = g.DpiX / 96f;
 
             // Default size - scaled for DPI
             int size = (int)(24 * _dpiScale);

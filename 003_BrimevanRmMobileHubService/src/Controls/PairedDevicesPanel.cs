@@ -25,7 +25,7 @@ namespace Brimevan.Rm.MobileHub.Service.Controls
 
         public PairedDevicesPanel()
         {
-            _dpiScale = DeviceDpi / 96f;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) _dpiScale = g.DpiX / 96f;
             InitializeComponents();
             // The device list is loaded from AppConfig.Instance as soon as the control is
             // constructed.

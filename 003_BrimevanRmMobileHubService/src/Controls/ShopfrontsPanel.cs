@@ -37,7 +37,7 @@ public class ShopfrontsPanel : UserControl
     public ShopfrontsPanel()
     {
         // Calculate DPI scale immediately on construction
-        _dpiScale = DeviceDpi / 96.0f;
+        using (var g = Graphics.FromHwnd(IntPtr.Zero)) _dpiScale = g.DpiX / 96.0f;
         // The DPI factor must be set before this call, because every size and position here goes
         // through Scale; without it, layout would use 1.0.
         InitializeComponents();

@@ -39,7 +39,7 @@ public class ApiTimingFilter : IAsyncActionFilter
         var endpointKey = $"{httpMethod} {path}";
 
         // Get custom attribute if present (defined on endpoint method)
-        var endpointAttr = context.ActionDescriptor.EndpointMetadata
+        var endpointAttr = (context.ActionDescriptor as Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor)?.MethodInfo.GetCustomAttributes(true)
             .OfType<LogEndpointAttribute>()
             .FirstOrDefault();
 

@@ -97,7 +97,7 @@ public class LicenseEnforcementFilter : IAsyncActionFilter
             if (isDatabaseWriteEndpoint)
             {
                 // For trial, require online connection for database writes
-                var (isValid, errorCode, errorMsg) = await licenseManager.ValidateInstalledAsync();
+                var (isValid, errorCode, errorMsg) = await licenseManager.ValidateInstalledAsync(context.HttpContext.RequestAborted);
                 if (!isValid)
                 {
                     context.Result = new ObjectResult(new
@@ -117,7 +117,7 @@ public class LicenseEnforcementFilter : IAsyncActionFilter
                 // This is needed before checking/consuming trial uses
                 if (endpoint.Contains("/stocktake/commit") && method == "POST")
                 {
-                    await licenseManager.SyncMaxUsesAsync();
+                    await licenseManager.SyncMaxUsesAsync(context.HttpContext.RequestAborted);
                     // Reloaded because syncing may change the limit and used counts reported
                     // below.
                     config = licenseManager.LoadConfig(); // Reload updated config

@@ -370,12 +370,11 @@ namespace Brimevan.Rm.MobileHub.Service.Forms
             // A fresh random salt on every call means the same password never yields the same
             // string twice. Verification reads the salt back from the stored value.
             var salt = RandomNumberGenerator.GetBytes(SaltSize);
-            var hash = Rfc2898DeriveBytes.Pbkdf2(
+            var hash = new Rfc2898DeriveBytes(
                 Encoding.UTF8.GetBytes(password),
                 salt,
                 HashIterations,
-                HashAlgorithmName.SHA256,
-                HashSize);
+                HashAlgorithmName.SHA256).GetBytes(HashSize);
             // The iteration count is written with invariant culture so that the invariant parse in
             // VerifyPassword reads it back.
             return string.Join("$",
@@ -424,12 +423,11 @@ namespace Brimevan.Rm.MobileHub.Service.Forms
 
                 // Derives exactly as many bytes as were stored, so both arrays have the same
                 // length for the comparison.
-                var actual = Rfc2898DeriveBytes.Pbkdf2(
+                var actual = new Rfc2898DeriveBytes(
                     Encoding.UTF8.GetBytes(password),
                     salt,
                     iterations,
-                    HashAlgorithmName.SHA256,
-                    expected.Length);
+                    HashAlgorithmName.SHA256).GetBytes(expected.Length);
                 return CryptographicOperations.FixedTimeEquals(actual, expected);
             }
 

@@ -117,7 +117,7 @@ public class SettingsForm : Form
     {
         try
         {
-            using var listener = new TcpListener(IPAddress.Any, port);
+            var listener = new TcpListener(IPAddress.Any, port);
             listener.Start();
             listener.Stop();
 

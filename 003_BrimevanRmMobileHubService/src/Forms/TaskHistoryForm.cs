@@ -138,9 +138,9 @@ namespace Brimevan.Rm.MobileHub.Service.Forms
             _searchBox = new TextBox
             {
                 Width = 150,
-                PlaceholderText = "Task name or ID...",
                 Margin = new Padding(0, 3, 15, 3)
             };
+            new ToolTip().SetToolTip(_searchBox, "Task name or ID...");
             // This reloads on every keystroke.
             _searchBox.TextChanged += (s, e) => LoadTaskHistory();
 

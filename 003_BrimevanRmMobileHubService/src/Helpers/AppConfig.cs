@@ -196,6 +196,13 @@ public class AppConfig
     public string KeygenProductToken { get; set; } =
         "YOUR_KEYGEN_PRODUCT_TOKEN";
 
+    /// <summary>
+    /// Base address of the licensing service; tries and tests point it at the refusing stand-in in
+    /// stubs/licensing.
+    /// </summary>
+    [JsonPropertyName("keygenBaseUrl")]
+    public string KeygenBaseUrl { get; set; } = "https://api.keygen.sh/";
+
     // ==========================================
     // PASSWORD PROTECTION
     // ==========================================

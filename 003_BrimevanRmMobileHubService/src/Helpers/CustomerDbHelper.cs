@@ -426,7 +426,7 @@ public static class CustomerDbHelper
     /// Returns OK count, error count, the CustomerIds of the inserted rows (one per OK row; the supplied ID
     /// or the one assigned by the database) and the rows that failed with their reasons.
     /// </summary>
-    public static (int OkCount, int ErrorCount, List<int> Ids, List<(int Index, string? Name, string Reason)> ErrorRows)
+    public static (int OkCount, int ErrorCount, List<int> Ids, List<(int ItemIndex, string? CustomerIdentifier, string Reason)> ErrorRows)
         CreateCustomersAsync(
             string shopfrontId,
             List<(

@@ -6,7 +6,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers;
 /// </summary>
 public enum LegacyPermission
 {
-    Nothing = 0,
+    None = 0,
     File = 1,
     File_AccountExport = 2,
     File_ChangeExportStatus = 3,

@@ -954,20 +954,20 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
         /// </summary>
         public static int CommitSerialNumbersForTransaction(
             OleDbConnection conn,
-            OleDbTransaction tx,
+            OleDbTransaction transaction,
             int stockId,
-            string tranType,
-            int typeId,
-            int typeLineId,
-            List<CommitSerialNumberItem> serialNumbers,
+            string transactionType,
+            int commitTransactionId,
+            int commitTransactionLineId,
+            List<CommitSerialNumberItem> serialNumbersToCommit,
             CancellationToken cancellationToken = default)
         {
-            if (serialNumbers == null || serialNumbers.Count == 0)
+            if (serialNumbersToCommit == null || serialNumbersToCommit.Count == 0)
                 return 0;
 
             try
             {
-                return CommitSerialNumbersForTransactionInternal(conn, tx, stockId, tranType, typeId, typeLineId, serialNumbers, cancellationToken);
+                return CommitSerialNumbersForTransactionInternal(conn, transaction, stockId, transactionType, commitTransactionId, commitTransactionLineId, serialNumbersToCommit, cancellationToken);
             }
             catch (Exception ex)
             {

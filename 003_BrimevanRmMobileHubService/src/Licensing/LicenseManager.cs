@@ -30,7 +30,7 @@ public sealed class LicenseManager
     {
         _account = account;
         _store = new LicenseStore(rootPath);
-        var http = new HttpClient();
+        var http = new HttpClient { BaseAddress = new Uri(Helpers.AppConfig.Instance.KeygenBaseUrl.TrimEnd('/') + "/") };
         // Blank or whitespace tokens are passed on as null.
         var token = string.IsNullOrWhiteSpace(productToken) ? null : productToken;
         _keygen = new KeygenClient(http, account, token);

@@ -497,4 +497,127 @@ namespace Brimevan.Rm.MobileHub.Service.Model
 		/// <summary>The assigned DocketId (layby number).</summary>
 		public int LaybyId { get; set; }
 	}
+
+	/// <summary>
+	/// Package in an invoice: the package's own totals plus its component lines.
+	/// </summary>
+	public class InvoicePackageRequest
+	{
+		/// <summary>Stock ID of the package item.</summary>
+		public int PackageId { get; set; }
+
+		public double Quantity { get; set; }
+		public string? SalesTax { get; set; }
+		public decimal CostEx { get; set; }
+		public decimal CostInc { get; set; }
+		public decimal SellEx { get; set; }
+		public decimal SellInc { get; set; }
+		public decimal Rrp { get; set; }
+		public decimal Gp { get; set; }
+		public string? Description { get; set; }
+
+		/// <summary>Component lines; at least one is required.</summary>
+		public List<InvoiceLineRequest>? ComponentLines { get; set; }
+	}
+
+	/// <summary>
+	/// Delivery address for an invoice.
+	/// </summary>
+	public class InvoiceAddressRequest
+	{
+		public string? Addr1 { get; set; }
+		public string? Addr2 { get; set; }
+		public string? Addr3 { get; set; }
+		public string? Suburb { get; set; }
+		public string? State { get; set; }
+		public string? Postcode { get; set; }
+		public string? Country { get; set; }
+		public string? Phone { get; set; }
+
+		/// <summary>Delivery date as text; stored as sent.</summary>
+		public string? DeliveryDate { get; set; }
+
+		public string? Attention { get; set; }
+		public string? CompanyName { get; set; }
+		public string? Comment { get; set; }
+	}
+
+	/// <summary>
+	/// Delivery address for a sales order.
+	/// </summary>
+	public class SalesOrderAddressRequest
+	{
+		public string? Addr1 { get; set; }
+		public string? Addr2 { get; set; }
+		public string? Addr3 { get; set; }
+		public string? Suburb { get; set; }
+		public string? State { get; set; }
+		public string? Postcode { get; set; }
+		public string? Country { get; set; }
+		public string? Phone { get; set; }
+
+		/// <summary>Delivery date as text; stored as sent.</summary>
+		public string? DeliveryDate { get; set; }
+
+		public string? Attention { get; set; }
+		public string? CompanyName { get; set; }
+		public string? Comment { get; set; }
+	}
+
+	/// <summary>
+	/// Package in a layby: the package's own totals plus its component lines.
+	/// </summary>
+	public class LaybyPackageRequest
+	{
+		/// <summary>Stock ID of the package item.</summary>
+		public int PackageId { get; set; }
+
+		public double Quantity { get; set; }
+		public string? SalesTax { get; set; }
+		public decimal CostEx { get; set; }
+		public decimal CostInc { get; set; }
+		public decimal SellEx { get; set; }
+		public decimal SellInc { get; set; }
+		public decimal Rrp { get; set; }
+		public decimal Gp { get; set; }
+		public string? Description { get; set; }
+
+		/// <summary>Component lines; at least one is required.</summary>
+		public List<LaybyLineRequest>? ComponentLines { get; set; }
+	}
+
+	/// <summary>
+	/// Delivery address for a layby.
+	/// </summary>
+	public class LaybyAddressRequest
+	{
+		public string? Addr1 { get; set; }
+		public string? Addr2 { get; set; }
+		public string? Addr3 { get; set; }
+		public string? Suburb { get; set; }
+		public string? State { get; set; }
+		public string? Postcode { get; set; }
+		public string? Country { get; set; }
+		public string? Phone { get; set; }
+
+		/// <summary>Delivery date as text; stored as sent.</summary>
+		public string? DeliveryDate { get; set; }
+
+		public string? Attention { get; set; }
+		public string? CompanyName { get; set; }
+		public string? Comment { get; set; }
+	}
+
+	/// <summary>
+	/// Email audit recorded with a transaction.
+	/// </summary>
+	public class EmailAuditRequest
+	{
+		/// <summary>Defaults to now when not provided.</summary>
+		public DateTime? AuditDate { get; set; }
+
+		public int Status { get; set; }
+		public string? Subject { get; set; }
+		public string? Message { get; set; }
+	}
 }

@@ -307,4 +307,75 @@ namespace Brimevan.Rm.MobileHub.Service.Model
         /// </summary>
         public double RemainingCredit { get; set; }
     }
+
+    public class CustomerUpdateResponse
+    {
+        public bool Success { get; set; }
+        public string? Message { get; set; }
+        public int Updated { get; set; }
+        public int Missing { get; set; }
+        public int Skipped { get; set; }
+        public int AddressesUpdated { get; set; }
+        public int AddressesMissing { get; set; }
+    }
+
+    public class CustomerAddressItem
+    {
+        public int AddressId { get; set; }
+        public int CustomerId { get; set; }
+        public int? AddressNumber { get; set; }
+        public string? Addr1 { get; set; }
+        public string? Addr2 { get; set; }
+        public string? Addr3 { get; set; }
+        public string? Suburb { get; set; }
+        public string? State { get; set; }
+        public string? Postcode { get; set; }
+        public string? Country { get; set; }
+        public string? Phone { get; set; }
+        public string? Fax { get; set; }
+        public string? Mobile { get; set; }
+        public string? Email { get; set; }
+    }
+
+    public class CustomerAddressUpdateItem
+    {
+        public int AddressId { get; set; }
+        /// <summary>
+        /// Zero or less means the address belongs to the customer it is sent under.
+        /// </summary>
+        public int CustomerId { get; set; }
+        public int? AddressNumber { get; set; }
+        public string? Addr1 { get; set; }
+        public string? Addr2 { get; set; }
+        public string? Addr3 { get; set; }
+        public string? Suburb { get; set; }
+        public string? State { get; set; }
+        public string? Postcode { get; set; }
+        public string? Country { get; set; }
+        public string? Phone { get; set; }
+        public string? Fax { get; set; }
+        public string? Mobile { get; set; }
+        public string? Email { get; set; }
+    }
+
+    public class CustomerAddressCreateItem
+    {
+        /// <summary>
+        /// Nullable like CustomerCreateItem.CustomerId; the new customer's id is filled in by the
+        /// service.
+        /// </summary>
+        public int? AddressId { get; set; }
+        public int? AddressNumber { get; set; }
+        public string? Addr1 { get; set; }
+        public string? Addr2 { get; set; }
+        public string? Addr3 { get; set; }
+        public string? Suburb { get; set; }
+        public string? State { get; set; }
+        public string? Postcode { get; set; }
+        public string? Country { get; set; }
+        public string? Phone { get; set; }
+        public string? Fax { get; set; }
+        public string? Mobile { get; set; }
+        public string? Email { get; set; }
+    }
 }

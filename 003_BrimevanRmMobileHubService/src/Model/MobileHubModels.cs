@@ -2,6 +2,30 @@ using System.Text.Json.Serialization;
 
 namespace Brimevan.Rm.MobileHub.Service.Model
 {
+    public class PairRequest
+    {
+        /// <summary>
+        /// The six-character code shown in the server window; it is valid for five minutes.
+        /// </summary>
+        public string? PairingCode { get; set; }
+        public string? DeviceName { get; set; }
+        /// <summary>
+        /// Defaults to "Mobile" when not sent.
+        /// </summary>
+        public string? DeviceType { get; set; }
+    }
+
+    public class ApiRequest
+    {
+        public object? Data { get; set; }
+    }
+
+    public class ApiResponse
+    {
+        public string? Status { get; set; }
+        public object? Data { get; set; }
+    }
+
     public class PairResponse
     {
         public bool Success { get; set; }
@@ -244,5 +268,87 @@ namespace Brimevan.Rm.MobileHub.Service.Model
         /// </summary>
         [JsonPropertyName("pageSize")]
         public int PageSize { get; set; } = 5000;
+    }
+
+    public class StockActivityResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("shopfront_id")]
+        public string? ShopfrontId { get; set; }
+
+        [JsonPropertyName("stock_id")]
+        public int StockId { get; set; }
+
+        [JsonPropertyName("activities")]
+        public List<StockActivityItem> Activities { get; set; } = [];
+    }
+
+    /// <summary>
+    /// Mirrors CustomerLookupResponse, camelCase like StockLookupRequest; the items keep
+    /// StockItem's snake_case names.
+    /// </summary>
+    public class StockLookupResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("shopfrontId")]
+        public string? ShopfrontId { get; set; }
+
+        [JsonPropertyName("shopfrontName")]
+        public string? ShopfrontName { get; set; }
+
+        /// <summary>
+        /// The device sends this back as lastSyncTimestamp on its next delta request.
+        /// </summary>
+        [JsonPropertyName("syncTimestamp")]
+        public DateTime SyncTimestamp { get; set; }
+
+        [JsonPropertyName("isDeltaSync")]
+        public bool IsDeltaSync { get; set; }
+
+        [JsonPropertyName("totalItems")]
+        public int TotalItems { get; set; }
+
+        [JsonPropertyName("itemCount")]
+        public int ItemCount { get; set; }
+
+        [JsonPropertyName("totalPages")]
+        public int TotalPages { get; set; }
+
+        [JsonPropertyName("hasMore")]
+        public bool HasMore { get; set; }
+
+        /// <summary>
+        /// Feed this into afterStockId for the next page while hasMore is true.
+        /// </summary>
+        [JsonPropertyName("lastStockId")]
+        public int? LastStockId { get; set; }
+
+        [JsonPropertyName("items")]
+        public List<StockItem>? Items { get; set; }
+
+        [JsonPropertyName("stock1")]
+        public string? Stock1 { get; set; }
+
+        [JsonPropertyName("stock2")]
+        public string? Stock2 { get; set; }
+
+        [JsonPropertyName("customer1")]
+        public string? Customer1 { get; set; }
+
+        [JsonPropertyName("customer2")]
+        public string? Customer2 { get; set; }
+
+        [JsonPropertyName("customer3")]
+        public string? Customer3 { get; set; }
     }
 }

@@ -401,4 +401,169 @@ namespace Brimevan.Rm.MobileHub.Service.Model
         [JsonPropertyName("to_stock_id")]
         public int ToStockId { get; set; }
     }
+
+    /// <summary>
+    /// Result of a stock update: rows changed, ids not found and non-positive ids skipped.
+    /// </summary>
+    public class StockUpdateResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("updated")]
+        public int Updated { get; set; }
+
+        [JsonPropertyName("missing")]
+        public int Missing { get; set; }
+
+        [JsonPropertyName("skipped")]
+        public int Skipped { get; set; }
+    }
+
+    /// <summary>
+    /// Result of a picture upload, with signed URLs named as on StockItem.
+    /// </summary>
+    public class StockImageUploadResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("stock_id")]
+        public int StockId { get; set; }
+
+        [JsonPropertyName("picture_file_name")]
+        public string? PictureFileName { get; set; }
+
+        [JsonPropertyName("thumbnail_url")]
+        public string? ThumbnailUrl { get; set; }
+
+        [JsonPropertyName("picture_url")]
+        public string? PictureUrl { get; set; }
+    }
+
+    public class LastSoldPriceResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("stock_id")]
+        public int StockId { get; set; }
+
+        /// <summary>
+        /// Null when the item has never been sold.
+        /// </summary>
+        [JsonPropertyName("last_sold_price")]
+        public double? LastSoldPrice { get; set; }
+    }
+
+    public class StockSyncMetadataResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("shopfront_id")]
+        public string? ShopfrontId { get; set; }
+
+        [JsonPropertyName("metadata")]
+        public StockSyncMetadata? Metadata { get; set; }
+    }
+
+    /// <summary>
+    /// Stock ids found in a range; the bounds repeat the request's.
+    /// </summary>
+    public class StockIdsRangeResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("shopfront_id")]
+        public string? ShopfrontId { get; set; }
+
+        [JsonPropertyName("from_stock_id")]
+        public int FromStockId { get; set; }
+
+        [JsonPropertyName("to_stock_id")]
+        public int ToStockId { get; set; }
+
+        [JsonPropertyName("stock_ids")]
+        public List<int> StockIds { get; set; } = new();
+
+        [JsonPropertyName("count")]
+        public int Count { get; set; }
+    }
+
+    /// <summary>
+    /// An available serial unit of a stock item.
+    /// </summary>
+    public class SerialNumberItem
+    {
+        [JsonPropertyName("serialaudit_id")]
+        public int SerialAuditId { get; set; }
+
+        [JsonPropertyName("number")]
+        public string? Number { get; set; }
+
+        [JsonPropertyName("warranty_date")]
+        public string? WarrantyDate { get; set; }
+
+        /// <summary>
+        /// Whole days since the unit was created.
+        /// </summary>
+        [JsonPropertyName("age")]
+        public int Age { get; set; }
+    }
+
+    /// <summary>
+    /// A component of a package item; SellInc is the price stored on the package row.
+    /// </summary>
+    public class PackageComponent
+    {
+        [JsonPropertyName("stock_id")]
+        public int StockId { get; set; }
+
+        [JsonPropertyName("quantity")]
+        public double Quantity { get; set; }
+
+        [JsonPropertyName("description")]
+        public string? Description { get; set; }
+
+        [JsonPropertyName("barcode")]
+        public string? Barcode { get; set; }
+
+        [JsonPropertyName("sell_inc")]
+        public double SellInc { get; set; }
+    }
+
+    /// <summary>
+    /// A serial number to commit; no SerialAuditId (or one of 0 or less) means a new unit.
+    /// </summary>
+    public class CommitSerialNumberItem
+    {
+        [JsonPropertyName("number")]
+        public string? Number { get; set; }
+
+        [JsonPropertyName("serialaudit_id")]
+        public int? SerialAuditId { get; set; }
+
+        /// <summary>
+        /// "yyyy-MM-dd"; empty or unparsable means no warranty date.
+        /// </summary>
+        [JsonPropertyName("warranty_date")]
+        public string? WarrantyDate { get; set; }
+    }
 }

@@ -143,4 +143,130 @@ namespace Brimevan.Rm.MobileHub.Service.Model
         [JsonPropertyName("data")]
         public List<StocktakeCommitItem> Data { get; set; } = new();
     }
+
+    /// <summary>
+    /// Stocktake init check response: the audit movements since the stocktake started.
+    /// </summary>
+    public class StocktakeAuditResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("shopfront_id")]
+        public string? ShopfrontId { get; set; }
+
+        [JsonPropertyName("shopfront_name")]
+        public string? ShopfrontName { get; set; }
+
+        [JsonPropertyName("mobile_device_id")]
+        public string? MobileDeviceId { get; set; }
+
+        [JsonPropertyName("mobile_device_name")]
+        public string? MobileDeviceName { get; set; }
+
+        [JsonPropertyName("total_stocks")]
+        public int TotalStocks { get; set; }
+
+        [JsonPropertyName("data")]
+        public List<AuditItem> Data { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Stocktake commit response, with the trial's stocktake allowance when one applies.
+    /// </summary>
+    public class StocktakeCommitResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("inserted")]
+        public int Inserted { get; set; }
+
+        [JsonPropertyName("skipped")]
+        public int Skipped { get; set; }
+
+        [JsonPropertyName("trial_limit")]
+        public int TrialLimit { get; set; }
+
+        [JsonPropertyName("trial_used")]
+        public int TrialUsed { get; set; }
+
+        [JsonPropertyName("trial_remaining")]
+        public int TrialRemaining { get; set; }
+    }
+
+    /// <summary>
+    /// Stocktake backup save response.
+    /// </summary>
+    public class StocktakeBackupSaveResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("file_name")]
+        public string? FileName { get; set; }
+
+        [JsonPropertyName("item_count")]
+        public int ItemCount { get; set; }
+
+        [JsonPropertyName("saved_utc")]
+        public DateTime? SavedUtc { get; set; }
+    }
+
+    /// <summary>
+    /// Stocktake backup list response, newest first.
+    /// </summary>
+    public class StocktakeBackupListResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("items")]
+        public List<StocktakeBackupListItem> Items { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Stocktake backup list item.
+    /// </summary>
+    public class StocktakeBackupListItem
+    {
+        [JsonPropertyName("file_name")]
+        public string? FileName { get; set; }
+
+        [JsonPropertyName("size_bytes")]
+        public long SizeBytes { get; set; }
+
+        [JsonPropertyName("last_write_utc")]
+        public DateTime LastWriteUtc { get; set; }
+    }
+
+    /// <summary>
+    /// Stocktake backup get response; Data is the saved backup request.
+    /// </summary>
+    public class StocktakeBackupGetResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("file_name")]
+        public string? FileName { get; set; }
+
+        [JsonPropertyName("data")]
+        public StocktakeBackupRequest? Data { get; set; }
+    }
 }
