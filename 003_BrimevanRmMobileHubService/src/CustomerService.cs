@@ -184,8 +184,7 @@ public class CustomerService
 
             // Updates use the caller's token directly rather than a linked cancellable one, so
             // this job cannot be cancelled from the activity monitor.
-            var counts = CustomerDbHelper.UpdateCustomersAsync(shopfrontId, items, cancellationToken);
-            var (updated, missing, skipped) = (counts.Updated, counts.Failed, counts.Missing); // no such row = not found; id <= 0 = skipped
+            var (updated, missing, skipped) = CustomerDbHelper.UpdateCustomersAsync(shopfrontId, items, cancellationToken);
 
             response.Updated = updated;
             response.Missing = missing;
@@ -206,8 +205,7 @@ public class CustomerService
             // at zero.
             if (addresses.Count > 0)
             {
-                var addrCounts = CustomerDbHelper.UpdateCustomerAddressesAsync(shopfrontId, addresses, cancellationToken);
-                var (addrUpdated, addrMissing) = (addrCounts.Updated, addrCounts.Failed);
+                var (addrUpdated, addrMissing) = CustomerDbHelper.UpdateCustomerAddressesAsync(shopfrontId, addresses, cancellationToken);
                 response.AddressesUpdated = addrUpdated;
                 response.AddressesMissing = addrMissing;
             }

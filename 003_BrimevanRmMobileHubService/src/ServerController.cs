@@ -358,7 +358,7 @@ public class ServerController : ControllerBase
     {
         await Task.CompletedTask;
         
-        var endpointKey = $"GET /{endpoint}";
+        var endpointKey = $"GET /api/{endpoint}";
         var stats = EndpointMetrics.GetStats(endpointKey);
 
         if (stats == null)
@@ -407,7 +407,7 @@ public class ServerController : ControllerBase
             TotalActiveConnections = totalActive,
             OpenConnections = connections.Select(kvp => new
             {
-                DatabaseName = Path.GetFileName(kvp.Key),
+                DatabaseName = Path.GetFileName(kvp.Key.Split('|')[0]),
                 ActiveCount = kvp.Value,
                 IsCurrent = kvp.Key.EndsWith("|active")
             })
@@ -1152,13 +1152,13 @@ public class ServerController : ControllerBase
 
         try
         {
-            var (bytes, contentType, etag) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, true, cancellationToken);
+            var (bytes, contentType, _) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, true, cancellationToken);
             
             if (bytes == null)
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType, etag);
+            return File(bytes, contentType);
         }
         catch (Exception ex)
         {
@@ -1181,13 +1181,13 @@ public class ServerController : ControllerBase
 
         try
         {
-            var (bytes, contentType, etag) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, false, cancellationToken);
+            var (bytes, contentType, _) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, false, cancellationToken);
             
             if (bytes == null)
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType, etag);
+            return File(bytes, contentType);
         }
         catch (Exception ex)
         {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
 using Brimevan.Rm.MobileHub.Service.Helpers;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Primitives;
 
@@ -69,9 +70,9 @@ public class ApiTimingFilter : IAsyncActionFilter
 
             stopwatch.Stop();
 
-            // Read after the action has run; with a result still to be written this may be the
-            // default status, not the one the client gets.
-            var statusCode = context.HttpContext.Response.StatusCode;
+            // Read after the action has run; the response still holds the default status until the
+            // result is written, so the result's own status comes first.
+            var statusCode = (executedContext.Result as ObjectResult)?.StatusCode ?? (executedContext.Result as StatusCodeResult)?.StatusCode ?? context.HttpContext.Response.StatusCode;
             isError = statusCode >= 400;
 
             if (executedContext.Exception != null)

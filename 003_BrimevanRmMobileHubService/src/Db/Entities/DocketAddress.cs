@@ -61,9 +61,9 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Delivery_Date", OleDbType.VarWChar, 15).Value = Delivery_Date ?? "";
 
             // The version is parsed with the current culture, so a string like "12.0" may parse
-            // differently depending on locale. If it does not parse or is 11 or lower, these three
-            // columns are left out, so an older schema only gets the base fields.
-            if (double.TryParse(version, out var ver) && ver > 11.0)
+            // differently depending on locale. Only a version of 11 or lower leaves these three
+            // columns out, as CreateStatementInsert does, so an older schema only gets the base fields.
+            if (!double.TryParse(version, out var ver) || ver > 11.0)
             {
                 command.Parameters.Add("@Attention", OleDbType.VarWChar, 40).Value = Attention ?? "";
                 command.Parameters.Add("@CompanyName", OleDbType.VarWChar, 40).Value = CompanyName ?? "";

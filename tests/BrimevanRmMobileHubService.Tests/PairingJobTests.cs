@@ -1,0 +1,227 @@
+#nullable enable
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Brimevan.Rm.MobileHub.Service;
+using Brimevan.Rm.MobileHub.Service.Helpers;
+using Xunit;
+
+namespace BrimevanRmMobileHubService.Tests
+{
+    // Pairing, server and shopfront jobs (P1-P6, F1-F2) over HTTP as a device calls them; pairing itself is in HostTests.
+    public class PairingJobTests : IDisposable
+    {
+        static readonly string Db = TestDb.Create(@"
+            INSERT INTO GlobalSysInfo VALUES ('sales', 'Sales rep'), ('reminder', 'Thanks for shopping at Elm St'),
+                ('AutoChargeSale', 'True'), ('AutoChargeSaleStock', '42'), ('AutoChargeSalePercen', '2.5');
+            INSERT INTO SysInfo VALUES ('version', '12.4');
+            INSERT INTO TaxCodes VALUES (1, 'G', 'GST', 10, 1, 'No', '4-1000', '5-1000', '2024-03-05 10:00:00'),
+                                        (2, 'FRE', 'GST free', 0, 1, 'No', '4-1010', '5-1010', NULL);");
+        static readonly string Shop = TestDb.Shopfront(Db);
+        static readonly string OtherShop = TestDb.Shopfront(TestDb.Create());
+
+        readonly HttpClient _http;
+        readonly PairedDeviceConfig _device = Add(new PairedDeviceConfig { DeviceName = "Till 2", ApiKey = Guid.NewGuid().ToString() });
+
+        public PairingJobTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            AuthRateLimiter.Reset();
+            WebHostRunner.Start(port);
+            _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
+        }
+
+        public void Dispose()
+        {
+            WebHostRunner.Stop();
+            AuthRateLimiter.Reset();
+        }
+
+        static PairedDeviceConfig Add(PairedDeviceConfig device)
+        {
+            AppConfig.Instance.PairedDevices.Add(device);
+            return device;
+        }
+
+        async Task<(HttpStatusCode Status, JsonElement Json, HttpResponseMessage Response)> Call(string path, string? body = null, string? key = null)
+        {
+            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, path);
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            if (key != null) request.Headers.Add("X-Api-Key", key);
+            var response = await _http.SendAsync(request);
+            return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone(), response);
+        }
+
+        [Fact]
+        public async Task P1_P2_TheCodeIsShownInTheWindowAndPairingEnablesTheDevice()
+        {
+            string? shown = null, completed = null;
+            EventHandler<string> onCode = (_, code) => shown = code;
+            EventHandler onPaired = (_, _) => completed = "yes";
+            UiNotifier.PairingCodeGenerated += onCode;
+            UiNotifier.PairingCompleted += onPaired;
+            try
+            {
+                var code = (await Call("paircode")).Json.GetProperty("pairingCode").GetString();
+                Assert.Equal(code, shown);
+                var pending = AppConfig.Instance.PairedDevices.Single(d => d.PairingCode == code);
+                Assert.False(pending.IsEnabled);
+
+                var (status, json, _) = await Call("pair", $"{{\"pairingCode\":\"{code}\",\"deviceName\":\"Till 4\",\"deviceType\":\"iOS\"}}");
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(pending.Id, json.GetProperty("deviceId").GetString());
+                Assert.True(pending.IsEnabled);
+                Assert.Equal(("Till 4", "iOS"), (pending.DeviceName, pending.DeviceType));
+                Assert.Equal("yes", completed);
+            }
+            finally
+            {
+                UiNotifier.PairingCodeGenerated -= onCode;
+                UiNotifier.PairingCompleted -= onPaired;
+            }
+        }
+
+        [Fact]
+        public async Task P3_ValidateNamesTheDevice()
+        {
+            var (status, json, _) = await Call("validate", "", _device.ApiKey);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("Till 2", json.GetProperty("deviceName").GetString());
+        }
+
+        [Fact]
+        public async Task P4_InfoCountsEnabledDevicesAndDiscoverNamesTheService()
+        {
+            var info = (await Call("info")).Json;
+            Assert.Equal(AppConfig.Instance.PairedDevices.Count(d => d.IsEnabled), info.GetProperty("pairedDevicesCount").GetInt32());
+            var discover = (await Call("discover")).Json;
+            Assert.Equal("Brimevan.Rm.MobileHub", discover.GetProperty("service").GetString());
+            Assert.Equal(AppConfig.Instance.Port, discover.GetProperty("port").GetInt32());
+        }
+
+        [Fact]
+        public async Task P5_DataIsProcessedForAPairedDevice()
+        {
+            var (status, json, _) = await Call("data", "{\"data\":\"scan 42\"}", _device.ApiKey);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("Success", json.GetProperty("status").GetString());
+            Assert.Equal("Processed: scan 42", json.GetProperty("data").GetProperty("result").GetString());
+        }
+
+        [Fact]
+        public async Task P6_MetricsAreFoundByRouteCountErrorsAndReset()
+        {
+            await Call("metrics/reset", "");
+            await Call("validate", "", _device.ApiKey);
+            await Call("validate", "");
+            await Call("info");
+
+            var (status, json, _) = await Call("metrics/info");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(("GET /api/info", 1), (json.GetProperty("endpoint").GetString(), json.GetProperty("totalRequests").GetInt32()));
+            var validate = (await Call("metrics")).Json.GetProperty("endpoints").EnumerateArray()
+                .Single(e => e.GetProperty("endpoint").GetString() == "POST /api/validate");
+            Assert.Equal((1, 1), (validate.GetProperty("successCount").GetInt32(), validate.GetProperty("errorCount").GetInt32()));
+
+            await Call("metrics/reset", "");
+            Assert.Equal(HttpStatusCode.NotFound, (await Call("metrics/info")).Status);
+            var tasks = (await Call("tasks")).Json;
+            Assert.Equal(tasks.GetProperty("tasks").GetArrayLength(), tasks.GetProperty("activeTasks").GetInt32());
+        }
+
+        [Fact]
+        public async Task P6_ConnectionsNameTheDatabaseInUseAndResetClosesIt()
+        {
+            using var held = OleDbConnectionManager.OpenConnection(Db, null, CancellationToken.None);
+            var open = (await Call("connections")).Json.GetProperty("openConnections").EnumerateArray()
+                .Single(c => c.GetProperty("isCurrent").GetBoolean());
+            Assert.Equal(("recent.mdb", 1), (open.GetProperty("databaseName").GetString(), open.GetProperty("activeCount").GetInt32()));
+
+            Assert.Equal(1, (await Call("connections/reset", "")).Json.GetProperty("previousActiveConnections").GetInt32());
+            Assert.Equal(0, (await Call("connections")).Json.GetProperty("openConnections").GetArrayLength());
+        }
+
+        [Fact]
+        public async Task F1_ARestrictedDeviceSeesOnlyItsShopfront()
+        {
+            var all = (await Call("shopfronts", key: _device.ApiKey)).Json.GetProperty("shopfronts").EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
+            Assert.Contains(Shop, all);
+            Assert.Contains(OtherShop, all);
+
+            var restricted = Add(new PairedDeviceConfig { DeviceName = "Till 3", ApiKey = Guid.NewGuid().ToString(), AllowedShopfrontId = Shop });
+            var json = (await Call("shopfronts", key: restricted.ApiKey)).Json;
+            Assert.Equal(Shop, json.GetProperty("shopfronts").EnumerateArray().Single().GetProperty("id").GetString());
+            Assert.True(json.GetProperty("shopfronts")[0].GetProperty("isAllowedFromReg").GetBoolean());
+        }
+
+        [Fact]
+        public async Task F2_ConnectReadsTheShopSettingsAndAnUnknownShopIsNotFound()
+        {
+            var (status, json, _) = await Call($"shopfronts/{Shop}/connect", "", _device.ApiKey);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(("12.4", "Sales rep", "Thanks for shopping at Elm St"),
+                (json.GetProperty("version").GetString(), json.GetProperty("salesCustom").GetString(), json.GetProperty("reminder").GetString()));
+            Assert.Equal((true, 42, 2.5), (json.GetProperty("autoChargeSale").GetBoolean(),
+                json.GetProperty("autoChargeSaleStock").GetInt32(), json.GetProperty("autoChargeSalePercent").GetDouble()));
+            Assert.Equal(new[] { "G", "FRE" }, json.GetProperty("taxCodes").EnumerateArray().Select(t => t.GetProperty("code").GetString()));
+            Assert.Equal(Shop, _device.ShopfrontId);
+
+            Assert.Equal(HttpStatusCode.NotFound, (await Call("shopfronts/nowhere/connect", "", _device.ApiKey)).Status);
+        }
+
+        // Codes use 0 and 1, which generated codes never hold.
+        [Theory]
+        [InlineData("", HttpStatusCode.BadRequest, "Pairing code is required")]
+        [InlineData("111111", HttpStatusCode.Unauthorized, "Invalid or expired pairing code")]
+        [InlineData("101010", HttpStatusCode.Unauthorized, "Pairing code has expired")]
+        public async Task PairingRefusesAMissingWrongOrExpiredCode(string code, HttpStatusCode expected, string message)
+        {
+            Add(new PairedDeviceConfig { PairingCode = "101010", IsEnabled = false, PairingCodeExpiresAt = DateTime.Now.AddMinutes(-1) });
+            var (status, json, _) = await Call("pair", $"{{\"pairingCode\":\"{code}\",\"deviceName\":\"Late till\"}}");
+            Assert.Equal(expected, status);
+            Assert.StartsWith(message, json.GetProperty("message").GetString());
+        }
+
+        [Theory]
+        [InlineData("validate", null)]
+        [InlineData("validate", "unknown")]
+        [InlineData("validate", "disabled")]
+        [InlineData("data", "disabled")]
+        [InlineData("shopfronts", "disabled")]
+        [InlineData("connect", "disabled")]
+        public async Task KeyedRoutesRefuseAMissingUnknownOrDisabledKey(string route, string? key)
+        {
+            if (key == "disabled") key = Add(new PairedDeviceConfig { DeviceName = "Old till", ApiKey = Guid.NewGuid().ToString(), IsEnabled = false }).ApiKey;
+            var (status, _, _) = route switch
+            {
+                "shopfronts" => await Call("shopfronts", key: key),
+                "connect" => await Call($"shopfronts/{Shop}/connect", "", key),
+                _ => await Call(route, "{\"data\":\"x\"}", key),
+            };
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+        }
+
+        [Theory]
+        [InlineData("pair", "{\"pairingCode\":\"111111\",\"deviceName\":\"Guess\"}")]
+        [InlineData("validate", "")]
+        [InlineData("paircode", null)]
+        public async Task TheFifthAttemptFromOneAddressLocksItOut(string route, string? body)
+        {
+            for (var i = 0; i < 5; i++)
+                Assert.NotEqual((HttpStatusCode)429, (await Call(route, body, route == "validate" ? "unknown" : null)).Status);
+            var (status, _, response) = await Call(route, body, route == "validate" ? _device.ApiKey : null);
+            Assert.Equal((HttpStatusCode)429, status);
+            Assert.InRange(int.Parse(response.Headers.GetValues("Retry-After").Single()), 1, 900);
+        }
+    }
+}
