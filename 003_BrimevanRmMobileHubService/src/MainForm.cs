@@ -33,6 +33,9 @@ public class MainForm : Form
     private readonly ToolStripMenuItem _serverItem = new();
     private readonly NotifyIcon _tray = new() { Icon = SystemIcons.Application, Text = "Mobile Hub" };
     private FormWindowState _restoreState = FormWindowState.Normal;
+    // Mono raises no Resize when the window manager minimizes the window (it does on restore), so
+    // the state is also looked at twice a second.
+    private readonly System.Windows.Forms.Timer _stateTimer = new() { Interval = 500, Enabled = true };
 
     public MainForm()
     {
@@ -89,6 +92,7 @@ public class MainForm : Form
         _devices.ManageClicked += (s, e) => ManageDevices(null);
         _devices.DeviceDoubleClicked += (s, device) => ManageDevices(device);
         _pairingTimer.Tick += (s, e) => HidePairingCode();
+        _stateTimer.Tick += (s, e) => { if (Visible && WindowState == FormWindowState.Minimized && AppConfig.Instance.MinimizeToTray) OnResize(EventArgs.Empty); };
 
         var trayMenu = new ContextMenuStrip();
         trayMenu.Items.Add("Open", null, (s, e) => RestoreFromTray());
@@ -267,7 +271,8 @@ public class MainForm : Form
         base.OnResize(e);
         if (WindowState != FormWindowState.Minimized)
             _restoreState = WindowState;
-        else if (AppConfig.Instance.MinimizeToTray)
+        // Not while already in the tray: Mono still reads Minimized when RestoreFromTray shows the window.
+        else if (AppConfig.Instance.MinimizeToTray && !_tray.Visible)
         {
             _tray.Visible = true;
             Hide();
@@ -309,6 +314,7 @@ public class MainForm : Form
         _tray.Visible = false;
         _tray.Dispose();
         _pairingTimer.Dispose();
+        _stateTimer.Dispose();
         base.OnFormClosed(e);
     }
 }

@@ -23,6 +23,8 @@ public class SettingsForm : Form
         InitializeComponent();
         LoadSettings();
         DisplayNetworkInfo();
+        // Mono's stand-in fonts are taller than the design's, so the dialog grows to show every row.
+        Load += (s, e) => ClientSize = new Size(ClientSize.Width, Math.Max(ClientSize.Height, Controls[0].PreferredSize.Height));
     }
 
     private void LoadSettings()
@@ -194,7 +196,8 @@ public class SettingsForm : Form
         // Fallback to Current User
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(StartupRegistryKey, writable: true);
+            // Created when missing: Windows always has it, Mono's registry (~/.mono/registry) starts empty.
+            using var key = Registry.CurrentUser.CreateSubKey(StartupRegistryKey);
             if (key != null)
             {
                 key.SetValue(StartupValueName, $"\"{appPath}\"");
@@ -367,7 +370,9 @@ public class SettingsForm : Form
         mainLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         // groupBoxNetwork
-        networkLayout.Dock = DockStyle.Fill;
+        // Top, not Fill: Mono sizes an AutoSize GroupBox from its Fill child's current bounds, so the box
+        // (and the child filling it) grows on every layout pass and pushes the rest out of the dialog.
+        networkLayout.Dock = DockStyle.Top;
         networkLayout.ColumnCount = 2;
         networkLayout.RowCount = 2;
         networkLayout.AutoSize = true;
@@ -412,7 +417,7 @@ public class SettingsForm : Form
         groupBoxNetwork.Controls.Add(networkLayout);
 
         // groupBoxServer
-        serverLayout.Dock = DockStyle.Fill;
+        serverLayout.Dock = DockStyle.Top;
         serverLayout.ColumnCount = 3;
         serverLayout.RowCount = 3;
         serverLayout.AutoSize = true;
@@ -469,7 +474,7 @@ public class SettingsForm : Form
         groupBoxServer.Controls.Add(serverLayout);
 
         // groupBoxStartup
-        startupLayout.Dock = DockStyle.Fill;
+        startupLayout.Dock = DockStyle.Top;
         startupLayout.ColumnCount = 1;
         startupLayout.RowCount = 2;
         startupLayout.AutoSize = true;
