@@ -226,6 +226,7 @@ public class ServerController : ControllerBase
         }
 
         var taskId = ActivityMonitor.TaskStarted("DataReceive", $"Device: {device!.DeviceName}");
+        var taskInfo = _activeTasks[taskId] = new TaskInfo { TaskId = taskId, StartTime = DateTime.UtcNow, Status = "Running" };
 
         try
         {
@@ -244,17 +245,24 @@ public class ServerController : ControllerBase
 
             ActivityMonitor.TaskProgress(taskId, 100, "Complete");
             ActivityMonitor.TaskCompleted(taskId, "Success");
+            taskInfo.Status = "Completed";
 
             return Ok(result);
         }
         catch (Exception ex)
         {
             ActivityMonitor.TaskFailed(taskId, ex.Message);
+            taskInfo.Status = "Failed";
             return StatusCode(StatusCodes.Status500InternalServerError, new ApiResponse
             {
                 Status = "Error",
                 Data = ex.Message
             });
+        }
+        finally
+        {
+            taskInfo.EndTime = DateTime.UtcNow;
+            _ = RemoveTaskAfterDelayAsync(taskId);
         }
     }
 

@@ -116,6 +116,11 @@ namespace BrimevanRmMobileHubService.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("Success", json.GetProperty("status").GetString());
             Assert.Equal("Processed: scan 42", json.GetProperty("data").GetProperty("result").GetString());
+
+            // The finished task stays listed for a few seconds.
+            var task = (await Call("tasks")).Json.GetProperty("tasks").EnumerateArray()
+                .Single(t => t.GetProperty("taskId").GetString() == json.GetProperty("data").GetProperty("taskId").GetString());
+            Assert.Equal("Completed", task.GetProperty("status").GetString());
         }
 
         [Fact]
