@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Brimevan.Rm.MobileHub.Service;
@@ -50,25 +48,11 @@ namespace BrimevanRmMobileHubService.Tests
         // device so the per-device 500 ms limit stays out of the way.
         static async Task WithHost(Func<Func<string, string?, Task<(HttpStatusCode, JsonElement)>>, Task> test)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebHostRunner.Start(port);
+            var api = TestHost.Start();
             try
             {
-                using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
-                await test(async (path, body) =>
-                {
-                    var device = new PairedDeviceConfig { DeviceName = "Till", ApiKey = Guid.NewGuid().ToString() };
-                    AppConfig.Instance.PairedDevices.Add(device);
-                    var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, path);
-                    request.Headers.Add("X-Api-Key", device.ApiKey);
-                    if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                    using var response = await http.SendAsync(request);
-                    using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-                    return (response.StatusCode, json.RootElement.Clone());
-                });
+                using var http = new HttpClient { BaseAddress = new Uri(api) };
+                await test(async (path, body) => await http.Call(path, body, TestHost.Device().ApiKey));
             }
             finally
             {

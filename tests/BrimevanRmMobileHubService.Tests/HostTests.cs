@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -20,15 +19,10 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task Host_serves_info_and_pairs_a_device_once_per_code()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            WebHostRunner.Start(port);
+            var api = TestHost.Start();
             try
             {
-                using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
+                using var http = new HttpClient { BaseAddress = new Uri(api) };
                 using var info = JsonDocument.Parse(await http.GetStringAsync("info"));
                 Assert.Equal(Environment.MachineName, info.RootElement.GetProperty("serverName").GetString());
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -32,13 +31,8 @@ namespace BrimevanRmMobileHubService.Tests
 
         public PairingJobTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             AuthRateLimiter.Reset();
-            WebHostRunner.Start(port);
-            _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
+            _http = new HttpClient { BaseAddress = new Uri(TestHost.Start()) };
         }
 
         public void Dispose()

@@ -3,8 +3,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Brimevan.Rm.MobileHub.Service;
@@ -39,29 +37,11 @@ namespace BrimevanRmMobileHubService.Tests
 
         static readonly string[] CasualRestrictions = { "Transaction", "Transaction_GoodsReceived", "Transaction_Sales" };
 
-        readonly HttpClient _http;
-
-        public SecurityJobTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebHostRunner.Start(port);
-            var device = new PairedDeviceConfig { DeviceName = "Till", ApiKey = Guid.NewGuid().ToString() };
-            AppConfig.Instance.PairedDevices.Add(device);
-            _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
-            _http.DefaultRequestHeaders.Add("X-Api-Key", device.ApiKey);
-        }
+        readonly HttpClient _http = TestHost.StartKeyed();
 
         public void Dispose() => WebHostRunner.Stop();
 
-        async Task<(HttpStatusCode Status, JsonElement Json)> Call(string path, string? body = null)
-        {
-            var response = body == null ? await _http.GetAsync(path)
-                : await _http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
-            return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone());
-        }
+        Task<(HttpStatusCode Status, JsonElement Json)> Call(string path, string? body = null) => _http.Call(path, body);
 
         static string[] Names(JsonElement json, string list) =>
             json.GetProperty(list).EnumerateArray().Select(p => p.GetProperty("name").GetString()!).OrderBy(n => n).ToArray();

@@ -1,7 +1,6 @@
 #nullable enable
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Brimevan.Rm.MobileHub.Service;
@@ -39,20 +38,7 @@ public class StockJobTests : IDisposable
         INSERT INTO GlobalSysInfo VALUES ('stock1', 'Colour');";
 
     static readonly string Shop = NewShop();
-    readonly HttpClient _http;
-
-    public StockJobTests()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        WebHostRunner.Start(port);
-        var device = new PairedDeviceConfig { DeviceName = "Till", ApiKey = Guid.NewGuid().ToString() };
-        AppConfig.Instance.PairedDevices.Add(device);
-        _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
-        _http.DefaultRequestHeaders.Add("X-Api-Key", device.ApiKey);
-    }
+    readonly HttpClient _http = TestHost.StartKeyed();
 
     public void Dispose() => WebHostRunner.Stop();
 
@@ -75,12 +61,7 @@ public class StockJobTests : IDisposable
         return ms.ToArray();
     }
 
-    async Task<(HttpStatusCode Status, JsonElement Json)> Call(string shop, string path, string? body = null)
-    {
-        path = $"shopfronts/{shop}/{path}";
-        var response = body == null ? await _http.GetAsync(path) : await _http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
-        return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone());
-    }
+    Task<(HttpStatusCode Status, JsonElement Json)> Call(string shop, string path, string? body = null) => _http.Call($"shopfronts/{shop}/{path}", body);
 
     // A value by dotted path ("items.3.sell_inc"): strings as they are, anything else as JSON text.
     static string S(JsonElement e, string path)

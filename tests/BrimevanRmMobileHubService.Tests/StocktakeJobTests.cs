@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Brimevan.Rm.MobileHub.Service;
@@ -30,20 +28,7 @@ namespace BrimevanRmMobileHubService.Tests
             INSERT INTO Audit (audit_id, audit_date, source_id, tran_type, stock_id, movement) VALUES
               (1, {Ago(10)}, 501, 'SA', 42, -1), (2, {Ago(5)}, 502, 'SA', 43, -2.5), (3, {Ago(120)}, 400, 'GR', 42, 10);"));
 
-        readonly HttpClient _http;
-
-        public StocktakeJobTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebHostRunner.Start(port);
-            var device = new PairedDeviceConfig { DeviceName = "Counter", ApiKey = Guid.NewGuid().ToString() };
-            AppConfig.Instance.PairedDevices.Add(device);
-            _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/") };
-            _http.DefaultRequestHeaders.Add("X-Api-Key", device.ApiKey);
-        }
+        readonly HttpClient _http = TestHost.StartKeyed("Counter");
 
         public void Dispose() => WebHostRunner.Stop();
 
@@ -51,9 +36,7 @@ namespace BrimevanRmMobileHubService.Tests
         async Task<(HttpStatusCode Status, JsonElement Json)> Call(string path, string? body = null)
         {
             await Task.Delay(600);
-            var response = body == null ? await _http.GetAsync(path)
-                : await _http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json"));
-            return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone());
+            return await _http.Call(path, body);
         }
 
         [Fact]

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -199,14 +198,10 @@ namespace BrimevanRmMobileHubService.Tests
             var db = TestDb.Create();
             var device = new PairedDeviceConfig { ApiKey = Guid.NewGuid().ToString(), IsEnabled = true };
             lock (AppConfig.Instance.PairedDevices) AppConfig.Instance.PairedDevices.Add(device);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebHostRunner.Start(port);
+            var api = TestHost.Start();
             try
             {
-                using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/shopfronts/{TestDb.Shopfront(db)}/transactions/") };
+                using var http = new HttpClient { BaseAddress = new Uri(api + $"shopfronts/{TestDb.Shopfront(db)}/transactions/") };
                 http.DefaultRequestHeaders.Add("X-Api-Key", device.ApiKey);
                 const string body = "{\"customerId\":7,\"lines\":[{\"stockId\":42,\"quantity\":1}]}";
                 foreach (var (route, name) in new[] { ("invoice", "Transaction"), ("salesorder", "Sales Order"), ("quote", "Quote"), ("layby", "Layby") })
