@@ -69,7 +69,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     /// valueType is the formula's declared result type; the value is rendered as a literal in the
     /// report's own formula syntax, so 2024-03-05 becomes Date(2024,3,5).
     /// </summary>
-    private static string FormatValue(object? value, int valueType)
+    private static string FormatValue(object value, int valueType)
     {
         switch (valueType)
         {
@@ -94,7 +94,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
         }
     }
 
-    public bool SetFormula(string name, object? value, string? subreport = null)
+    public bool SetFormula(string name, object value, string? subreport = null)
     {
         // A null subreport targets the main report; FindSubreport's result is released in finally,
         // the main report is not.

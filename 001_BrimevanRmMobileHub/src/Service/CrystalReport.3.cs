@@ -109,7 +109,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
   /// Set Suppress on every field object in the named section that displays
   /// the given formula field.
   /// </summary>
-  public void SuppressFormulaFields(string section, string? formula, bool suppress)
+  public void SuppressFormulaFields(string section, string formula, bool suppress)
   {
     dynamic? sections = null;
     dynamic? s = null;

@@ -4,6 +4,8 @@ namespace Brimevan.Rm.MobileHub.Service
 {
     public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
+        private const int TextObjectKind = 2;
+
         public int SectionBackColor(string section)
         {
             // Both handles start null so the finally block can release whichever were obtained; if
@@ -72,7 +74,7 @@ namespace Brimevan.Rm.MobileHub.Service
             {
                 // Both names are trimmed and compared ignoring case, so " Title " matches "title";
                 // only the first matching text element is changed.
-                if ((int)obj.Kind == TextObject &&
+                if ((int)obj.Kind == TextObjectKind &&
                     string.Equals(((string)obj.Name).Trim(), objectName.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     obj.SetText(text);

@@ -6,7 +6,7 @@ namespace Brimevan.Rm.MobileHub.Service;
 
 public sealed partial class CrystalReport : ICrystalReport, IDisposable
 {
-    public bool SetFormulaInSubreports(string subreportNamePart, string name, object? value)
+    public bool SetFormulaInSubreports(string subreportNamePart, string name, object value)
     {
         var set = false;
 
