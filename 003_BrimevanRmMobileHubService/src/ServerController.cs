@@ -90,7 +90,7 @@ public class ServerController : ControllerBase
                     Logger.LogWarning($"Pairing failed: Code {request.PairingCode} has expired");
                     ActivityMonitor.TaskFailed(taskId, "Pairing code expired");
                     AuthRateLimiter.RecordFailure("pair", clientIp); // expired code = failed guess
-                    return StatusCode(401, new PairResponse
+                    return Unauthorized(new PairResponse
                     {
                         Success = false,
                         Message = "Pairing code has expired. Please generate a new code from the server application."
@@ -130,7 +130,7 @@ public class ServerController : ControllerBase
             ActivityMonitor.TaskFailed(taskId, "Invalid pairing code");
             AuthRateLimiter.RecordFailure("pair", clientIp);
             
-            return StatusCode(401, new PairResponse
+            return Unauthorized(new PairResponse
             {
                 Success = false,
                 Message = "Invalid or expired pairing code. Please generate a new code from the server application."
@@ -165,7 +165,7 @@ public class ServerController : ControllerBase
         }
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            return StatusCode(401, new { Success = false, Message = "API key is required" });
+            return Unauthorized(new { Success = false, Message = "API key is required" });
         }
 
         var config = AppConfig.Instance;
@@ -175,7 +175,7 @@ public class ServerController : ControllerBase
         {
             Logger.LogWarning($"Invalid API key validation attempt");
             AuthRateLimiter.RecordFailure("validate", clientIp);
-            return StatusCode(401, new { Success = false, Message = "Invalid or disabled API key" });
+            return Unauthorized(new { Success = false, Message = "Invalid or disabled API key" });
         }
 
         AuthRateLimiter.RecordSuccess("validate", clientIp);
@@ -218,7 +218,7 @@ public class ServerController : ControllerBase
         // Check API key first
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new ApiResponse
+            return Unauthorized(new ApiResponse
             {
                 Status = "Error",
                 Data = "Invalid or missing API key"
@@ -283,6 +283,9 @@ public class ServerController : ControllerBase
     {
         return HttpContext.Connection.RemoteIpAddress?.ToString();
     }
+
+    // ASP.NET Core 2.3's ControllerBase has only the parameterless Unauthorized().
+    private ObjectResult Unauthorized(object value) => StatusCode(StatusCodes.Status401Unauthorized, value);
 
     private async Task<ApiResponse> ProcessDataAsync(string taskId, ApiRequest request)
     {
@@ -537,7 +540,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
+            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var taskId = ActivityMonitor.TaskStarted("GetShopfronts", $"Device: {device!.DeviceName}");
@@ -600,7 +603,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
+            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var taskId = ActivityMonitor.TaskStarted("ConnectShopfront", $"Device: {device!.DeviceName}, Shopfront: {shopfrontId}");
@@ -682,7 +685,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockLookupResponse 
+            return Unauthorized(new StockLookupResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -777,7 +780,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockActivityResponse 
+            return Unauthorized(new StockActivityResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -872,7 +875,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new LastSoldPriceResponse
+            return Unauthorized(new LastSoldPriceResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -969,7 +972,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockSyncMetadataResponse 
+            return Unauthorized(new StockSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1053,7 +1056,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockIdsRangeResponse 
+            return Unauthorized(new StockIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1160,13 +1163,13 @@ public class ServerController : ControllerBase
 
         try
         {
-            var (bytes, contentType, _) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, true, cancellationToken);
+            var (bytes, contentType, etag) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, true, cancellationToken);
             
             if (bytes == null)
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType);
+            return File(bytes, contentType, etag);
         }
         catch (Exception ex)
         {
@@ -1189,13 +1192,13 @@ public class ServerController : ControllerBase
 
         try
         {
-            var (bytes, contentType, _) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, false, cancellationToken);
+            var (bytes, contentType, etag) = await StockService.Instance.GetStockPictureAsync(shopfrontId, stockId, false, cancellationToken);
             
             if (bytes == null)
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType);
+            return File(bytes, contentType, etag);
         }
         catch (Exception ex)
         {
@@ -1215,7 +1218,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockUpdateResponse 
+            return Unauthorized(new StockUpdateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1316,7 +1319,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StockImageUploadResponse 
+            return Unauthorized(new StockImageUploadResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1434,7 +1437,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StocktakeAuditResponse 
+            return Unauthorized(new StocktakeAuditResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1512,7 +1515,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StocktakeCommitResponse 
+            return Unauthorized(new StocktakeCommitResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1620,7 +1623,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StocktakeBackupSaveResponse 
+            return Unauthorized(new StocktakeBackupSaveResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1698,7 +1701,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StocktakeBackupListResponse 
+            return Unauthorized(new StocktakeBackupListResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1767,7 +1770,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new StocktakeBackupGetResponse 
+            return Unauthorized(new StocktakeBackupGetResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -1836,7 +1839,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
+            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
         }
 
         var config = AppConfig.Instance;
@@ -1869,7 +1872,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new { Success = false, Message = "Invalid or missing API key" });
+            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
         }
 
         if (!string.IsNullOrEmpty(device!.AllowedShopfrontId) && device.AllowedShopfrontId != shopfrontId)
@@ -1898,7 +1901,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new SecurityGroupsResponse
+            return Unauthorized(new SecurityGroupsResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -1935,7 +1938,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new SecurityStaffResponse
+            return Unauthorized(new SecurityStaffResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -1973,7 +1976,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new SecurityStaffDetailResponse
+            return Unauthorized(new SecurityStaffDetailResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2011,7 +2014,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new SecurityStaffDetailResponse
+            return Unauthorized(new SecurityStaffDetailResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2049,7 +2052,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new SecurityAuthResponse
+            return Unauthorized(new SecurityAuthResponse
             {
                 Success = false,
                 Message = "Invalid or missing API key"
@@ -2076,7 +2079,7 @@ public class ServerController : ControllerBase
         device.IpAddress = GetClientIpAddress();
         AppConfig.Instance.Save();
 
-        return result.Success ? Ok(result) : StatusCode(401, result);
+        return result.Success ? Ok(result) : Unauthorized(result);
     }
 
     // ==================== CUSTOMER SYNC ENDPOINTS ====================
@@ -2092,7 +2095,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerSyncMetadataResponse 
+            return Unauthorized(new CustomerSyncMetadataResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2164,7 +2167,7 @@ public class ServerController : ControllerBase
         
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerIdsRangeResponse 
+            return Unauthorized(new CustomerIdsRangeResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2264,7 +2267,7 @@ public class ServerController : ControllerBase
         
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerLookupResponse 
+            return Unauthorized(new CustomerLookupResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2344,7 +2347,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerUpdateResponse 
+            return Unauthorized(new CustomerUpdateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2454,7 +2457,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerCreateResponse 
+            return Unauthorized(new CustomerCreateResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2565,7 +2568,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CustomerBalanceResponse 
+            return Unauthorized(new CustomerBalanceResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2664,7 +2667,7 @@ public class ServerController : ControllerBase
 
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new TransactionResponse 
+            return Unauthorized(new TransactionResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2751,7 +2754,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CreateInvoiceResponse 
+            return Unauthorized(new CreateInvoiceResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -2893,7 +2896,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CreateSalesOrderResponse 
+            return Unauthorized(new CreateSalesOrderResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
@@ -3009,7 +3012,7 @@ public class ServerController : ControllerBase
         // Validate API key
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
-            return StatusCode(401, new CreateLaybyResponse 
+            return Unauthorized(new CreateLaybyResponse 
             { 
                 Success = false, 
                 Message = "Invalid or missing API key" 
