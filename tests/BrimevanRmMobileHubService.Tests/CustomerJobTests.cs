@@ -19,7 +19,7 @@ namespace BrimevanRmMobileHubService.Tests
     // The customer jobs (U1-U3) as a device calls them; the writes refused over HTTP (read-only licence) are tried
     // through the service the controller calls. The licensing fixture keeps the licence store in a temp folder.
     [Collection("Licensing")]
-    public class CustomerJobTests
+    public class CustomerJobTests : IDisposable
     {
         // Customer 3 owes 60 on invoice 102 (115.5 less 50 paid and 5.5 discount) and 220 on 105; 5 overpaid 106 by 5.
         const string Sql = @"
@@ -44,21 +44,12 @@ namespace BrimevanRmMobileHubService.Tests
             return new SqliteCommand(sql, conn).ExecuteScalar();
         }
 
-        // The Web API on a free port; call(path, body) GETs without a body, else POSTs, each time as a new
-        // device so the per-device 500 ms limit stays out of the way.
-        static async Task WithHost(Func<Func<string, string?, Task<(HttpStatusCode, JsonElement)>>, Task> test)
-        {
-            var api = TestHost.Start();
-            try
-            {
-                using var http = new HttpClient { BaseAddress = new Uri(api) };
-                await test(async (path, body) => await http.Call(path, body, TestHost.Device().ApiKey));
-            }
-            finally
-            {
-                WebHostRunner.Stop();
-            }
-        }
+        readonly HttpClient _http = new HttpClient { BaseAddress = new Uri(TestHost.Start()) };
+
+        public void Dispose() => WebHostRunner.Stop();
+
+        // Each call as a new device, so the per-device 500 ms limit stays out of the way.
+        Task<(HttpStatusCode Status, JsonElement Json)> Call(string path, string? body) => _http.Call(path, body, TestHost.Device().ApiKey);
 
         // The values at dotted paths ("items.0.addresses"), joined by spaces.
         static string J(JsonElement json, params string[] paths) => string.Join(" ", paths.Select(path =>
@@ -67,35 +58,35 @@ namespace BrimevanRmMobileHubService.Tests
         // ---- jobs
 
         [Fact]
-        public Task U1_MetadataIdsPagesAndBalance() => WithHost(async call =>
+        public async Task U1_MetadataIdsPagesAndBalance()
         {
             var s = $"shopfronts/{NewShop()}/customers";
-            var (status, json) = await call($"{s}/metadata", null);
+            var (status, json) = await Call($"{s}/metadata", null);
             Assert.Equal((HttpStatusCode.OK, "4 3 12 29"), (status, J(json, "metadata.count", "metadata.minCustomerId", "metadata.maxCustomerId", "metadata.idChecksum")));
-            (status, json) = await call($"{s}/ids", "{\"fromCustomerId\":4,\"toCustomerId\":10}");
+            (status, json) = await Call($"{s}/ids", "{\"fromCustomerId\":4,\"toCustomerId\":10}");
             Assert.Equal((HttpStatusCode.OK, "[5,9]"), (status, J(json, "customerIds")));
-            Assert.Equal(HttpStatusCode.BadRequest, (await call($"{s}/ids", "{\"fromCustomerId\":10,\"toCustomerId\":4}")).Item1);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{s}/ids", "{\"fromCustomerId\":10,\"toCustomerId\":4}")).Status);
 
-            (status, json) = await call(s, "{\"pageSize\":3}");
+            (status, json) = await Call(s, "{\"pageSize\":3}");
             Assert.Equal((HttpStatusCode.OK, "3 9 True 9 PO Box 77"), (status, J(json, "items.0.customerId", "items.2.customerId", "hasMore", "lastCustomerId", "items.0.addresses.1.addr1")));
-            (_, json) = await call(s, "{\"pageSize\":3,\"afterCustomerId\":9,\"includeAddresses\":false}");
+            (_, json) = await Call(s, "{\"pageSize\":3,\"afterCustomerId\":9,\"includeAddresses\":false}");
             Assert.Equal("12 False  1", J(json, "items.0.customerId", "hasMore", "items.0.addresses", "itemCount"));
 
-            Assert.Equal("280 500 220", J((await call($"{s}/3/balance", null)).Item2, "owingAmount", "creditLimit", "remainingCredit"));
-            Assert.Equal(HttpStatusCode.BadRequest, (await call($"{s}/0/balance", null)).Item1);
-        });
+            Assert.Equal("280 500 220", J((await Call($"{s}/3/balance", null)).Json, "owingAmount", "creditLimit", "remainingCredit"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{s}/0/balance", null)).Status);
+        }
 
         // Not activated: the controller refuses both writes and the database is left alone.
         [Fact]
-        public Task U2_UpdateAndCreateAreRefusedInReadOnlyMode() => WithHost(async call =>
+        public async Task U2_UpdateAndCreateAreRefusedInReadOnlyMode()
         {
             new LicenseStore(LicenseManager.GetDefaultRootPath()).Save(new LicenseConfig());
             var shop = NewShop();
-            var (status, json) = await call($"shopfronts/{shop}/customers/update", "{\"items\":[{\"customerId\":5,\"surname\":\"Smith\"}]}");
+            var (status, json) = await Call($"shopfronts/{shop}/customers/update", "{\"items\":[{\"customerId\":5,\"surname\":\"Smith\"}]}");
             Assert.Equal((HttpStatusCode.Forbidden, "False"), (status, J(json, "success")));
-            Assert.Equal(HttpStatusCode.Forbidden, (await call($"shopfronts/{shop}/customers/create", "{\"items\":[{\"surname\":\"Smith\"}]}")).Item1);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Call($"shopfronts/{shop}/customers/create", "{\"items\":[{\"surname\":\"Smith\"}]}")).Status);
             Assert.Equal((4L, "Okafor"), (Scalar(shop, "SELECT COUNT(*) FROM Customer"), Scalar(shop, "SELECT surname FROM Customer WHERE customer_id = 5")));
-        });
+        }
 
         [Fact]
         public void U2_UpdateChangesTheRowAndItsAddresses()
@@ -126,17 +117,17 @@ namespace BrimevanRmMobileHubService.Tests
 
         // TransactionLookupTests holds the lookup's rules; this is the route as a device calls it.
         [Fact]
-        public Task U3_TransactionsPagedAllAndUnknownType() => WithHost(async call =>
+        public async Task U3_TransactionsPagedAllAndUnknownType()
         {
             var s = $"shopfronts/{NewShop()}/customers/3/transactions";
-            var (status, json) = await call(s, "{\"transaction_type\":\"invoice\",\"page_size\":1}");
+            var (status, json) = await Call(s, "{\"transaction_type\":\"invoice\",\"page_size\":1}");
             Assert.Equal((HttpStatusCode.OK, "1 105 220 True 105"), (status, J(json, "count", "data.invoices.0.invoice_no", "data.invoices.0.amount_owing", "has_more", "next_cursor")));
-            (status, json) = await call(s, "{}");
+            (status, json) = await Call(s, "{}");
             Assert.Equal((HttpStatusCode.OK, "4 102 103 []"), (status, J(json, "count", "data.invoices.1.invoice_no", "data.ivPay.1.payment_no", "data.purchases")));
-            (status, json) = await call(s, "{\"transaction_type\":\"refund\"}");
+            (status, json) = await Call(s, "{\"transaction_type\":\"refund\"}");
             Assert.Equal(HttpStatusCode.NotFound, status);
             Assert.EndsWith("Valid types: purchase, credit, invoice, ivpay, layby, lbpay, cso, soquote, sopay", J(json, "message"));
-        });
+        }
 
         // ---- paging
 

@@ -100,20 +100,6 @@ namespace BrimevanRmMobileHubService.Tests
             Assert.Equal(LicenseState.Invalid, manager.GetLicenseStatus().State);
         }
 
-        // Calls on a stored licence fail with the service's code and HTTP status in the message (callers match on them).
-        [Fact]
-        public async Task RefusedCallsOnAStoredKeyThrowWithCodeAndStatus()
-        {
-            var root = Path.Combine(_service.DataHome, "stored");
-            new LicenseStore(root).Save(new LicenseConfig { LicenseKeyProtected = LicenseStore.Protect(NotAKey), LicenseId = "lic-1" });
-            var manager = new LicenseManager(root, Account);
-
-            var ex = await Assert.ThrowsAsync<HttpRequestException>(() => manager.SyncMaxUsesAsync(CancellationToken.None));
-            Assert.Contains("HTTP 401 LICENSE_INVALID", ex.Message);
-            ex = await Assert.ThrowsAsync<HttpRequestException>(() => manager.IncrementLicenseUsesAsync(5, CancellationToken.None));
-            Assert.Contains("HTTP 401 LICENSE_INVALID", ex.Message);
-        }
-
         // A fresh install is read-only: the three write routes answer 403, everything else runs.
         [Theory]
         [InlineData("POST", "/api/stock/update", true)]

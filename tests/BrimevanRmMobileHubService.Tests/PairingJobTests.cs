@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // Pairing, server and shopfront jobs (P1-P6, F1-F2) over HTTP as a device calls them; pairing itself is in HostTests.
+    // Pairing, server and shopfront jobs (P1-P6, F1-F2) over HTTP as a device calls them.
     public class PairingJobTests : IDisposable
     {
         static readonly string Db = TestDb.Create(@"
@@ -27,7 +27,7 @@ namespace BrimevanRmMobileHubService.Tests
         static readonly string OtherShop = TestDb.Shopfront(TestDb.Create());
 
         readonly HttpClient _http;
-        readonly PairedDeviceConfig _device = Add(new PairedDeviceConfig { DeviceName = "Till 2", ApiKey = Guid.NewGuid().ToString() });
+        readonly PairedDeviceConfig _device = TestHost.Device("Till 2");
 
         public PairingJobTests()
         {
@@ -41,21 +41,6 @@ namespace BrimevanRmMobileHubService.Tests
             AuthRateLimiter.Reset();
         }
 
-        static PairedDeviceConfig Add(PairedDeviceConfig device)
-        {
-            AppConfig.Instance.PairedDevices.Add(device);
-            return device;
-        }
-
-        async Task<(HttpStatusCode Status, JsonElement Json, HttpResponseMessage Response)> Call(string path, string? body = null, string? key = null)
-        {
-            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, path);
-            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-            if (key != null) request.Headers.Add("X-Api-Key", key);
-            var response = await _http.SendAsync(request);
-            return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone(), response);
-        }
-
         [Fact]
         public async Task P1_P2_TheCodeIsShownInTheWindowAndPairingEnablesTheDevice()
         {
@@ -66,17 +51,21 @@ namespace BrimevanRmMobileHubService.Tests
             UiNotifier.PairingCompleted += onPaired;
             try
             {
-                var code = (await Call("paircode")).Json.GetProperty("pairingCode").GetString();
+                var code = (await _http.Call("paircode")).Json.GetProperty("pairingCode").GetString();
                 Assert.Equal(code, shown);
                 var pending = AppConfig.Instance.PairedDevices.Single(d => d.PairingCode == code);
                 Assert.False(pending.IsEnabled);
 
-                var (status, json, _) = await Call("pair", $"{{\"pairingCode\":\"{code}\",\"deviceName\":\"Till 4\",\"deviceType\":\"iOS\"}}");
+                // Request member names are read without regard to case.
+                var body = $"{{\"PairingCode\":\"{code}\",\"deviceName\":\"Till 4\",\"deviceType\":\"iOS\"}}";
+                var (status, json) = await _http.Call("pair", body);
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.Equal(pending.Id, json.GetProperty("deviceId").GetString());
                 Assert.True(pending.IsEnabled);
                 Assert.Equal(("Till 4", "iOS"), (pending.DeviceName, pending.DeviceType));
                 Assert.Equal("yes", completed);
+                // The code is spent once claimed.
+                Assert.Equal(HttpStatusCode.Unauthorized, (await _http.Call("pair", body)).Status);
             }
             finally
             {
@@ -88,7 +77,7 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task P3_ValidateNamesTheDevice()
         {
-            var (status, json, _) = await Call("validate", "", _device.ApiKey);
+            var (status, json) = await _http.Call("validate", "", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("Till 2", json.GetProperty("deviceName").GetString());
         }
@@ -96,9 +85,9 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task P4_InfoCountsEnabledDevicesAndDiscoverNamesTheService()
         {
-            var info = (await Call("info")).Json;
+            var info = (await _http.Call("info")).Json;
             Assert.Equal(AppConfig.Instance.PairedDevices.Count(d => d.IsEnabled), info.GetProperty("pairedDevicesCount").GetInt32());
-            var discover = (await Call("discover")).Json;
+            var discover = (await _http.Call("discover")).Json;
             Assert.Equal("Brimevan.Rm.MobileHub", discover.GetProperty("service").GetString());
             Assert.Equal(AppConfig.Instance.Port, discover.GetProperty("port").GetInt32());
         }
@@ -106,13 +95,13 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task P5_DataIsProcessedForAPairedDevice()
         {
-            var (status, json, _) = await Call("data", "{\"data\":\"scan 42\"}", _device.ApiKey);
+            var (status, json) = await _http.Call("data", "{\"data\":\"scan 42\"}", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("Success", json.GetProperty("status").GetString());
             Assert.Equal("Processed: scan 42", json.GetProperty("data").GetProperty("result").GetString());
 
             // The finished task stays listed for a few seconds.
-            var task = (await Call("tasks")).Json.GetProperty("tasks").EnumerateArray()
+            var task = (await _http.Call("tasks")).Json.GetProperty("tasks").EnumerateArray()
                 .Single(t => t.GetProperty("taskId").GetString() == json.GetProperty("data").GetProperty("taskId").GetString());
             Assert.Equal("Completed", task.GetProperty("status").GetString());
         }
@@ -120,21 +109,21 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task P6_MetricsAreFoundByRouteCountErrorsAndReset()
         {
-            await Call("metrics/reset", "");
-            await Call("validate", "", _device.ApiKey);
-            await Call("validate", "");
-            await Call("info");
+            await _http.Call("metrics/reset", "");
+            await _http.Call("validate", "", _device.ApiKey);
+            await _http.Call("validate", "");
+            await _http.Call("info");
 
-            var (status, json, _) = await Call("metrics/info");
+            var (status, json) = await _http.Call("metrics/info");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(("GET /api/info", 1), (json.GetProperty("endpoint").GetString(), json.GetProperty("totalRequests").GetInt32()));
-            var validate = (await Call("metrics")).Json.GetProperty("endpoints").EnumerateArray()
+            var validate = (await _http.Call("metrics")).Json.GetProperty("endpoints").EnumerateArray()
                 .Single(e => e.GetProperty("endpoint").GetString() == "POST /api/validate");
             Assert.Equal((1, 1), (validate.GetProperty("successCount").GetInt32(), validate.GetProperty("errorCount").GetInt32()));
 
-            await Call("metrics/reset", "");
-            Assert.Equal(HttpStatusCode.NotFound, (await Call("metrics/info")).Status);
-            var tasks = (await Call("tasks")).Json;
+            await _http.Call("metrics/reset", "");
+            Assert.Equal(HttpStatusCode.NotFound, (await _http.Call("metrics/info")).Status);
+            var tasks = (await _http.Call("tasks")).Json;
             Assert.Equal(tasks.GetProperty("tasks").GetArrayLength(), tasks.GetProperty("activeTasks").GetInt32());
         }
 
@@ -142,23 +131,24 @@ namespace BrimevanRmMobileHubService.Tests
         public async Task P6_ConnectionsNameTheDatabaseInUseAndResetClosesIt()
         {
             using var held = OleDbConnectionManager.OpenConnection(Db, null, CancellationToken.None);
-            var open = (await Call("connections")).Json.GetProperty("openConnections").EnumerateArray()
+            var open = (await _http.Call("connections")).Json.GetProperty("openConnections").EnumerateArray()
                 .Single(c => c.GetProperty("isCurrent").GetBoolean());
             Assert.Equal(("recent.mdb", 1), (open.GetProperty("databaseName").GetString(), open.GetProperty("activeCount").GetInt32()));
 
-            Assert.Equal(1, (await Call("connections/reset", "")).Json.GetProperty("previousActiveConnections").GetInt32());
-            Assert.Equal(0, (await Call("connections")).Json.GetProperty("openConnections").GetArrayLength());
+            Assert.Equal(1, (await _http.Call("connections/reset", "")).Json.GetProperty("previousActiveConnections").GetInt32());
+            Assert.Equal(0, (await _http.Call("connections")).Json.GetProperty("openConnections").GetArrayLength());
         }
 
         [Fact]
         public async Task F1_ARestrictedDeviceSeesOnlyItsShopfront()
         {
-            var all = (await Call("shopfronts", key: _device.ApiKey)).Json.GetProperty("shopfronts").EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
+            var all = (await _http.Call("shopfronts", key: _device.ApiKey)).Json.GetProperty("shopfronts").EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
             Assert.Contains(Shop, all);
             Assert.Contains(OtherShop, all);
 
-            var restricted = Add(new PairedDeviceConfig { DeviceName = "Till 3", ApiKey = Guid.NewGuid().ToString(), AllowedShopfrontId = Shop });
-            var json = (await Call("shopfronts", key: restricted.ApiKey)).Json;
+            var restricted = TestHost.Device("Till 3");
+            restricted.AllowedShopfrontId = Shop;
+            var json = (await _http.Call("shopfronts", key: restricted.ApiKey)).Json;
             Assert.Equal(Shop, json.GetProperty("shopfronts").EnumerateArray().Single().GetProperty("id").GetString());
             Assert.True(json.GetProperty("shopfronts")[0].GetProperty("isAllowedFromReg").GetBoolean());
         }
@@ -166,7 +156,7 @@ namespace BrimevanRmMobileHubService.Tests
         [Fact]
         public async Task F2_ConnectReadsTheShopSettingsAndAnUnknownShopIsNotFound()
         {
-            var (status, json, _) = await Call($"shopfronts/{Shop}/connect", "", _device.ApiKey);
+            var (status, json) = await _http.Call($"shopfronts/{Shop}/connect", "", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(("12.4", "Sales rep", "Thanks for shopping at Elm St"),
                 (json.GetProperty("version").GetString(), json.GetProperty("salesCustom").GetString(), json.GetProperty("reminder").GetString()));
@@ -175,7 +165,7 @@ namespace BrimevanRmMobileHubService.Tests
             Assert.Equal(new[] { "G", "FRE" }, json.GetProperty("taxCodes").EnumerateArray().Select(t => t.GetProperty("code").GetString()));
             Assert.Equal(Shop, _device.ShopfrontId);
 
-            Assert.Equal(HttpStatusCode.NotFound, (await Call("shopfronts/nowhere/connect", "", _device.ApiKey)).Status);
+            Assert.Equal(HttpStatusCode.NotFound, (await _http.Call("shopfronts/nowhere/connect", "", _device.ApiKey)).Status);
         }
 
         // Codes use 0 and 1, which generated codes never hold.
@@ -185,8 +175,8 @@ namespace BrimevanRmMobileHubService.Tests
         [InlineData("101010", HttpStatusCode.Unauthorized, "Pairing code has expired")]
         public async Task PairingRefusesAMissingWrongOrExpiredCode(string code, HttpStatusCode expected, string message)
         {
-            Add(new PairedDeviceConfig { PairingCode = "101010", IsEnabled = false, PairingCodeExpiresAt = DateTime.Now.AddMinutes(-1) });
-            var (status, json, _) = await Call("pair", $"{{\"pairingCode\":\"{code}\",\"deviceName\":\"Late till\"}}");
+            AppConfig.Instance.PairedDevices.Add(new PairedDeviceConfig { PairingCode = "101010", IsEnabled = false, PairingCodeExpiresAt = DateTime.Now.AddMinutes(-1) });
+            var (status, json) = await _http.Call("pair", $"{{\"pairingCode\":\"{code}\",\"deviceName\":\"Late till\"}}");
             Assert.Equal(expected, status);
             Assert.StartsWith(message, json.GetProperty("message").GetString());
         }
@@ -200,12 +190,17 @@ namespace BrimevanRmMobileHubService.Tests
         [InlineData("connect", "disabled")]
         public async Task KeyedRoutesRefuseAMissingUnknownOrDisabledKey(string route, string? key)
         {
-            if (key == "disabled") key = Add(new PairedDeviceConfig { DeviceName = "Old till", ApiKey = Guid.NewGuid().ToString(), IsEnabled = false }).ApiKey;
-            var (status, _, _) = route switch
+            if (key == "disabled")
             {
-                "shopfronts" => await Call("shopfronts", key: key),
-                "connect" => await Call($"shopfronts/{Shop}/connect", "", key),
-                _ => await Call(route, "{\"data\":\"x\"}", key),
+                var old = TestHost.Device("Old till");
+                old.IsEnabled = false;
+                key = old.ApiKey;
+            }
+            var (status, _) = route switch
+            {
+                "shopfronts" => await _http.Call("shopfronts", key: key),
+                "connect" => await _http.Call($"shopfronts/{Shop}/connect", "", key),
+                _ => await _http.Call(route, "{\"data\":\"x\"}", key),
             };
             Assert.Equal(HttpStatusCode.Unauthorized, status);
         }
@@ -217,9 +212,11 @@ namespace BrimevanRmMobileHubService.Tests
         public async Task TheFifthAttemptFromOneAddressLocksItOut(string route, string? body)
         {
             for (var i = 0; i < 5; i++)
-                Assert.NotEqual((HttpStatusCode)429, (await Call(route, body, route == "validate" ? "unknown" : null)).Status);
-            var (status, _, response) = await Call(route, body, route == "validate" ? _device.ApiKey : null);
-            Assert.Equal((HttpStatusCode)429, status);
+                Assert.NotEqual((HttpStatusCode)429, (await _http.Call(route, body, route == "validate" ? "unknown" : null)).Status);
+            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, route) { Headers = { { "X-Api-Key", _device.ApiKey } } };
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            using var response = await _http.SendAsync(request);
+            Assert.Equal((HttpStatusCode)429, response.StatusCode);
             Assert.InRange(int.Parse(response.Headers.GetValues("Retry-After").Single()), 1, 900);
         }
     }

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // The security jobs (C1, C2) over HTTP as a paired device calls them; the service's rules are in SecurityTests.
+    // The security jobs (C1, C2) over HTTP as a paired device calls them.
     public class SecurityJobTests : IDisposable
     {
         // Stored as the database stores them, through the hub's own encoder.
@@ -25,14 +25,14 @@ namespace BrimevanRmMobileHubService.Tests
             return Enc(new string(plain));
         }
 
-        // Managers restrict nothing, casuals Transaction, Sales and Goods Received. Mia manages, Noah is a casual,
-        // Ola is in no group and has no password.
+        // Managers restrict nothing, casuals Transaction, Sales and Goods Received. Mia manages and is a casual too,
+        // Noah is a casual, Ola is in no group and has no password.
         static readonly string Shop = TestDb.Shopfront(TestDb.Create($@"
             INSERT INTO Groups VALUES (1, {Enc("Managers")}, {Enc("MG")}, {Enc("Shop managers")}, {Perm(0)}, '2024-02-01 09:00:00'),
                                       (2, {Enc("Casuals")}, {Enc("CS")}, {Enc("Weekend casuals")}, {Perm(0x03)}, NULL);
             INSERT INTO Staff VALUES (21, 'S21', 'Mia', 'Tan', 'Mia T', NULL, 0), (22, 'S22', 'Noah', 'Vale', '', 'Noah V', 0),
                                      (23, 'S23', 'Ola', 'Wu', 'Ola', NULL, 0);
-            INSERT INTO StaffGroups VALUES (21, 1), (22, 2);
+            INSERT INTO StaffGroups VALUES (21, 1), (21, 2), (22, 2);
             INSERT INTO StaffPasswords VALUES (21, {Enc("Tulip7")}), (22, {Enc("rose")});"));
 
         static readonly string[] CasualRestrictions = { "Transaction", "Transaction_GoodsReceived", "Transaction_Sales" };
@@ -71,7 +71,7 @@ namespace BrimevanRmMobileHubService.Tests
         {
             var (status, json) = await Call($"shopfronts/{Shop}/security/staff");
             Assert.Equal((HttpStatusCode.OK, 3, 2), (status, json.GetProperty("staff_count").GetInt32(), json.GetProperty("assigned_count").GetInt32()));
-            Assert.Equal(new[] { "21 Mia T 1 True", "22 Noah V 2 True", "23 Ola  False" }, json.GetProperty("staff").EnumerateArray().Select(s =>
+            Assert.Equal(new[] { "21 Mia T 1,2 True", "22 Noah V 2 True", "23 Ola  False" }, json.GetProperty("staff").EnumerateArray().Select(s =>
                 $"{s.GetProperty("staff_id").GetInt32()} {s.GetProperty("docket_name").GetString()} {string.Join(",", s.GetProperty("group_ids").EnumerateArray())} {s.GetProperty("has_password").GetBoolean()}"));
         }
 
@@ -90,6 +90,7 @@ namespace BrimevanRmMobileHubService.Tests
         {
             var (status, json) = await Call($"shopfronts/{Shop}/security/staff/barcode/S21");
             Assert.Equal((HttpStatusCode.OK, 21), (status, json.GetProperty("staff").GetProperty("staff_id").GetInt32()));
+            // In both groups: what either grants.
             Assert.Empty(Names(json, "restricted_permissions"));
             Assert.Equal(HttpStatusCode.NotFound, (await Call($"shopfronts/{Shop}/security/staff/barcode/NOPE")).Status);
         }

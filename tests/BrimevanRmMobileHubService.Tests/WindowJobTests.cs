@@ -99,7 +99,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public void Settings_ok_saves_port_and_startup_entry_cancel_keeps_them() => OnSta(() =>
+        public void SettingsOkSavesPortAndStartupEntryCancelKeepsThem() => OnSta(() =>
         {
             using var dialogs = new Dialogs();
             try
@@ -136,7 +136,7 @@ namespace BrimevanRmMobileHubService.Tests
         [Theory]
         [InlineData(true, "is in use")]
         [InlineData(false, "is available")]
-        public void Test_port_tells_a_taken_port_from_a_free_one(bool taken, string status) => OnSta(() =>
+        public void TestPortTellsATakenPortFromAFreeOne(bool taken, string status) => OnSta(() =>
         {
             var holder = new TcpListener(IPAddress.Any, 0);
             holder.Start();
@@ -151,7 +151,7 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
-        public void Task_history_filters_stops_exports_and_clears_tasks() => OnSta(() =>
+        public void TaskHistoryFiltersStopsExportsAndClearsTasks() => OnSta(() =>
         {
             ActivityMonitor.TaskCompleted(ActivityMonitor.TaskStarted("HistoryLookup", "first"), "2 items");
             var running = ActivityMonitor.TaskStarted("HistoryLookup", "second");
@@ -185,7 +185,7 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
-        public void Server_password_is_set_then_removed() => OnSta(() =>
+        public void ServerPasswordIsSetThenRemoved() => OnSta(() =>
         {
             using var dialogs = new Dialogs().On("Remove Password", Click("Yes"));
             _config.ServerPasswordHash = null;
@@ -214,7 +214,7 @@ namespace BrimevanRmMobileHubService.Tests
         [InlineData("Pa$$w0rd", "", "", "Validation", "txtNewPassword")]
         [InlineData("Pa$$w0rd", "abc", "abc", "Validation", "txtNewPassword")]
         [InlineData("Pa$$w0rd", "n3wpass", "n3wPass", "Validation", "txtConfirmPassword")]
-        public void Password_rules_refuse_a_change(string current, string password, string confirm, string title, string field) => OnSta(() =>
+        public void PasswordRulesRefuseAChange(string current, string password, string confirm, string title, string field) => OnSta(() =>
         {
             using var dialogs = new Dialogs();
             _config.ServerPasswordHash = Stored;
@@ -231,7 +231,7 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
-        public void Manage_shopfronts_adds_after_a_failed_test_toggles_and_removes() => OnSta(() =>
+        public void ManageShopfrontsAddsAfterAFailedTestTogglesAndRemoves() => OnSta(() =>
         {
             var folder = Path.GetDirectoryName(TestDb.Create("CREATE TABLE DatabasePassword(password VARCHAR(20)); INSERT INTO DatabasePassword VALUES('pw1');"))!;
             Action<Form> fill(string password) => f =>
@@ -256,7 +256,7 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
-        public void Manage_devices_makes_a_pairing_code_toggles_and_removes_the_device() => OnSta(() =>
+        public void ManageDevicesMakesAPairingCodeTogglesAndRemovesTheDevice() => OnSta(() =>
         {
             string? shown = null;
             EventHandler<string> onCode = (s, code) => shown = code;
@@ -275,7 +275,7 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
-        public void Registration_shows_the_licensing_refusal_and_the_status() => OnSta(() =>
+        public void RegistrationShowsTheLicensingRefusalAndTheStatus() => OnSta(() =>
         {
             using var form = new RegistrationForm();
             form.Show();
@@ -290,7 +290,7 @@ namespace BrimevanRmMobileHubService.Tests
         // Start/stop from the menu, the indicator following the tasks, the password gate on Settings, and the window's
         // size saved on exit. (Minimizing needs a window manager, which Xvfb alone does not have.)
         [Fact]
-        public void Main_window_runs_the_server_follows_tasks_gates_settings_and_saves_on_exit() => OnSta(() =>
+        public void MainWindowRunsTheServerFollowsTasksGatesSettingsAndSavesOnExit() => OnSta(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
