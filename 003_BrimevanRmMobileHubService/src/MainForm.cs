@@ -191,7 +191,6 @@ public class MainForm : Form
             StopServer();
             StartServer();
         }
-        UpdateServerState();
     }
 
     private void ManageShopfronts(ShopfrontConfig? shopfront)

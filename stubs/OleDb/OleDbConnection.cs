@@ -15,7 +15,6 @@ public sealed class OleDbConnection : DbConnection
 {
     private string _connectionString;
 
-    public OleDbConnection() : this("") { }
     public OleDbConnection(string connectionString) => _connectionString = connectionString;
 
     internal SqliteConnection? Inner { get; private set; }

@@ -33,7 +33,7 @@ class Refusing(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    do_GET = do_POST = do_PATCH = do_PUT = do_DELETE = answer
+    do_GET = do_POST = do_PATCH = do_DELETE = answer
 
     def log_message(self, *args):
         pass
@@ -41,11 +41,10 @@ class Refusing(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description="Licensing service stand-in that refuses every key.")
-    parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--port", type=int, default=5099)
     args = parser.parse_args()
-    server = ThreadingHTTPServer((args.host, args.port), Refusing)
-    print(f"refusing licensing stand-in on http://{args.host}:{server.server_address[1]}/", flush=True)
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Refusing)
+    print(f"refusing licensing stand-in on http://127.0.0.1:{server.server_address[1]}/", flush=True)
     try:
         server.serve_forever()
     except KeyboardInterrupt:

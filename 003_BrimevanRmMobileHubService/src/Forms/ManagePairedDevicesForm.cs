@@ -7,7 +7,7 @@ namespace Brimevan.Rm.MobileHub.Service.Forms;
 /// pairing code (a pending device the mobile app claims with POST /api/pair). Each change is saved
 /// at once.
 /// </summary>
-public class ManagePairedDevicesForm : Form
+public class ManagePairedDevicesForm : DpiAwareForm
 {
     private readonly ListView _list = new()
     {
@@ -64,9 +64,9 @@ public class ManagePairedDevicesForm : Form
     private PairedDeviceConfig? Selected =>
         _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag as PairedDeviceConfig : null;
 
-    private static void AddButton(Control parent, string text, Action click)
+    private void AddButton(Control parent, string text, Action click)
     {
-        var button = new Button { Text = text, AutoSize = true, MinimumSize = new Size(90, 28) };
+        var button = new Button { Text = text, AutoSize = true, MinimumSize = StandardButtonSize };
         button.Click += (s, e) => click();
         parent.Controls.Add(button);
     }

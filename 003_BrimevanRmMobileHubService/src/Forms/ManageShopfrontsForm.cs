@@ -7,7 +7,7 @@ namespace Brimevan.Rm.MobileHub.Service.Forms;
 /// Adds, edits, enables/disables and removes the shopfronts in AppConfig; each change is saved at
 /// once. Opened from the shopfronts panel (Manage, or a double-click that edits that shopfront).
 /// </summary>
-public class ManageShopfrontsForm : Form
+public class ManageShopfrontsForm : DpiAwareForm
 {
     private readonly ListView _list = new()
     {
@@ -55,9 +55,9 @@ public class ManageShopfrontsForm : Form
     private ShopfrontConfig? Selected =>
         _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag as ShopfrontConfig : null;
 
-    private static void AddButton(Control parent, string text, Action click)
+    private void AddButton(Control parent, string text, Action click)
     {
-        var button = new Button { Text = text, AutoSize = true, MinimumSize = new Size(90, 28) };
+        var button = new Button { Text = text, AutoSize = true, MinimumSize = StandardButtonSize };
         button.Click += (s, e) => click();
         parent.Controls.Add(button);
     }
@@ -91,7 +91,7 @@ public class ManageShopfrontsForm : Form
     /// </summary>
     private void Edit(ShopfrontConfig shopfront, bool isNew)
     {
-        using var dialog = new Form
+        using var dialog = new DpiAwareForm
         {
             Text = isNew ? "Add Shopfront" : "Edit Shopfront", ClientSize = new Size(480, 170),
             StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
@@ -113,8 +113,8 @@ public class ManageShopfrontsForm : Form
             if (browser.ShowDialog(dialog) == DialogResult.OK)
                 txtFolder.Text = browser.SelectedPath;
         };
-        var btnOk = new Button { Text = "OK", AutoSize = true };
-        var btnCancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
+        var btnOk = new Button { Text = "OK", AutoSize = true, MinimumSize = StandardButtonSize };
+        var btnCancel = new Button { Text = "Cancel", AutoSize = true, MinimumSize = StandardButtonSize, DialogResult = DialogResult.Cancel };
         btnOk.Click += (s, e) =>
         {
             var name = txtName.Text.Trim();

@@ -197,8 +197,7 @@ public class AppConfig
         "YOUR_KEYGEN_PRODUCT_TOKEN";
 
     /// <summary>
-    /// Base address of the licensing service; tries and tests point it at the refusing stand-in in
-    /// stubs/licensing.
+    /// Base address of the licensing service the hub activates and checks its licence with.
     /// </summary>
     [JsonPropertyName("keygenBaseUrl")]
     public string KeygenBaseUrl { get; set; } = "https://api.keygen.sh/";

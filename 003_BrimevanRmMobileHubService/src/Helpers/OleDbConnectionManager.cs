@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data.OleDb;
 
-// The tests shorten BusyTimeout.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BrimevanRmMobileHubService.Tests")]
-
 namespace Brimevan.Rm.MobileHub.Service.Helpers;
 
 /// <summary>
@@ -13,7 +10,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers;
 /// </summary>
 public static class OleDbConnectionManager
 {
-    internal static TimeSpan BusyTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan BusyTimeout = TimeSpan.FromSeconds(30);
 
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> _databaseLocks = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<ManagedConnection, byte> _openConnections = new();
