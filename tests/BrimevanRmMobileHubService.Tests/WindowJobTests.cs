@@ -18,7 +18,7 @@ namespace BrimevanRmMobileHubService.Tests
     [Collection("Licensing")]
     public class WindowJobTests : IDisposable
     {
-        // "Pa$$w0rd" hashed with 1000 iterations (as PlatformTests), so checking it is quick.
+        // "Pa$$w0rd" hashed with 1000 iterations, so checking it is quick.
         const string Stored = "pbkdf2-sha256$1000$AQIDBAUGBwgJCgsMDQ4PEA==$UabwWtSdiLFDc/abm1zNhlwU768e/+PUZDntAHCAu1k=";
         readonly AppConfig _config = AppConfig.Instance;
         readonly (int, bool) _saved = (AppConfig.Instance.Port, AppConfig.Instance.AutoStartServer);
