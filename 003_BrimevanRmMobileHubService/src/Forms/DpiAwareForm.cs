@@ -18,5 +18,15 @@ namespace Brimevan.Rm.MobileHub.Service.Forms
         /// Minimum size of a dialog button at 96 DPI.
         /// </summary>
         protected Size StandardButtonSize => new Size(90, 28);
+
+        /// <summary>
+        /// Adds a standard-size button that runs click to parent.
+        /// </summary>
+        protected void AddButton(Control parent, string text, Action click)
+        {
+            var button = new Button { Text = text, AutoSize = true, MinimumSize = StandardButtonSize };
+            button.Click += (s, e) => click();
+            parent.Controls.Add(button);
+        }
     }
 }

@@ -64,13 +64,6 @@ public class ManagePairedDevicesForm : DpiAwareForm
     private PairedDeviceConfig? Selected =>
         _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag as PairedDeviceConfig : null;
 
-    private void AddButton(Control parent, string text, Action click)
-    {
-        var button = new Button { Text = text, AutoSize = true, MinimumSize = StandardButtonSize };
-        button.Click += (s, e) => click();
-        parent.Controls.Add(button);
-    }
-
     private void Reload(PairedDeviceConfig? select)
     {
         _list.Items.Clear();

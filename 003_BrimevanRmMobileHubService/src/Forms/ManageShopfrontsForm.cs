@@ -55,13 +55,6 @@ public class ManageShopfrontsForm : DpiAwareForm
     private ShopfrontConfig? Selected =>
         _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag as ShopfrontConfig : null;
 
-    private void AddButton(Control parent, string text, Action click)
-    {
-        var button = new Button { Text = text, AutoSize = true, MinimumSize = StandardButtonSize };
-        button.Click += (s, e) => click();
-        parent.Controls.Add(button);
-    }
-
     private void EditSelected()
     {
         if (Selected is { } shopfront)
