@@ -73,10 +73,10 @@ public class CrystalReportTests
         report.SetFormula("Price", 1.25m);
         report.SetFormula("Qty", 3);
         report.SetFormula("Paid", false);
-        report.SetFormula("Note", "Say \"hi\"\r\nbye");
+        report.SetFormula("Note", "Say \"hi\" C:\\Temp\r\nbye");
         Assert.False(report.SetFormula("Missing", 1));
         Assert.Equal(["Date(2024,3,5)", "DateTime(2024,3,5,14,30,9)", "125/100", "3000/1000", "No",
-            "\"Say \"\"hi\"\"\" & ChrW(13) & ChrW(10) & \"bye\""], engine.FormulaFields.Select(f => f.Text));
+            "\"Say \"\"hi\"\" C:\\Temp\" & ChrW(13) & ChrW(10) & \"bye\""], engine.FormulaFields.Select(f => f.Text));
 
         Assert.True(report.SetFormulaInSubreports("lines", "total", 2m));
         Assert.False(report.SetFormulaInSubreports("other", "total", 1));

@@ -42,14 +42,13 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
 
   /// <summary>
   /// Sanitise a string for use inside a Crystal formula literal: double the
-  /// quotes and backslashes, and rewrite CR/LF as a chained
+  /// quotes (a backslash is no escape there and stays), and rewrite CR/LF as a chained
   /// <c>ChrW(13) &amp; ChrW(10)</c> concatenation so the rendered text keeps
   /// its newlines.
   /// </summary>
   private static string SanitiseString(string value)
   {
     value = value.Replace("\"", "\"\"");
-    value = value.Replace("\\", "\\\\");
     // CRLF is folded first so that it becomes one break rather than two.
     value = value.Replace("\r\n", "\n").Replace('\r', '\n');
     // Each break closes the current quoted literal, appends ChrW(13) & ChrW(10), and reopens the

@@ -7,17 +7,17 @@ internal static class Logger
 {
     /// <summary>
     /// Program points this at the current result's Log before any work, so the lines end up in
-    /// result.json. Not locked: the dialog guard's thread also adds to it.
+    /// result.json. Locked while adding: the dialog guard's thread also adds to it.
     /// </summary>
     public static List<string> Lines { get; set; } = new();
 
     public static void Log(string message)
     {
-        Lines.Add(message);
+        lock (Lines) Lines.Add(message);
     }
 
     public static void LogWarning(string message)
     {
-        Lines.Add("warning: " + message);
+        lock (Lines) Lines.Add("warning: " + message);
     }
 }
