@@ -159,9 +159,9 @@ public static class Program
     private static void WriteStartupLog(string message)
     {
         var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "startup.log");
-        // Appends one line per call with a round-trip local timestamp; an I/O failure here throws
-        // to the caller.
-        File.AppendAllText(path, $"{DateTime.Now:O} {message}\n");
+        // Appends one line per call with a round-trip local timestamp; a folder that cannot be
+        // written to leaves the line out rather than stopping the start.
+        try { File.AppendAllText(path, $"{DateTime.Now:O} {message}\n"); } catch { }
     }
 
 }

@@ -427,10 +427,15 @@ public class ServerController : ControllerBase
 
     [HttpPost("connections/reset")]
     [LogEndpoint(Name = "ResetConnections")]
-    public async Task<IActionResult> ResetConnections()
+    public async Task<IActionResult> ResetConnections([FromHeader(Name = "X-Api-Key")] string? apiKey)
     {
         await Task.CompletedTask;
         
+        if (!ValidateDeviceApiKey(apiKey, out _))
+        {
+            return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+        }
+
         var previousCount = OleDbConnectionManager.GetTotalActiveConnectionCount();
         Logger.Log($"Resetting database connections (active: {previousCount})...");
         
@@ -507,13 +512,13 @@ public class ServerController : ControllerBase
             Logger.Log($"Pairing code generated for IP: {tempDevice.IpAddress}, expires at {tempDevice.PairingCodeExpiresAt:HH:mm:ss}");
             ActivityMonitor.TaskCompleted(taskId, $"Code: {pairingCode}");
             
+            // The code is shown only in the window, so pairing needs the operator to pass it on.
             return Ok(new
             {
                 Success = true,
-                PairingCode = pairingCode,
                 ExpiresIn = expiresIn,
                 ExpiresAt = tempDevice.PairingCodeExpiresAt,
-                Message = $"Use this code with POST /api/pair to complete pairing"
+                Message = $"Enter the code shown on the server with POST /api/pair to complete pairing"
             });
         }
         catch (Exception ex)
@@ -604,6 +609,12 @@ public class ServerController : ControllerBase
         if (!ValidateDeviceApiKey(apiKey, out var device))
         {
             return Unauthorized(new { Success = false, Message = "Invalid or missing API key" });
+        }
+
+        // Check if device is restricted to a specific shopfront
+        if (!string.IsNullOrEmpty(device!.AllowedShopfrontId) && device.AllowedShopfrontId != shopfrontId)
+        {
+            return StatusCode(StatusCodes.Status403Forbidden, new { Success = false, Message = "Device does not have access to this shopfront" });
         }
 
         var taskId = ActivityMonitor.TaskStarted("ConnectShopfront", $"Device: {device!.DeviceName}, Shopfront: {shopfrontId}");

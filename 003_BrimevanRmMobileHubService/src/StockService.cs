@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Brimevan.Rm.MobileHub.Service.Helpers;
@@ -584,7 +585,7 @@ namespace Brimevan.Rm.MobileHub.Service
                 // replaces the earlier.
                 var timestamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
                 // This name pattern is relied on elsewhere. Listing and loading match
-                // "_backup_{shopfront}_", and the startup cleanup matches "*_backup_*.json".
+                // "_backup_{shopfront}_{timestamp}.json", and the startup cleanup matches "*_backup_*.json".
                 var fileName = $"{deviceName}_backup_{shopfrontName}_{timestamp}.json";
                 var fullPath = Path.Combine(backupDir, fileName);
 
@@ -633,16 +634,17 @@ namespace Brimevan.Rm.MobileHub.Service
                 {
                     response.Success = true;
                     response.Message = "No backups found";
+                    ActivityMonitor.TaskCompleted(taskId, response.Message);
                     return response;
                 }
 
                 var shopfrontName = SanitizeFileName(shopfront.Name);
-                var token = $"_backup_{shopfrontName}_";
-                // The shopfront filter is a case-insensitive substring match on the file name. The
-                // newest files come first.
+                var token = $"_backup_{Regex.Escape(shopfrontName)}_\\d+\\.json$";
+                // The shopfront filter is a case-insensitive match on the end of the file name, so
+                // "Main" does not take "Main_2"'s files. The newest files come first.
                 var items = Directory.EnumerateFiles(backupDir, "*.json", SearchOption.TopDirectoryOnly)
                     .Select(path => new FileInfo(path))
-                    .Where(info => info.Name.Contains(token, StringComparison.OrdinalIgnoreCase))
+                    .Where(info => Regex.IsMatch(info.Name, token, RegexOptions.IgnoreCase))
                     .OrderByDescending(info => info.LastWriteTimeUtc)
                     .Select(info => new StocktakeBackupListItem
                     {
@@ -692,9 +694,9 @@ namespace Brimevan.Rm.MobileHub.Service
             }
 
             var shopfrontName = SanitizeFileName(shopfront.Name);
-            // A file can be loaded only through the shopfront whose sanitised name appears in the
-            // file name.
-            if (!safeName.Contains($"_backup_{shopfrontName}_", StringComparison.OrdinalIgnoreCase))
+            // A file can be loaded only through the shopfront whose sanitised name ends the file
+            // name, before the timestamp.
+            if (!Regex.IsMatch(safeName, $"_backup_{Regex.Escape(shopfrontName)}_\\d+\\.json$", RegexOptions.IgnoreCase))
             {
                 response.Success = false;
                 response.Message = "Backup not found for this shopfront";

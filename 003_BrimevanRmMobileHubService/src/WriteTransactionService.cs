@@ -39,17 +39,20 @@ namespace Brimevan.Rm.MobileHub.Service
          // A throttled call returns before the stored time is touched, so rejected calls do not
          // push the window forward. With calls every 300 ms, the call at 0 is accepted, 300 is
          // rejected (300 < 500) and 600 is accepted (600 ms after 0).
-         if (_lastRequestByDevice.TryGetValue(deviceId, out DateTime lastRequest))
+         lock (_lastRequestByDevice)
          {
-            if ((DateTime.UtcNow - lastRequest).TotalMilliseconds < MinRequestIntervalMs)
+            if (_lastRequestByDevice.TryGetValue(deviceId, out DateTime lastRequest))
             {
-               return true;
+               if ((DateTime.UtcNow - lastRequest).TotalMilliseconds < MinRequestIntervalMs)
+               {
+                  return true;
+               }
             }
+            // Reached for a first-seen device or once the interval has passed. The stored time is the
+            // moment of this accepted call.
+            _lastRequestByDevice[deviceId] = DateTime.UtcNow;
+            return false;
          }
-         // Reached for a first-seen device or once the interval has passed. The stored time is the
-         // moment of this accepted call.
-         _lastRequestByDevice[deviceId] = DateTime.UtcNow;
-         return false;
       }
 
       /// <summary>

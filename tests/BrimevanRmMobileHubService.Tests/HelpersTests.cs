@@ -9,6 +9,18 @@ namespace BrimevanRmMobileHubService.Tests
     [CollectionDefinition("OleDbConnections", DisableParallelization = true)]
     public class OleDbConnectionsCollection { }
 
+    public class ActivityMonitorTests
+    {
+        [Fact]
+        public void AFinishedTaskIsNoLongerActiveWhateverProgressItReported()
+        {
+            var id = ActivityMonitor.TaskStarted("Sync");
+            ActivityMonitor.TaskProgress(id, 50);
+            ActivityMonitor.TaskCompleted(id);
+            Assert.DoesNotContain(ActivityMonitor.GetActiveTasks(), t => t.TaskId == id);
+        }
+    }
+
     public class SecretProtectorTests
     {
         [Fact]

@@ -51,8 +51,9 @@ namespace BrimevanRmMobileHubService.Tests
             UiNotifier.PairingCompleted += onPaired;
             try
             {
-                var code = (await _http.Call("paircode")).Json.GetProperty("pairingCode").GetString();
-                Assert.Equal(code, shown);
+                // Only the window shows the code; the caller is not told it.
+                Assert.False((await _http.Call("paircode")).Json.TryGetProperty("pairingCode", out _));
+                var code = shown;
                 var pending = AppConfig.Instance.PairedDevices.Single(d => d.PairingCode == code);
                 Assert.False(pending.IsEnabled);
 
@@ -135,12 +136,13 @@ namespace BrimevanRmMobileHubService.Tests
                 .Single(c => c.GetProperty("isCurrent").GetBoolean());
             Assert.Equal(("recent.mdb", 1), (open.GetProperty("databaseName").GetString(), open.GetProperty("activeCount").GetInt32()));
 
-            Assert.Equal(1, (await _http.Call("connections/reset", "")).Json.GetProperty("previousActiveConnections").GetInt32());
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _http.Call("connections/reset", "")).Status);
+            Assert.Equal(1, (await _http.Call("connections/reset", "", _device.ApiKey)).Json.GetProperty("previousActiveConnections").GetInt32());
             Assert.Equal(0, (await _http.Call("connections")).Json.GetProperty("openConnections").GetArrayLength());
         }
 
         [Fact]
-        public async Task F1_ARestrictedDeviceSeesOnlyItsShopfront()
+        public async Task F1_ARestrictedDeviceSeesAndConnectsToOnlyItsShopfront()
         {
             var all = (await _http.Call("shopfronts", key: _device.ApiKey)).Json.GetProperty("shopfronts").EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
             Assert.Contains(Shop, all);
@@ -151,6 +153,8 @@ namespace BrimevanRmMobileHubService.Tests
             var json = (await _http.Call("shopfronts", key: restricted.ApiKey)).Json;
             Assert.Equal(Shop, json.GetProperty("shopfronts").EnumerateArray().Single().GetProperty("id").GetString());
             Assert.True(json.GetProperty("shopfronts")[0].GetProperty("isAllowedFromReg").GetBoolean());
+            Assert.Equal(HttpStatusCode.Forbidden, (await _http.Call($"shopfronts/{OtherShop}/connect", "", restricted.ApiKey)).Status);
+            Assert.Null(restricted.ShopfrontId);
         }
 
         [Fact]

@@ -220,7 +220,7 @@ namespace BrimevanRmMobileHubService.Tests
 
         [Theory]
         [InlineData("", 30, 33, 2)] // the package's own sales tax comes off each component
-        [InlineData("UPDATE Stock SET tax_components = -1 WHERE stock_id = 3; UPDATE Stock SET sales_tax = 'INC' WHERE stock_id = 2;", 32, 33, 2)]
+        [InlineData("UPDATE Stock SET tax_components = -1 WHERE stock_id = 3; UPDATE Stock SET sales_tax = 'INC' WHERE stock_id = 2;", 31, 33, 2)] // each its own
         [InlineData("DELETE FROM Package;", 0, 0, 0)]
         public void PackagesAddUpTheirComponents(string change, double sellEx, double sellInc, int components)
         {

@@ -78,13 +78,17 @@ namespace BrimevanRmMobileHubService.Tests
             var (status, saved) = await Call($"shopfronts/{Shop}/stocktake/backup",
                 "{\"mobile_device_id\":\"till/2\",\"data\":[{\"stock_id\":42,\"quantity\":3},{\"stock_id\":43,\"quantity\":19.5}]}");
             var fileName = saved.GetProperty("file_name").GetString()!;
+            var other = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "incoming", "backup", "x_backup_Test_2_20240101000000.json");
+            File.WriteAllText(other, "{}"); // shopfront "Test_2"'s
             try
             {
                 Assert.Equal((HttpStatusCode.OK, 2), (status, saved.GetProperty("item_count").GetInt32()));
                 Assert.StartsWith("till_2_backup_Test_", fileName);
 
                 var (_, list) = await Call($"shopfronts/{Shop}/stocktake/backup");
-                Assert.Contains(list.GetProperty("items").EnumerateArray(), i => i.GetProperty("file_name").GetString() == fileName);
+                var names = list.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("file_name").GetString()).ToList();
+                Assert.Contains(fileName, names);
+                Assert.DoesNotContain(Path.GetFileName(other), names);
 
                 var (_, loaded) = await Call($"shopfronts/{Shop}/stocktake/backup/{fileName}");
                 var data = loaded.GetProperty("data");
@@ -97,6 +101,7 @@ namespace BrimevanRmMobileHubService.Tests
             finally
             {
                 File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "incoming", "backup", fileName));
+                File.Delete(other);
             }
         }
 
@@ -133,11 +138,12 @@ namespace BrimevanRmMobileHubService.Tests
             Directory.Delete(root, true);
         }
 
-        // A backup loads only by a bare .json name that carries this shopfront's name.
+        // A backup loads only by a bare .json name that ends with this shopfront's name and a timestamp.
         [Theory]
         [InlineData("../x_backup_Test_1.json", "Invalid file name")]
         [InlineData("x_backup_Test_1.txt", "Invalid file name")]
         [InlineData("x_backup_Other_1.json", "Backup not found for this shopfront")]
+        [InlineData("x_backup_Test_2_1.json", "Backup not found for this shopfront")] // shopfront "Test_2"'s
         [InlineData("x_backup_Test_1.json", "Backup file not found")]
         public async Task BackupFileNamesAreChecked(string fileName, string message)
         {

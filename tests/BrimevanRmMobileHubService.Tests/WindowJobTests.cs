@@ -275,6 +275,22 @@ namespace BrimevanRmMobileHubService.Tests
         });
 
         [Fact]
+        public void DevicesPanelListsADeviceWithAShortOrMissingKey() => OnSta(() =>
+        {
+            var device = TestHost.Device("Hand-made");
+            device.ApiKey = "";
+            try
+            {
+                using var panel = new PairedDevicesPanel();
+                Assert.Contains(Get<DataGridView>(panel, "_grid").Rows.Cast<DataGridViewRow>(), r => r.Tag == device);
+            }
+            finally
+            {
+                AppConfig.Instance.PairedDevices.Remove(device);
+            }
+        });
+
+        [Fact]
         public void RegistrationShowsTheLicensingRefusalAndTheStatus() => OnSta(() =>
         {
             using var form = new RegistrationForm();

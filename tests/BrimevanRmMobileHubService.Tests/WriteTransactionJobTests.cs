@@ -10,6 +10,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Brimevan.Rm.MobileHub.Service;
+using Brimevan.Rm.MobileHub.Service.Db;
+using Brimevan.Rm.MobileHub.Service.Db.Entities;
 using Brimevan.Rm.MobileHub.Service.Helpers;
 using Brimevan.Rm.MobileHub.Service.Licensing;
 using Brimevan.Rm.MobileHub.Service.Model;
@@ -151,6 +153,39 @@ namespace BrimevanRmMobileHubService.Tests
             Assert.True(Run(job, _shop, @"{'customerId':7,'lines':[{'stockId':60,'quantity':1,'serialNumbers':[{'number':" + serial + "}]}]}").Success);
             Assert.Equal(numbers, Rows(_db, "SELECT group_concat(number) FROM (SELECT number FROM SerialAudit ORDER BY serialaudit_id)"));
             Assert.Equal(trail, Rows(_db, "SELECT serialaudit_id, original_id, type, movement FROM SerialAuditTrail WHERE trail_id > 1 AND type_line_id = 1"));
+        }
+
+        // Components that also stand among the invoice's lines are saved and priced once, under their package: the
+        // discount 1 is shared by the line's and the package's GP (2 each) alone.
+        [Fact]
+        public void ComponentsAmongTheLinesAreSavedAndDiscountedOnceUnderTheirPackage()
+        {
+            DocketLine Line(double stockId, double packageId) => new() { Stock_Id = stockId, Package_Id = packageId, Quantity = 1, Sales_Tax = "F",
+                Cost_Ex = 2, Cost_Inc = 2, Print_Ex = 4, Print_Inc = 4, Sell_Ex = 4, Sell_Inc = 4, Gp = 2 };
+            var component = Line(42, 50);
+            var package = new DocketPackages { Package_Id = 50, Quantity = 1, Sales_Tax = "F", Cost_Ex = 2, Cost_Inc = 2, Print_Ex = 4, Print_Inc = 4, Gp = 2,
+                DocketLines = { component } };
+            var invoice = new Docket { Customer_Id = 7, Docket_Date = DateTime.Now, Discount = 1, DocketLines = { Line(70, 0), component }, PackageLines = { package } };
+            Assert.True(WriteTransactionDbHelper.SaveInvoice(_shop, invoice).Success);
+            Assert.Equal("70|3.5;42|3.5", Rows(_db, "SELECT Stock_Id, Sell_Inc FROM DocketLine ORDER BY Line_Id"));
+            Assert.Equal("3.5", Rows(_db, "SELECT Sell_Inc FROM DocketPackages"));
+        }
+
+        // Money is written the same on a machine whose culture writes a decimal comma.
+        [Fact]
+        public void MoneyIsStoredTheSameUnderACommaDecimalCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(Run("invoice", _shop, "{" + Widgets + "}").Success);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal("22|11|22", Rows(_db, "SELECT Total_Inc, Sell_Inc, Amount FROM Docket, DocketLine, Payments"));
         }
 
         // An unknown stock id fails its stock update and the whole save rolls back, serial numbers included.

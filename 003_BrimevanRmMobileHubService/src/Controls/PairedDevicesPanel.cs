@@ -297,9 +297,8 @@ namespace Brimevan.Rm.MobileHub.Service.Controls
 
                 // Tooltip with more info
                 row.Cells["Status"].ToolTipText = device.Status;
-                // This requires an ApiKey of at least 8 characters. A null or shorter key throws
-                // here and stops the refresh partway, leaving only the rows added so far.
-                row.Cells["DeviceName"].ToolTipText = $"API Key: {device.ApiKey.Substring(0, 8)}...";
+                // At most the first 8 characters of the key; a null or shorter key shows what it has.
+                row.Cells["DeviceName"].ToolTipText = $"API Key: {device.ApiKey?.Substring(0, Math.Min(8, device.ApiKey.Length))}...";
             }
 
             // Show "No devices" message

@@ -591,7 +591,9 @@ public static class WriteTransactionDbHelper
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                SaveDocketLines(invoice.DocketLines, docketId, customerId, sysVersion, command, cancellationToken, false, "IV", invoice.Docket_Date, promotionItems, taxCodes);
+                // Only lines with Package_Id 0 are saved here. Component lines are saved below
+                // under their package, so each one is written once.
+                SaveDocketLines(invoice.DocketLines.Where(x => x.Package_Id == 0).ToList(), docketId, customerId, sysVersion, command, cancellationToken, false, "IV", invoice.Docket_Date, promotionItems, taxCodes);
 
                 foreach (var package in invoice.PackageLines)
                 {

@@ -173,8 +173,8 @@ public class ApiTimingFilter : IAsyncActionFilter
     {
         var ms = duration.TotalMilliseconds;
 
-        // Error responses (4xx/5xx)
-        if (statusCode >= 400)
+        // Error responses (4xx/5xx) and exceptions
+        if (statusCode >= 400 || error != null)
         {
             Logger.LogApiTiming(method, path, duration, statusCode, error);
             return;

@@ -220,7 +220,7 @@ public static class ActivityMonitor
     }
     /// <summary>
     /// Finds the first entry for this ID that is still Started, marks it finished, and copies its
-    /// name and details onto the new record.
+    /// name and details onto the new record; the ID's InProgress entries take the same status.
     /// </summary>
     private static void UpdateTaskEntry(string? taskId, TaskLogEntry update)
     {
@@ -244,6 +244,10 @@ public static class ActivityMonitor
                 update.Details = existing.Details;
             }
         }
+
+        // The task's progress entries end with it, so they no longer count as active.
+        foreach (var progress in _taskHistory.Where(t => t.TaskId == taskId && t.Status == TaskStatus.InProgress))
+            progress.Status = update.Status;
 
         NormalizeEntry(update);
         LogTask(update);
@@ -294,8 +298,8 @@ public static class ActivityMonitor
     /// </summary>
     public static IEnumerable<TaskLogEntry> GetActiveTasks()
     {
-        // Because UpdateTaskEntry changes the Started entry's status, finished tasks drop out
-        // here; InProgress entries are never updated, so they stay listed until trimmed.
+        // Because UpdateTaskEntry changes the Started and InProgress entries' status, finished
+        // tasks drop out here.
         return _taskHistory.Where(t => t.Status == TaskStatus.Started || t.Status == TaskStatus.InProgress);
     }
     

@@ -59,7 +59,7 @@ public class EndpointStats
     public int ErrorCount { get; private set; }
     public double MinResponseTimeMs { get; private set; } = double.MaxValue;
     public double MaxResponseTimeMs { get; private set; }
-    public double AverageResponseTimeMs => _responseTimes.Any() ? _responseTimes.Average() : 0;
+    public double AverageResponseTimeMs { get { lock (_lock) return _responseTimes.Any() ? _responseTimes.Average() : 0; } }
     public double LastResponseTimeMs { get; private set; }
     public DateTime? LastRequestTime { get; private set; }
     public DateTime? LastErrorTime { get; private set; }

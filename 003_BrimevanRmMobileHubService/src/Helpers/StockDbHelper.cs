@@ -852,9 +852,9 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         if (stockId > 0 && serialAuditId > 0)
                         {
                             string? number = reader.IsDBNull(2) ? null : reader.GetValue(2)?.ToString();
-                            // The warranty date is selected but never read, so it is always
-                            // returned empty.
-                            string warrantyDate = "";
+                            // Day zero (1899-12-30) is stored when a unit has no warranty date.
+                            DateTime? warranty = reader.IsDBNull(3) ? null : Convert.ToDateTime(reader.GetValue(3));
+                            string warrantyDate = warranty > new DateTime(1899, 12, 30) ? warranty.Value.ToString("yyyy-MM-dd") : "";
                             int age = 0;
 
                             if (!reader.IsDBNull(4))
@@ -1394,15 +1394,14 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         if (parentInfo.dontUse)
                         {
                             var salesTaxInfo = GetTaxInfo(taxCodes, salesTaxCode);
-                            // Type 0 here takes sell_inc as the ex amount with no tax removed. The
-                            // parent branch below does the reverse for type 0.
+                            // The same rule as the parent branch below, with the component's own code.
                             if (salesTaxInfo.TaxType == 0)
                             {
-                                sellEx = sInc * qty;
+                                sellEx = (sInc / (1 + salesTaxInfo.Percentage / 100.0)) * qty;
                             }
                             else
                             {
-                                sellEx = (sInc / (1 + salesTaxInfo.Percentage / 100.0)) * qty;
+                                sellEx = sInc * qty;
                             }
                         }
                         else

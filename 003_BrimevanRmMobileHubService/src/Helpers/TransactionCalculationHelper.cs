@@ -60,7 +60,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
         {
             // Calculate total GP from non-zero quantity lines and packages only
             decimal totalGp = docket.DocketLines
-                .Where(x => !x.IsFreight && x.Quantity != 0)
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0)
                 .Sum(x => x.Gp) +
                 docket.PackageLines
                     .Where(x => x.Quantity != 0)
@@ -68,7 +68,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
 
             // Calculate total revenue as fallback
             decimal totalRev = docket.DocketLines
-                .Where(x => !x.IsFreight && x.Quantity != 0)
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0)
                 .Sum(x => x.Print_Inc * (decimal)x.Quantity) +
                 docket.PackageLines
                     .Where(x => x.Quantity != 0)
@@ -76,10 +76,11 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
 
             // First pass: apply discounts to non-zero quantity lines
             foreach (Db.Entities.DocketLine? line in docket.DocketLines
-                .Where(x => !x.IsFreight && x.Quantity != 0))
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0))
             {
-                // Only non-freight lines with a non-zero quantity get here. Freight and
-                // zero-quantity lines keep their existing Sell and Gp values.
+                // Only stand-alone non-freight lines with a non-zero quantity get here. Freight and
+                // zero-quantity lines keep their existing Sell and Gp values; components are priced
+                // under their package below.
                 decimal lineDiscount = 0m;
 
                 if (docket.Discount != 0)
@@ -522,7 +523,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
         {
             // Calculate total GP from non-zero quantity lines and packages only
             decimal totalGp = layby.LaybyLines
-                .Where(x => !x.IsFreight && x.Quantity != 0)
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0)
                 .Sum(x => x.Gp) +
                 layby.PackageLines
                     .Where(x => x.Quantity != 0)
@@ -530,7 +531,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
 
             // Calculate total revenue as fallback
             decimal totalRev = layby.LaybyLines
-                .Where(x => !x.IsFreight && x.Quantity != 0)
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0)
                 .Sum(x => x.Print_Inc * (decimal)x.Quantity) +
                 layby.PackageLines
                     .Where(x => x.Quantity != 0)
@@ -538,10 +539,10 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
 
             // First pass: apply discounts to non-zero quantity lines
             foreach (Db.Entities.LaybyLine? line in layby.LaybyLines
-                .Where(x => !x.IsFreight && x.Quantity != 0))
+                .Where(x => x.Package_Id == 0 && !x.IsFreight && x.Quantity != 0))
             {
                 // Freight and zero-quantity lay-by lines are skipped and keep their existing
-                // values.
+                // values; components are priced under their package below.
                 decimal lineDiscount = 0m;
 
                 if (layby.Discount != 0)

@@ -77,18 +77,18 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             // Drawer is declared with a size of 1 here but a size of 8 on the Audit record.
             command.Parameters.Add("@Drawer", OleDbType.VarWChar, 1).Value = Drawer ?? "";
             command.Parameters.Add("@Comments", OleDbType.VarWChar, 255).Value = Comments ?? "";
-            // Money values are passed as invariant-culture text with four decimal places, so the
-            // decimal separator does not depend on the machine's locale.
-            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            // Money values are passed as text with four decimal places in the current culture,
+            // the culture the provider reads Currency text in.
+            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, CultureInfo.CurrentCulture);
             // Only the two totals are rounded to cents first. Example: 10.125 rounds to 10.13 and
             // is written as "10.1300", while Subtotal keeps all four places.
-            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Commission", OleDbType.Currency).Value = Commission.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Bonus", OleDbType.Currency).Value = Bonus.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Commission", OleDbType.Currency).Value = Commission.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Bonus", OleDbType.Currency).Value = Bonus.ToString(PriceFormat, CultureInfo.CurrentCulture);
             // True is stored as -1 and false as 0, which matches Access Yes/No fields.
             command.Parameters.Add("@Archive", OleDbType.Boolean).Value = Archive ? -1 : 0;
             command.Parameters.Add("@Terminal_Id", OleDbType.Integer).Value = Terminal_Id;

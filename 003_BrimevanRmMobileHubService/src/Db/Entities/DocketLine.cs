@@ -68,20 +68,20 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Line_Id", OleDbType.Integer).Value = Line_Id;
             command.Parameters.Add("@Docket_Id", OleDbType.Integer).Value = Docket_Id;
             command.Parameters.Add("@Stock_Id", OleDbType.Double).Value = Stock_Id;
-            // Costs and prices are sent as four-decimal invariant text and are not rounded, unlike
+            // Costs and prices are sent as four-decimal current-culture text and are not rounded, unlike
             // the docket totals.
-            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
             command.Parameters.Add("@Sales_Tax", OleDbType.VarWChar, 3).Value = Sales_Tax ?? "";
-            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
             command.Parameters.Add("@Quantity", OleDbType.Double).Value = Quantity;
             command.Parameters.Add("@Customer_Id", OleDbType.Integer).Value = Customer_Id;
             command.Parameters.Add("@Package_Id", OleDbType.Double).Value = Package_Id;
-            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.CurrentCulture);
             // The unit of measure is sent as a byte, so its range is 0 to 255.
             command.Parameters.Add("@UnitOf_Measure", OleDbType.UnsignedTinyInt).Value = UnitOf_Measure;
 

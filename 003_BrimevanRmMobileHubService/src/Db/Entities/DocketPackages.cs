@@ -54,17 +54,17 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Package_Id", OleDbType.Double).Value = Package_Id;
             // A null tax code is sent as an empty string so the column never receives DBNull.
             command.Parameters.Add("@Sales_Tax", OleDbType.VarWChar, 3).Value = Sales_Tax ?? "";
-            // Money goes in as an invariant string with four decimals, e.g. 12.5m becomes
-            // "12.5000", so a comma-decimal culture cannot change the separator.
-            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            // Money goes in as a current-culture string with four decimals, e.g. 12.5m becomes
+            // "12.5000" (or "12,5000"), the separator the provider reads Currency text with.
+            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, CultureInfo.CurrentCulture);
             command.Parameters.Add("@Quantity", OleDbType.Double).Value = Quantity;
-            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Gp", OleDbType.Currency).Value = Gp.ToString(PriceFormat, CultureInfo.CurrentCulture);
 
             command.Prepare();
         }
@@ -80,12 +80,12 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
                 return;
             }
 
-            // Example: lines costing 2.50 x 3 and 1.00 x 2 give Cost_Ex 9.50. Rrp is not
-            // recalculated here.
+            // Example: lines costing 2.50 x 3 and 1.00 x 2 give Cost_Ex 9.50.
             Cost_Ex = DocketLines.Sum(x => x.Cost_Ex * (decimal)x.Quantity);
             Cost_Inc = DocketLines.Sum(x => x.Cost_Inc * (decimal)x.Quantity);
             Sell_Ex = DocketLines.Sum(x => x.Sell_Ex * (decimal)x.Quantity);
             Sell_Inc = DocketLines.Sum(x => x.Sell_Inc * (decimal)x.Quantity);
+            Rrp = DocketLines.Sum(x => x.Rrp * (decimal)x.Quantity);
             Print_Ex = DocketLines.Sum(x => x.Print_Ex * (decimal)x.Quantity);
             Print_Inc = DocketLines.Sum(x => x.Print_Inc * (decimal)x.Quantity);
             Gp = DocketLines.Sum(x => x.Gp * (decimal)x.Quantity);

@@ -67,12 +67,12 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Closed", OleDbType.Boolean).Value = Closed ? -1 : 0;
             // Subtotal, Discount and Rounding keep four decimals. Only the two totals are first
             // rounded to cents.
-            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, CultureInfo.CurrentCulture);
             // For example, 19.9951 is rounded to 20.00 and sent as "20.0000".
-            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, CultureInfo.CurrentCulture);
            
             command.Prepare();
         }

@@ -57,15 +57,15 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Customer_Id", OleDbType.Integer).Value = Customer_Id;
             command.Parameters.Add("@Package_Id", OleDbType.Double).Value = Package_Id;
             command.Parameters.Add("@Sales_Tax", OleDbType.VarWChar, 3).Value = Sales_Tax ?? "";
-            // Money goes in as an invariant-culture string with four decimals, so a comma decimal
-            // separator in the local culture can't reach the Currency column.
-            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            // Money goes in as a current-culture string with four decimals, the culture the
+            // provider reads Currency text in, so a comma decimal separator is read as one.
+            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Quantity", OleDbType.Double).Value = Quantity;
 
             // Prepare comes last because it needs both the final command text and every parameter
@@ -91,6 +91,7 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             Cost_Inc = LaybyLines.Sum(x => x.Cost_Inc * (decimal)x.Quantity);
             Sell_Ex = LaybyLines.Sum(x => x.Sell_Ex * (decimal)x.Quantity);
             Sell_Inc = LaybyLines.Sum(x => x.Sell_Inc * (decimal)x.Quantity);
+            Rrp = LaybyLines.Sum(x => x.Rrp * (decimal)x.Quantity);
             Print_Ex = LaybyLines.Sum(x => x.Print_Ex * (decimal)x.Quantity);
             Print_Inc = LaybyLines.Sum(x => x.Print_Inc * (decimal)x.Quantity);
             Gp = LaybyLines.Sum(x => x.Gp * (decimal)x.Quantity);

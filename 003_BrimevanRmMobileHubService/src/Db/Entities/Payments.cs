@@ -30,7 +30,7 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Docket_Date", OleDbType.Date).Value = Docket_Date;
             // Null strings are sent as empty text, so NULL never reaches these columns.
             command.Parameters.Add("@PaymentType", OleDbType.VarWChar, 15).Value = PaymentType ?? "";
-            command.Parameters.Add("@Amount", OleDbType.Currency).Value = Amount.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Amount", OleDbType.Currency).Value = Amount.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Drawer", OleDbType.VarWChar, 15).Value = Drawer ?? "";
             // Eft_Method is a byte, which matches the unsigned tiny int column type.
             command.Parameters.Add("@Eft_Method", OleDbType.UnsignedTinyInt).Value = Eft_Method;

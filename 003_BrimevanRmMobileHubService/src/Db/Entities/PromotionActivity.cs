@@ -46,12 +46,12 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@TypeLine_Id", OleDbType.Integer).Value = TypeLine_Id;
             command.Parameters.Add("@Activity_Date", OleDbType.Date).Value = Activity_Date;
             command.Parameters.Add("@Movement", OleDbType.Double).Value = Movement;
-            // Currency values go in as four-decimal invariant strings so the result doesn't depend
-            // on the machine's culture.
-            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Inc_Gp", OleDbType.Currency).Value = Sell_Inc_Gp.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp_Gp", OleDbType.Currency).Value = Rrp_Gp.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            // Currency values go in as four-decimal current-culture strings, the culture the
+            // provider reads them back in.
+            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Inc_Gp", OleDbType.Currency).Value = Sell_Inc_Gp.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp_Gp", OleDbType.Currency).Value = Rrp_Gp.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Price_Type", OleDbType.Integer).Value = Price_Type;
 
             command.Prepare();

@@ -52,13 +52,13 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Original_Id", OleDbType.Integer).Value = Original_Id;
             command.Parameters.Add("@Custom", OleDbType.VarWChar, 20).Value = Custom ?? "";
             command.Parameters.Add("@Comments", OleDbType.VarWChar, 255).Value = Comments ?? "";
-            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Subtotal", OleDbType.Currency).Value = Subtotal.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Discount", OleDbType.Currency).Value = Discount.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rounding", OleDbType.Currency).Value = Rounding.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             // Only the two totals are rounded to cents first, while subtotal, discount and
             // rounding keep four decimals.
-            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Total_Ex", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Ex).ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Total_Inc", OleDbType.Currency).Value = CleanCurrencyPrecision(Total_Inc).ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Status", OleDbType.Integer).Value = Status;
             // The Boolean column takes -1 for true, as Access-style yes/no fields do.
             command.Parameters.Add("@Exported", OleDbType.Boolean).Value = Exported ? -1 : 0;

@@ -61,14 +61,14 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             command.Parameters.Add("@Line_Id", OleDbType.Integer).Value = Line_Id;
             command.Parameters.Add("@SalesOrder_Id", OleDbType.Integer).Value = SalesOrder_Id;
             command.Parameters.Add("@Stock_Id", OleDbType.Double).Value = Stock_Id;
-            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Cost_Ex", OleDbType.Currency).Value = Cost_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Cost_Inc", OleDbType.Currency).Value = Cost_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Sales_Tax", OleDbType.VarWChar, 3).Value = Sales_Tax ?? "";
-            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
-            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.InvariantCulture);
+            command.Parameters.Add("@Sell_Ex", OleDbType.Currency).Value = Sell_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Sell_Inc", OleDbType.Currency).Value = Sell_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Rrp", OleDbType.Currency).Value = Rrp.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Ex", OleDbType.Currency).Value = Print_Ex.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
+            command.Parameters.Add("@Print_Inc", OleDbType.Currency).Value = Print_Inc.ToString(PriceFormat, System.Globalization.CultureInfo.CurrentCulture);
             command.Parameters.Add("@Quantity", OleDbType.Double).Value = Quantity;
             command.Parameters.Add("@ParentLine_Id", OleDbType.Integer).Value = ParentLine_Id;
             // Access-style Boolean: -1 means true and 0 means false.
