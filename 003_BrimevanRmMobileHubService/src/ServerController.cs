@@ -1180,7 +1180,7 @@ public class ServerController : ControllerBase
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType, etag);
+            return File(bytes, contentType);
         }
         catch (Exception ex)
         {
@@ -1209,7 +1209,7 @@ public class ServerController : ControllerBase
                 return NotFound();
             
             Response.Headers["Cache-Control"] = "public, max-age=3600";
-            return File(bytes, contentType, etag);
+            return File(bytes, contentType);
         }
         catch (Exception ex)
         {

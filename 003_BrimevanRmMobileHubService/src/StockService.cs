@@ -52,16 +52,19 @@ namespace Brimevan.Rm.MobileHub.Service
         /// </summary>
         public bool IsRateLimited(string deviceId)
         {
-            if (_lastRequestByDevice.TryGetValue(deviceId, out var lastRequest))
+            lock (_lastRequestByDevice)
             {
-                if ((DateTime.UtcNow - lastRequest).TotalMilliseconds < MinRequestIntervalMs)
+                if (_lastRequestByDevice.TryGetValue(deviceId, out var lastRequest))
                 {
-                    return true;
+                    if ((DateTime.UtcNow - lastRequest).TotalMilliseconds < MinRequestIntervalMs)
+                    {
+                        return true;
+                    }
                 }
+                // The time is recorded only when the request passes, which starts a new 500 ms window.
+                _lastRequestByDevice[deviceId] = DateTime.UtcNow;
+                return false;
             }
-            // The time is recorded only when the request passes, which starts a new 500 ms window.
-            _lastRequestByDevice[deviceId] = DateTime.UtcNow;
-            return false;
         }
 
         #endregion
@@ -715,6 +718,7 @@ namespace Brimevan.Rm.MobileHub.Service
                 {
                     response.Success = false;
                     response.Message = "Backup file not found";
+                    ActivityMonitor.TaskFailed(taskId, response.Message);
                     return response;
                 }
 
@@ -728,6 +732,7 @@ namespace Brimevan.Rm.MobileHub.Service
                 {
                     response.Success = false;
                     response.Message = "Backup file is invalid";
+                    ActivityMonitor.TaskFailed(taskId, response.Message);
                     return response;
                 }
 
