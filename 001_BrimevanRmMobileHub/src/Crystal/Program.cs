@@ -6,7 +6,6 @@ using System.Text.Json;
 using Brimevan.Rm.MobileHub.Service;
 using Brimevan.Rm.MobileHub.Service.Crystal;
 using Brimevan.Rm.MobileHub.Service.Helpers;
-using CCE = Brimevan.Rm.MobileHub.Service.CrystalPrinterException;
 
 namespace Brimevan.Rm.MobileHub.Crystal;
 
@@ -210,7 +209,7 @@ internal static class Program
             result.Kind = failed.Kind;
             result.Error = failed.Message;
         }
-        catch (CCE failed)
+        catch (CrystalPrinterException failed)
         {
             result.Kind = CrystalErrorKind.Printer;
             result.Error = failed.Message;
@@ -506,7 +505,7 @@ internal static class Program
             case "crash":
                 // Copies from a near-null address so the process dies with an access violation,
                 // the way a real crash would.
-                MoveMemory((nint)16, (nint)32, 16);
+                MoveMemory(16, 32, 16);
                 break;
             case "hang":
                 Thread.Sleep(Timeout.Infinite);

@@ -18,10 +18,10 @@ namespace Brimevan.Rm.MobileHub.Service
             {
                 database = report.Database;
                 tables = database.Tables;
-                int l = tables.Count;
+                int count = tables.Count;
                 // The collection is indexed from 1, so the loop runs 1..Count inclusive; starting
                 // at 0 would fail on the first item.
-                for (int i = 1; i <= l; i++)
+                for (int i = 1; i <= count; i++)
                 {
                     dynamic table = tables.Item(i);
                     try
@@ -45,10 +45,10 @@ namespace Brimevan.Rm.MobileHub.Service
             }
         }
 
-        /// <summary>Подотчёт для отложенного выполнения</summary>
-        /// <param name="Name">Имя подотчёта</param>
-        /// <param name="Left">Левая позиция для печати</param>
-        /// <param name="Linked">Привязан</param>
+        /// <summary>A subreport shown on demand</summary>
+        /// <param name="Name">The subreport's name</param>
+        /// <param name="Left">Its left position when printed</param>
+        /// <param name="Linked">Whether it is linked</param>
         public sealed record OnDemandSubreport(string Name, int Left, bool Linked);
     }
 }

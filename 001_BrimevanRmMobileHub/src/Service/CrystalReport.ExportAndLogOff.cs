@@ -16,7 +16,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
         try
         {
             options.ApplicationFileName = "RetailManager";
-            options.DestinationType = 1;
+            options.DestinationType = ExportToDisk;
             options.FormatType = ExportAsPdf;
             options.PDFExportAllPages = true;
             options.DiskFileName = path;

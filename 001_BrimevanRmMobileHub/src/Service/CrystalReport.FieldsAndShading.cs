@@ -24,8 +24,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
         // returns after it, and does nothing if no field matches.
         foreach (dynamic obj in ObjectsOf(_report))
         {
-            int kind = (int)obj.Kind;
-            if (kind != 1) continue;
+            if ((int)obj.Kind != FieldObject) continue;
 
             if (!string.Equals(((string)obj.Name).Trim(), fieldName.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
 
@@ -59,11 +58,11 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
         {
             int kind = obj.Kind;
             // Objects of kind 4 get a white fill; other kinds keep their colour.
-            if (kind == 4)
+            if (kind == BoxObject)
             {
                 obj.FillColor = White;
             }
-            else if (kind == 5)         // subreport
+            else if (kind == SubreportObject)
             {
                 // Subreports are always opened from _report, not from the report being walked, and
                 // are processed recursively.

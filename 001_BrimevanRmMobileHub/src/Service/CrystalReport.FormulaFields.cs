@@ -115,7 +115,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     dynamic? objs = null;
     try
     {
-      sections = ((dynamic)_report).Sections;
+      sections = _report.Sections;
       s = sections.Item(section);
       objs = s.ReportObjects;
       var n = (int)objs.Count;
@@ -124,13 +124,13 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
         dynamic? o = objs.Item(i);
         try
         {
-          if ((int)o.Kind != 1) // crFieldObject
+          if ((int)o.Kind != FieldObject)
             continue;
 
           dynamic? f = o.Field;
           try
           {
-            if ((int)f.Kind != 2) // crFormulaField
+            if ((int)f.Kind != FormulaField)
               continue;
             // Unlike FindFormula, this comparison does not trim the names.
             if (
@@ -166,5 +166,5 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
   /// <summary>
   /// Set the paper orientation: landscape (2) or portrait (1).
   /// </summary>
-  public void SetLandscape(bool landscape) => ((dynamic)_report).PaperOrientation = landscape ? 2 : 1;
+  public void SetLandscape(bool landscape) => _report.PaperOrientation = landscape ? 2 : 1;
 }

@@ -22,7 +22,6 @@ public sealed partial class CrystalReport : ICrystalReport, System.IDisposable
             sectionItem = sections.Item(section);
             reportObjects = sectionItem.ReportObjects;
 
-            // group
             for (int count = (int)reportObjects.Count, r = 1; r <= count; r++)
             {
                 dynamic obj = reportObjects.Item(r);
@@ -33,7 +32,7 @@ public sealed partial class CrystalReport : ICrystalReport, System.IDisposable
                 {
                     // Only objects whose Kind is 1 carry a Field to group on; all others are
                     // skipped.
-                    if ((int)obj.Kind != 1)
+                    if ((int)obj.Kind != FieldObject)
                     {
                         continue;
                     }
@@ -41,17 +40,17 @@ public sealed partial class CrystalReport : ICrystalReport, System.IDisposable
                     fieldDefinition = obj.Field;
                     int kind = fieldDefinition.Kind;
                     var matched = false;
-                    if (kind == 1)
+                    if (kind == DatabaseField)
                     {
-                        string formulaTable = fieldDefinition.TableAliasName;
-                        string tab = fieldDefinition.DatabaseFieldName;
+                        string tableAlias = fieldDefinition.TableAliasName;
+                        string columnName = fieldDefinition.DatabaseFieldName;
 
                         // Both table and column must match, ignoring case and surrounding spaces,
                         // so " Orders " matches "orders".
-                        matched = string.Equals(formulaTable.Trim(), table.Trim(), System.StringComparison.OrdinalIgnoreCase)
-                                  && string.Equals(tab.Trim(), fieldName.Trim(), System.StringComparison.OrdinalIgnoreCase);
+                        matched = string.Equals(tableAlias.Trim(), table.Trim(), System.StringComparison.OrdinalIgnoreCase)
+                                  && string.Equals(columnName.Trim(), fieldName.Trim(), System.StringComparison.OrdinalIgnoreCase);
                     }
-                    else if (kind == 2)
+                    else if (kind == FormulaField)
                     {
                         string formulaName = fieldDefinition.FormulaFieldName;
                         // Formula fields match on name alone; the table argument is ignored here.

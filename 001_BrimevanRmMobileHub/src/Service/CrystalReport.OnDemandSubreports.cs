@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Brimevan.Rm.MobileHub.Service;
@@ -12,8 +11,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
 
         foreach (dynamic rdo in ObjectsOf(_report))
         {
-            // ReportObjectKind.Subreport = 5
-            if ((int)rdo.Kind != 5) continue;
+            if ((int)rdo.Kind != SubreportObject) continue;
 
             var subName = (string)rdo.SubreportName;
             if (!subName.Contains(subreportNamePart, StringComparison.OrdinalIgnoreCase)) continue;
@@ -92,9 +90,9 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
 
     private IEnumerable<dynamic> OnDemandObjects()
     {
-        foreach (dynamic rdo in (IEnumerable)ObjectsOf(_report))
+        foreach (dynamic rdo in ObjectsOf(_report))
         {
-            if ((int)rdo.Kind != 5) continue;                       // only subreports
+            if ((int)rdo.Kind != SubreportObject) continue;
             if ((bool)rdo.EnableOnDemand) yield return rdo;
         }
     }

@@ -4,8 +4,6 @@ namespace Brimevan.Rm.MobileHub.Service
 {
     public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
-        private const int TextObjectKind = 2;
-
         public int SectionBackColor(string section)
         {
             // Both handles start null so the finally block can release whichever were obtained; if
@@ -74,7 +72,7 @@ namespace Brimevan.Rm.MobileHub.Service
             {
                 // Both names are trimmed and compared ignoring case, so " Title " matches "title";
                 // only the first matching text element is changed.
-                if ((int)obj.Kind == TextObjectKind &&
+                if ((int)obj.Kind == TextObject &&
                     string.Equals(((string)obj.Name).Trim(), objectName.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     obj.SetText(text);

@@ -10,29 +10,29 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     /// </summary>
     public bool SetSortField(string fieldName, bool ascending, int level, string? failMessage = null)
     {
-        foreach (dynamic field in ObjectsOf(_report))
+        foreach (dynamic obj in ObjectsOf(_report))
         {
-            if ((int)(field.Kind) != 1)
+            if ((int)(obj.Kind) != FieldObject)
                 continue;
-            var f = field.Field;
+            var f = obj.Field;
             dynamic? sortFields = null;
-            dynamic? frame = null;
+            dynamic? sortField = null;
             try
             {
                 if (!string.Equals(((string)(f.Name)).Trim(), fieldName.Trim(), StringComparison.OrdinalIgnoreCase))
                     continue;
-                sortFields = ((dynamic)_report).RecordSortFields;
+                sortFields = _report.RecordSortFields;
                 // Item is one-based, so level 0 maps to the first sort field.
-                frame = sortFields.Item(level + 1);
-                frame.Field = f;
-                frame.SortDirection = ascending ? 0 : 1;
+                sortField = sortFields.Item(level + 1);
+                sortField.Field = f;
+                sortField.SortDirection = ascending ? AscendingOrder : DescendingOrder;
                 return true;
             }
             finally
             {
                 // The finally runs on the continue path too, so f is released even for fields
                 // whose names do not match.
-                Release(frame);
+                Release(sortField);
                 Release(sortFields);
                 Release(f);
             }

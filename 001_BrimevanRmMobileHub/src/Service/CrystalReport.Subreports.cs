@@ -21,7 +21,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
             sub.DisplayProgressDialog = false;
             options = sub.ExportOptions;
             options.ApplicationFileName = "RetailManager";
-            options.DestinationType = 1; // Disk file.
+            options.DestinationType = ExportToDisk;
             options.FormatType = ExportAsPdf; // Format PDF.
             options.PDFExportAllPages = true;
             options.DiskFileName = path;
@@ -40,7 +40,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
         foreach (dynamic sub in ObjectsOf(_report))
         {
-            if ((int)sub.Kind == 5) // Subreport object.
+            if ((int)sub.Kind == SubreportObject)
             {
                 string subreportName = sub.SubreportName;
                 // The match ignores case and surrounding spaces, but the untrimmed stored name is
@@ -56,7 +56,7 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
         foreach (dynamic sub in ObjectsOf(_report))
         {
-            if ((int)sub.Kind == 5) // Subreport object.
+            if ((int)sub.Kind == SubreportObject)
             {
                 dynamic subreport = _report.OpenSubreport(sub.SubreportName);
                 // Each subreport is released when the caller moves to the next item or stops

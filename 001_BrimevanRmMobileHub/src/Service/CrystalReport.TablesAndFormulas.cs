@@ -73,19 +73,19 @@ public sealed partial class CrystalReport : ICrystalReport, IDisposable
     {
         switch (valueType)
         {
-            case 9:
+            case BooleanValue:
                 return ToBoolean(value) ? "Yes" : "No";
-            case 10:
+            case DateValue:
                 DateTime date = ToDate(value);
                 return $"Date({date.Year},{date.Month},{date.Day})";
-            case 16:
+            case DateTimeValue:
                 DateTime dateTime = ToDate(value);
                 return $"DateTime({dateTime.Year},{dateTime.Month},{dateTime.Day},{dateTime.Hour},{dateTime.Minute},{dateTime.Second})";
-            case 7:
-            case 8:
+            case NumberValue:
+            case CurrencyValue:
                 return Fraction(ToDecimal(value));
-            case 12:
-            case 14:
+            case StringValue:
+            case MemoValue:
                 // Text values are wrapped in double quotes; the string is sanitised earlier in
                 // SetFormula.
                 return "\"" + Convert.ToString(value, CultureInfo.InvariantCulture) + "\"";

@@ -10,18 +10,18 @@ namespace Brimevan.Rm.MobileHub.Service
         /// </summary>
         private void ReplaceText(dynamic report, string find, string replacement)
         {
-            foreach (dynamic h in (System.Collections.IEnumerable)ObjectsOf(report))
+            foreach (dynamic obj in ObjectsOf(report))
             {
-                if ((int)h.Kind == 2) // ReportObjectKind.TextObject
+                if ((int)obj.Kind == TextObject)
                 {
-                    var text = (string)h.Text;
+                    var text = (string)obj.Text;
                     // Ordinal match skips the SetText call on boxes that lack the search text.
                     if (text.Contains(find, StringComparison.Ordinal))
-                        h.SetText(text.Replace(find, replacement, StringComparison.Ordinal));
+                        obj.SetText(text.Replace(find, replacement, StringComparison.Ordinal));
                 }
-                else if ((int)h.Kind == 5) // ReportObjectKind.SubreportObject
+                else if ((int)obj.Kind == SubreportObject)
                 {
-                    dynamic sub = _report.OpenSubreport(h.SubreportName);
+                    dynamic sub = _report.OpenSubreport(obj.SubreportName);
                     try { ReplaceText(sub, find, replacement); }
                     finally { Release(sub); }
                 }
@@ -37,26 +37,25 @@ namespace Brimevan.Rm.MobileHub.Service
 
             try
             {
-                foreach (var obj in ObjectsOf(sub))
+                foreach (dynamic obj in ObjectsOf(sub))
                 {
-                    dynamic o = obj;
                     dynamic? field = null;
-                    dynamic? sortLevel = null;
-                    dynamic? target = null;
+                    dynamic? sortFields = null;
+                    dynamic? sortField = null;
 
                     try
                     {
-                        if (!string.Equals(((string)o.Name).Trim(), objectName.Trim(), StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(((string)obj.Name).Trim(), objectName.Trim(), StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        field = o.Field;
-                        sortLevel = sub.RecordSortFields;
+                        field = obj.Field;
+                        sortFields = sub.RecordSortFields;
                         // The caller's level is zero-based while the sort-field collection is
                         // indexed from one, so level 0 maps to Item(1).
-                        target = sortLevel.Item(level + 1);
-                        target.Field = field;
+                        sortField = sortFields.Item(level + 1);
+                        sortField.Field = field;
                         // 0 sets ascending and 1 descending.
-                        target.SortDirection = ascending ? 0 : 1;
+                        sortField.SortDirection = ascending ? AscendingOrder : DescendingOrder;
 
                         // Stops at the first object whose trimmed name matches, ignoring case; the
                         // finally still releases the sort objects.
@@ -64,8 +63,8 @@ namespace Brimevan.Rm.MobileHub.Service
                     }
                     finally
                     {
-                        Release(target);
-                        Release(sortLevel);
+                        Release(sortField);
+                        Release(sortFields);
                         Release(field);
                     }
                 }

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Brimevan.Rm.MobileHub.Service.Helpers;
-using CCE = Brimevan.Rm.MobileHub.Service.CrystalPrinterException;
 
 namespace Brimevan.Rm.MobileHub.Service.Crystal;
 
