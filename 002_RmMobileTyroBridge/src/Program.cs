@@ -136,8 +136,7 @@ namespace RmMobile.TyroBridge
 
         public static Dictionary<string, object> Failed(string code, string message)
         {
-            Dictionary<string, object> item = Event("failed", "code", code, "message", message);
-            Write(item);
+            Write(Event("failed", "code", code, "message", message));
             return null;
         }
 
@@ -429,7 +428,7 @@ namespace RmMobile.TyroBridge
                 if (owner == pid && NativeMethods.IsWindowVisible(hwnd) && !_broughtToFront.Contains(hwnd)) {
                     _broughtToFront.Add(hwnd);
                     if (_request.TopMost)
-                        NativeMethods.SetWindowPos(hwnd, NativeMethods.HwndTopMost, 0, 0, 0, 0, 1 | 2 | 0x40);
+                        NativeMethods.SetWindowPos(hwnd, NativeMethods.HwndTopMost, 0, 0, 0, 0, NativeMethods.SwpNoSize | NativeMethods.SwpNoMove | NativeMethods.SwpShowWindow);
                     NativeMethods.SetForegroundWindow(hwnd);
                 }
                 return true;
