@@ -82,7 +82,7 @@ public static class Program
     {
         try
         {
-            // بدل FindWindow، بنستخدم اسم البروسيس
+            // The running instance is found by its process name rather than by FindWindow.
             var current = System.Diagnostics.Process.GetCurrentProcess();
             var processes = System.Diagnostics.Process.GetProcessesByName(current.ProcessName);
 
@@ -92,10 +92,10 @@ public static class Program
                 if (proc.Id == current.Id)
                     continue;
 
-                // ممكن البروسيس لسه بيحمل الـ UI
+                // The process may still be loading its window.
                 if (proc.MainWindowHandle == IntPtr.Zero)
                 {
-                    // استنى شوية يجهز
+                    // Wait a little for it to be ready.
                     proc.WaitForInputIdle(2000);
                 }
 

@@ -78,7 +78,7 @@ public class ServerController : ControllerBase
 
             var config = AppConfig.Instance;
 
-            // STEP 1: Find a pending (unpaired) device with this pairing code
+            // Find a pending (unpaired) device with this pairing code
             var pairedDevice = config.PairedDevices.FirstOrDefault(d => 
                 d.PairingCode == request.PairingCode && !d.LastConnected.HasValue);
 
@@ -97,7 +97,7 @@ public class ServerController : ControllerBase
                     });
                 }
                 
-                // STEP 3: Pair confirmed - update device with provided name and activate it
+                // Pair confirmed - update device with provided name and activate it
                 pairedDevice.DeviceName = request.DeviceName;
                 pairedDevice.DeviceType = request.DeviceType ?? "Mobile";
                 pairedDevice.LastConnected = DateTime.Now;
@@ -109,7 +109,7 @@ public class ServerController : ControllerBase
                 
                 config.Save();
 
-                // STEP 4: Success - return API key to device
+                // Success - return API key to device
                 Logger.Log($"Device paired successfully: {pairedDevice.DeviceName} (ID: {pairedDevice.Id})");
                 ActivityMonitor.TaskCompleted(taskId, $"Paired: {pairedDevice.DeviceName}");
                 AuthRateLimiter.RecordSuccess("pair", clientIp);
@@ -125,7 +125,7 @@ public class ServerController : ControllerBase
                 });
             }
 
-            // STEP 5: No matching pending device found
+            // No matching pending device found
             Logger.LogWarning($"Pairing failed: Invalid or expired pairing code: {request.PairingCode}");
             ActivityMonitor.TaskFailed(taskId, "Invalid pairing code");
             AuthRateLimiter.RecordFailure("pair", clientIp);
@@ -203,7 +203,7 @@ public class ServerController : ControllerBase
         return Ok(new
         {
             ServerName = Environment.MachineName,
-            Version = "1.0.0",
+            Version = Constants.AppConstants.Version,
             ServerTime = DateTime.UtcNow,
             PairedDevicesCount = AppConfig.Instance.PairedDevices.Count(d => d.IsEnabled)
         });
@@ -233,10 +233,7 @@ public class ServerController : ControllerBase
             ActivityMonitor.TaskProgress(taskId, 10, "Validating request");
 
             // Run work on a background thread
-            var workTask = Task.Run(async () => await ProcessDataAsync(taskId, request));
-
-            // Return response
-            var result = await workTask; 
+            var result = await Task.Run(async () => await ProcessDataAsync(taskId, request));
 
             // Update device last connected time
             device!.LastConnected = DateTime.Now;
@@ -289,16 +286,16 @@ public class ServerController : ControllerBase
 
     private async Task<ApiResponse> ProcessDataAsync(string taskId, ApiRequest request)
     {
-        var random = Random.Shared.Next(1000, 5000);
+        var totalDelayMs = Random.Shared.Next(1000, 5000);
 
         // Simulate progress at different stages
         for (int progress = 20; progress <= 80; progress += 20)
         {
-            await Task.Delay(random / 5);
+            await Task.Delay(totalDelayMs / 5);
             ActivityMonitor.TaskProgress(taskId, progress, $"Processing step {progress / 20}");
         }
 
-        await Task.Delay(random / 5);
+        await Task.Delay(totalDelayMs / 5);
 
         return new ApiResponse
         {
@@ -677,7 +674,7 @@ public class ServerController : ControllerBase
             success = true,
             service = "Brimevan.Rm.MobileHub",
             serverName = Environment.MachineName,
-            version = "1.0.0",
+            version = Constants.AppConstants.Version,
             port = config.Port,
             timestamp = DateTime.UtcNow
         });

@@ -156,13 +156,13 @@ namespace Brimevan.Rm.MobileHub.Service
 
 
                 // Global sys_info
-                var (s1, s2, c1, c2, c3) = StockDbHelper.GetGlobalSysInfoAsync(shopfrontId, linkedToken);
+                var (stock1, stock2, customer1, customer2, customer3) = StockDbHelper.GetGlobalSysInfoAsync(shopfrontId, linkedToken);
 
-                response.Stock1 = s1;
-                response.Stock2 = s2;
-                response.Customer1 = c1;
-                response.Customer2 = c2;
-                response.Customer3 = c3;
+                response.Stock1 = stock1;
+                response.Stock2 = stock2;
+                response.Customer1 = customer1;
+                response.Customer2 = customer2;
+                response.Customer3 = customer3;
 
                 // Add URLs to items
                 foreach (var item in items)
@@ -642,12 +642,12 @@ namespace Brimevan.Rm.MobileHub.Service
                 }
 
                 var shopfrontName = SanitizeFileName(shopfront.Name);
-                var token = $"_backup_{Regex.Escape(shopfrontName)}_\\d+\\.json$";
+                var namePattern = $"_backup_{Regex.Escape(shopfrontName)}_\\d+\\.json$";
                 // The shopfront filter is a case-insensitive match on the end of the file name, so
                 // "Main" does not take "Main_2"'s files. The newest files come first.
                 var items = Directory.EnumerateFiles(backupDir, "*.json", SearchOption.TopDirectoryOnly)
                     .Select(path => new FileInfo(path))
-                    .Where(info => Regex.IsMatch(info.Name, token, RegexOptions.IgnoreCase))
+                    .Where(info => Regex.IsMatch(info.Name, namePattern, RegexOptions.IgnoreCase))
                     .OrderByDescending(info => info.LastWriteTimeUtc)
                     .Select(info => new StocktakeBackupListItem
                     {

@@ -218,15 +218,15 @@ namespace Brimevan.Rm.MobileHub.Service
             // Keys must match the lowercased type. An unrecognised type counts as 0.
             return transactionType switch
             {
-                "purchase" => data.Purchases?.Count ?? 0,
-                "credit" => data.Credit?.Count ?? 0,
-                "invoice" => data.Invoices?.Count ?? 0,
-                "ivpay" => data.IvPay?.Count ?? 0,
-                "layby" => data.Laybys?.Count ?? 0,
-                "lbpay" => data.LbPay?.Count ?? 0,
-                "cso" => data.Cso?.Count ?? 0,
-                "soquote" => data.SoQuote?.Count ?? 0,
-                "sopay" => data.SoPay?.Count ?? 0,
+                TransactionTypes.Purchase => data.Purchases?.Count ?? 0,
+                TransactionTypes.Credit => data.Credit?.Count ?? 0,
+                TransactionTypes.Invoice => data.Invoices?.Count ?? 0,
+                TransactionTypes.InvoicePayment => data.IvPay?.Count ?? 0,
+                TransactionTypes.Layby => data.Laybys?.Count ?? 0,
+                TransactionTypes.LaybyPayment => data.LbPay?.Count ?? 0,
+                TransactionTypes.SpecialOrder => data.Cso?.Count ?? 0,
+                TransactionTypes.SalesOrderQuote => data.SoQuote?.Count ?? 0,
+                TransactionTypes.SalesOrderPayment => data.SoPay?.Count ?? 0,
                 _ => 0
             };
         }

@@ -40,8 +40,8 @@ public static class WebHostRunner
                 options.Filters.Add(new ApiTimingFilter());
                 options.Filters.Add(new CloseFormsFilter());
                 options.Filters.Add(new LicenseEnforcementFilter());
-                options.InputFormatters.Add(new JsonInputFormatter());
-                options.OutputFormatters.Add(new JsonOutputFormatter());
+                options.InputFormatters.Add(new SystemTextJsonInputFormatter());
+                options.OutputFormatters.Add(new SystemTextJsonOutputFormatter());
             }).SetCompatibilityVersion(CompatibilityVersion.Version_2_1))
             .Configure(app => app.UseMvc())
             .Build();
@@ -69,9 +69,9 @@ public static class WebHostRunner
         host.Dispose();
     }
 
-    private sealed class JsonInputFormatter : InputFormatter
+    private sealed class SystemTextJsonInputFormatter : InputFormatter
     {
-        public JsonInputFormatter()
+        public SystemTextJsonInputFormatter()
         {
             SupportedMediaTypes.Add("application/json");
             SupportedMediaTypes.Add("text/json");
@@ -93,9 +93,9 @@ public static class WebHostRunner
         }
     }
 
-    private sealed class JsonOutputFormatter : OutputFormatter
+    private sealed class SystemTextJsonOutputFormatter : OutputFormatter
     {
-        public JsonOutputFormatter()
+        public SystemTextJsonOutputFormatter()
         {
             SupportedMediaTypes.Add("application/json");
             SupportedMediaTypes.Add("text/json");

@@ -763,19 +763,19 @@ public static class WriteTransactionDbHelper
         var taxCode = taxCodes?.FirstOrDefault(t => t.Code.Equals(line.Sales_Tax, StringComparison.OrdinalIgnoreCase));
         // A missing tax code counts the same as a non-zero Tax_Type, and cost inc is then taken
         // for the margin.
-        var isExtax = taxCode == null || taxCode.Tax_Type != 0;
+        var useCostInc = taxCode == null || taxCode.Tax_Type != 0;
 
-        decimal priceInc = line.Rrp;
+        decimal rrpEx = line.Rrp;
         // Only a matching code with a percentage above 0 replaces the RRP with the GetPriceEx
         // result. Otherwise the RRP is used unchanged.
         if (taxCode != null && taxCode.Percentage > 0)
         {
-            priceInc = taxCode.GetPriceEx(line.Rrp);
+            rrpEx = taxCode.GetPriceEx(line.Rrp);
         }
 
-        decimal rrpGp = isExtax
-            ? priceInc - line.Cost_Inc
-            : priceInc - line.Cost_Ex;
+        decimal rrpGp = useCostInc
+            ? rrpEx - line.Cost_Inc
+            : rrpEx - line.Cost_Ex;
 
         var promotionActivity = new PromotionActivity
         {
@@ -1036,17 +1036,17 @@ public static class WriteTransactionDbHelper
     private static void SaveSalesOrderPromotionActivity(SalesOrderLine line, int soId, string transactionType, DateTime transactionDate, PromotionItemInfo promoInfo, List<TaxCode>? taxCodes, OleDbCommand command)
     {
         var taxCode = taxCodes?.FirstOrDefault(t => t.Code.Equals(line.Sales_Tax, StringComparison.OrdinalIgnoreCase));
-        var isExtax = taxCode == null || taxCode.Tax_Type != 0;
+        var useCostInc = taxCode == null || taxCode.Tax_Type != 0;
 
-        decimal priceInc = line.Rrp;
+        decimal rrpEx = line.Rrp;
         if (taxCode != null && taxCode.Percentage > 0)
         {
-            priceInc = taxCode.GetPriceEx(line.Rrp);
+            rrpEx = taxCode.GetPriceEx(line.Rrp);
         }
 
-        decimal rrpGp = isExtax
-            ? priceInc - line.Cost_Inc
-            : priceInc - line.Cost_Ex;
+        decimal rrpGp = useCostInc
+            ? rrpEx - line.Cost_Inc
+            : rrpEx - line.Cost_Ex;
 
         var promotionActivity = new PromotionActivity
         {
@@ -1326,7 +1326,7 @@ public static class WriteTransactionDbHelper
     private static void SaveLaybyPromotionActivity(LaybyLine line, int laybyId, DateTime transactionDate, PromotionItemInfo promoInfo, List<TaxCode>? taxCodes, OleDbCommand command)
     {
         var taxCode = taxCodes?.FirstOrDefault(t => t.Code.Equals(line.Sales_Tax, StringComparison.OrdinalIgnoreCase));
-        var isExtax = taxCode == null || taxCode.Tax_Type != 0;
+        var useCostInc = taxCode == null || taxCode.Tax_Type != 0;
 
         decimal rrp;
         // The RRP is scaled to ex-tax using the ratio of the line's printed prices. Example:
@@ -1342,8 +1342,8 @@ public static class WriteTransactionDbHelper
             rrp = line.Rrp;
         }
 
-        decimal costInc = isExtax ? line.Cost_Inc : line.Cost_Ex;
-        decimal rrpGp = rrp - costInc;
+        decimal adjustedCost = useCostInc ? line.Cost_Inc : line.Cost_Ex;
+        decimal rrpGp = rrp - adjustedCost;
 
         var promotionActivity = new PromotionActivity
         {

@@ -111,10 +111,10 @@ public class ApiTimingFilter : IAsyncActionFilter
             errorMessage = ex.Message;
 
             // Record in endpoint metrics
-            EndpointMetrics.RecordRequest(endpointKey, stopwatch.Elapsed, 500, true);
+            EndpointMetrics.RecordRequest(endpointKey, stopwatch.Elapsed, global::Microsoft.AspNetCore.Http.StatusCodes.Status500InternalServerError, true);
 
             Logger.LogError(ex, $"Exception in {endpointName}");
-            Logger.LogApiTiming(httpMethod, path, stopwatch.Elapsed, 500, errorMessage);
+            Logger.LogApiTiming(httpMethod, path, stopwatch.Elapsed, global::Microsoft.AspNetCore.Http.StatusCodes.Status500InternalServerError, errorMessage);
 
             // Rethrown so the framework's own exception handling still sees it.
             throw;

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using Brimevan.Rm.MobileHub.Service.Helpers;
 using Microsoft.Win32;
-using WinFormsColor = System.Drawing.Color;
 
 namespace Brimevan.Rm.MobileHub.Service.Forms;
 
@@ -107,8 +106,7 @@ public class SettingsForm : Form
 
     private void btnTestPort_Click(object sender, EventArgs e)
     {
-        var port = (int)numPort.Value;
-        TestPort(port);
+        TestPort((int)numPort.Value);
     }
 
     /// <summary>
@@ -124,19 +122,19 @@ public class SettingsForm : Form
             listener.Stop();
 
             lblPortStatus.Text = $"✓ Port {port} is available";
-            lblPortStatus.ForeColor = WinFormsColor.Green;
+            lblPortStatus.ForeColor = Color.Green;
             Logger.Log($"Port test: {port} is available");
         }
         catch (SocketException)
         {
             lblPortStatus.Text = $"✗ Port {port} is in use";
-            lblPortStatus.ForeColor = WinFormsColor.Red;
+            lblPortStatus.ForeColor = Color.Red;
             Logger.LogWarning($"Port test: {port} is in use");
         }
         catch (Exception ex)
         {
             lblPortStatus.Text = $"✗ Error testing port: {ex.Message}";
-            lblPortStatus.ForeColor = WinFormsColor.Red;
+            lblPortStatus.ForeColor = Color.Red;
             Logger.LogError($"Port test error: {ex.Message}");
         }
     }

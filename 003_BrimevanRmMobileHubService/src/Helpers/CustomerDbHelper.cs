@@ -1374,8 +1374,8 @@ public static class CustomerDbHelper
         // If already a double or decimal, convert directly
         if (value is double d) return d;
         if (value is decimal m) return (double)m;
-        if (value is int i) return (double)i;
-        if (value is float f) return (double)f;
+        if (value is int i) return i;
+        if (value is float f) return f;
 
         // Try to parse as string if it's text
         if (value is string s)

@@ -25,8 +25,8 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
             // Scales by 10000 and keeps the last digit, which is the fourth decimal. Example:
             // 12.3450 gives 123450 % 10 = 0, so it truncates to 12.345; 12.3456 gives 6 and is
             // returned unchanged.
-            int thousandths = (int)(Math.Abs(value) * 10000) % 10;
-            if (thousandths == 0)
+            int fourthDecimal = (int)(Math.Abs(value) * 10000) % 10;
+            if (fourthDecimal == 0)
                 return Math.Truncate(value * 1000) / 1000;
             return value;
         }
@@ -1016,12 +1016,12 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                 // for this entry.
                 if (!item.SerialAuditId.HasValue || item.SerialAuditId.Value <= 0)
                 {
-                    // 2A. Insert completely new serial unit
+                    // Insert completely new serial unit
                     CommitNewSerialNumber(conn, tx, stockId, tranType, typeId, typeLineId, item.Number, warrantyDate, cancellationToken);
                 }
                 else
                 {
-                    // 2B. Either filling blank serial or modifying/adjusting existing serial
+                    // Either filling blank serial or modifying/adjusting existing serial
                     string? originalNumber = GetOriginalSerialNumber(conn, tx, item.SerialAuditId.Value);
                     // Ordinal comparison: a number that differs only in case counts as a change
                     // and creates a new unit.
@@ -1295,7 +1295,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
             var taxCodes = GetTaxCodesForPackageCalc(conn);
 
             // Query parent prices if packageIds exist
-            var parentPrices = GetPackageParentInfo(conn, packageIds);
+            var parentTaxInfo = GetPackageParentInfo(conn, packageIds);
 
             // Capped at 100 ids per query, lower than the 500 used elsewhere, since this query
             // joins two tables.
@@ -1344,7 +1344,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                     string? desc = reader.IsDBNull(4) ? null : reader.GetValue(4)?.ToString();
                     string? bc = reader.IsDBNull(5) ? null : reader.GetValue(5)?.ToString();
                     double cost = reader.IsDBNull(6) ? 0 : Convert.ToDouble(reader.GetValue(6));
-                    string? taxCode = reader.IsDBNull(7) ? null : reader.GetValue(7)?.ToString();
+                    string? goodsTaxCode = reader.IsDBNull(7) ? null : reader.GetValue(7)?.ToString();
                     string? salesTaxCode = reader.IsDBNull(8) ? null : reader.GetValue(8)?.ToString();
 
                     if (pId > 0 && stockId > 0)
@@ -1366,7 +1366,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         });
 
                         // Calculate component cost and sell
-                        var goodsTaxInfo = GetTaxInfo(taxCodes, taxCode);
+                        var goodsTaxInfo = GetTaxInfo(taxCodes, goodsTaxCode);
                         double costEx;
                         double costInc;
                         if (goodsTaxInfo.TaxType == 0) // TaxType 0 = stored ex
@@ -1383,14 +1383,14 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
 
                         // The package SellInc is the sum of price times quantity. Example: 2 at
                         // 5.50 plus 1 at 3.00 gives 14.00.
-                        var sInc_val = sInc * qty;
+                        var lineSellInc = sInc * qty;
 
                         // When the parent's tax_components flag is set, each component uses its own sales tax code;
                         // otherwise the parent's sales tax code applies.
                         double sellEx;
                         // A package missing from the parent lookup gets the default tuple: flag
                         // false and tax code null, which means the parent branch at 0% tax.
-                        var parentInfo = parentPrices.GetValueOrDefault(pId);
+                        var parentInfo = parentTaxInfo.GetValueOrDefault(pId);
                         if (parentInfo.dontUse)
                         {
                             var salesTaxInfo = GetTaxInfo(taxCodes, salesTaxCode);
@@ -1406,7 +1406,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         }
                         else
                         {
-                            var pkgTaxInfo = GetTaxInfo(taxCodes, parentInfo.parentPartKtax);
+                            var pkgTaxInfo = GetTaxInfo(taxCodes, parentInfo.parentSalesTax);
                             if (pkgTaxInfo.TaxType == 0)
                             {
                                 // Example: sInc 11 at a 10% type-0 code with qty 2 gives (11 /
@@ -1422,7 +1422,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         data.CostEx += costEx * qty;
                         data.CostInc += costInc * qty;
                         data.SellEx += sellEx;
-                        data.SellInc += sInc_val;
+                        data.SellInc += lineSellInc;
                     }
                 }
             }
@@ -1434,7 +1434,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
         /// Maps each package id to its tax_components flag and sales tax code. The flag picks whose
         /// sales tax code is used when working out a component's ex price.
         /// </summary>
-        private static Dictionary<int, (bool dontUse, string? parentPartKtax)> GetPackageParentInfo(OleDbConnection conn, List<int> packageIds)
+        private static Dictionary<int, (bool dontUse, string? parentSalesTax)> GetPackageParentInfo(OleDbConnection conn, List<int> packageIds)
         {
             var result = new Dictionary<int, (bool, string?)>();
             if (packageIds.Count == 0) return result;
@@ -2185,9 +2185,7 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                 var conn = pooled.Connection;
 
                 // Fast path: check if global/category pricing tables changed after sinceDate
-                bool hasGlobalChanges = HasGlobalTableChanges(conn, sinceDate, cancellationToken);
-
-                if (hasGlobalChanges)
+                if (HasGlobalTableChanges(conn, sinceDate, cancellationToken))
                 {
                     /*
                      * Global pricing table changed (Pricing_Categories, Pricing_Global,
@@ -2503,9 +2501,9 @@ namespace Brimevan.Rm.MobileHub.Service.Helpers
                         var date = item.StocktakeDate ?? DateTime.Now;
                         // Drops sub-second precision but keeps the time of day. The same value is
                         // written as both the stocktake date and date_modified.
-                        var dateOnly = new DateTime(date.Year, date.Month, date.Day, date.Hour, date.Minute, date.Second);
-                        pDate.Value = dateOnly;
-                        pMod.Value = dateOnly;
+                        var truncatedDate = new DateTime(date.Year, date.Month, date.Day, date.Hour, date.Minute, date.Second);
+                        pDate.Value = truncatedDate;
+                        pMod.Value = truncatedDate;
                         pId.Value = (double)item.StockId;
                         pQty.Value = item.Quantity;
                         // Adds the number of rows inserted, so inserted counts rows actually

@@ -16,8 +16,8 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
             var sb = new StringBuilder();
             sb.Append($"Insert Into [{t.Name}](");
 
-            string paramSb = "";
-            string fieldSb = "";
+            string paramList = "";
+            string fieldList = "";
 
             foreach (var propertyInfo in t.GetProperties())
             {
@@ -34,9 +34,9 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
                 {
                     // A version that is blank or does not parse as a double keeps every field.
                     // Parsing uses the current culture.
-                    if (double.TryParse(version, out var postgreSqlVersion))
+                    if (double.TryParse(version, out var parsedVersion))
                     {
-                        if (postgreSqlVersion <= 11)
+                        if (parsedVersion <= 11)
                         {
                             var isPreTwelveField = attributes.Any(a => a.GetType() == typeof(PreTwelveVersionFieldAttribute));
                             if (isPreTwelveField)
@@ -47,17 +47,17 @@ namespace Brimevan.Rm.MobileHub.Service.Db.Entities
                     }
                 }
 
-                paramSb += $"?,";
-                fieldSb += $"[{propertyInfo.Name}],";
+                paramList += $"?,";
+                fieldList += $"[{propertyInfo.Name}],";
             }
 
             // If every property is excluded, the lists stay empty and the statement has no
             // columns.
-            fieldSb = fieldSb.TrimEnd(',');
-            paramSb = paramSb.TrimEnd(',');
+            fieldList = fieldList.TrimEnd(',');
+            paramList = paramList.TrimEnd(',');
 
-            sb.Append($"{fieldSb})");
-            sb.AppendLine($"Values({paramSb})");
+            sb.Append($"{fieldList})");
+            sb.AppendLine($"Values({paramList})");
             return sb.ToString();
         }
     }
