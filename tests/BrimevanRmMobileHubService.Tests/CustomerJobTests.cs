@@ -16,7 +16,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // The customer jobs (U1-U3) as a device calls them; the writes refused over HTTP (read-only licence) are tried
+    // The customer jobs as a device calls them; the writes refused over HTTP (read-only licence) are tried
     // through the service the controller calls. The licensing fixture keeps the licence store in a temp folder.
     [Collection("Licensing")]
     public class CustomerJobTests : IDisposable
@@ -58,27 +58,27 @@ namespace BrimevanRmMobileHubService.Tests
         // ---- jobs
 
         [Fact]
-        public async Task U1_MetadataIdsPagesAndBalance()
+        public async Task MetadataIdsPagesAndBalance()
         {
-            var s = $"shopfronts/{NewShop()}/customers";
-            var (status, json) = await Call($"{s}/metadata", null);
+            var route = $"shopfronts/{NewShop()}/customers";
+            var (status, json) = await Call($"{route}/metadata", null);
             Assert.Equal((HttpStatusCode.OK, "4 3 12 29"), (status, J(json, "metadata.count", "metadata.minCustomerId", "metadata.maxCustomerId", "metadata.idChecksum")));
-            (status, json) = await Call($"{s}/ids", "{\"fromCustomerId\":4,\"toCustomerId\":10}");
+            (status, json) = await Call($"{route}/ids", "{\"fromCustomerId\":4,\"toCustomerId\":10}");
             Assert.Equal((HttpStatusCode.OK, "[5,9]"), (status, J(json, "customerIds")));
-            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{s}/ids", "{\"fromCustomerId\":10,\"toCustomerId\":4}")).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{route}/ids", "{\"fromCustomerId\":10,\"toCustomerId\":4}")).Status);
 
-            (status, json) = await Call(s, "{\"pageSize\":3}");
+            (status, json) = await Call(route, "{\"pageSize\":3}");
             Assert.Equal((HttpStatusCode.OK, "3 9 True 9 PO Box 77"), (status, J(json, "items.0.customerId", "items.2.customerId", "hasMore", "lastCustomerId", "items.0.addresses.1.addr1")));
-            (_, json) = await Call(s, "{\"pageSize\":3,\"afterCustomerId\":9,\"includeAddresses\":false}");
+            (_, json) = await Call(route, "{\"pageSize\":3,\"afterCustomerId\":9,\"includeAddresses\":false}");
             Assert.Equal("12 False  1", J(json, "items.0.customerId", "hasMore", "items.0.addresses", "itemCount"));
 
-            Assert.Equal("280 500 220", J((await Call($"{s}/3/balance", null)).Json, "owingAmount", "creditLimit", "remainingCredit"));
-            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{s}/0/balance", null)).Status);
+            Assert.Equal("280 500 220", J((await Call($"{route}/3/balance", null)).Json, "owingAmount", "creditLimit", "remainingCredit"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call($"{route}/0/balance", null)).Status);
         }
 
         // Not activated: the controller refuses both writes and the database is left alone.
         [Fact]
-        public async Task U2_UpdateAndCreateAreRefusedInReadOnlyMode()
+        public async Task UpdateAndCreateAreRefusedInReadOnlyMode()
         {
             new LicenseStore(LicenseManager.GetDefaultRootPath()).Save(new LicenseConfig());
             var shop = NewShop();
@@ -89,7 +89,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public void U2_UpdateChangesTheRowAndItsAddresses()
+        public void UpdateChangesTheRowAndItsAddresses()
         {
             var shop = NewShop();
             var result = CustomerService.Instance.UpdateCustomersAsync(shop, "device", new CustomerUpdateRequest
@@ -104,7 +104,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public void U2_CreateReturnsTheNewIdAndAddsItsAddresses()
+        public void CreateReturnsTheNewIdAndAddsItsAddresses()
         {
             var shop = NewShop();
             var result = CustomerService.Instance.CreateCustomersAsync(shop, "device", new CustomerCreateRequest
@@ -117,14 +117,14 @@ namespace BrimevanRmMobileHubService.Tests
 
         // TransactionLookupTests holds the lookup's rules; this is the route as a device calls it.
         [Fact]
-        public async Task U3_TransactionsPagedAllAndUnknownType()
+        public async Task TransactionsPagedAllAndUnknownType()
         {
-            var s = $"shopfronts/{NewShop()}/customers/3/transactions";
-            var (status, json) = await Call(s, "{\"transaction_type\":\"invoice\",\"page_size\":1}");
+            var route = $"shopfronts/{NewShop()}/customers/3/transactions";
+            var (status, json) = await Call(route, "{\"transaction_type\":\"invoice\",\"page_size\":1}");
             Assert.Equal((HttpStatusCode.OK, "1 105 220 True 105"), (status, J(json, "count", "data.invoices.0.invoice_no", "data.invoices.0.amount_owing", "has_more", "next_cursor")));
-            (status, json) = await Call(s, "{}");
+            (status, json) = await Call(route, "{}");
             Assert.Equal((HttpStatusCode.OK, "4 102 103 []"), (status, J(json, "count", "data.invoices.1.invoice_no", "data.ivPay.1.payment_no", "data.purchases")));
-            (status, json) = await Call(s, "{\"transaction_type\":\"refund\"}");
+            (status, json) = await Call(route, "{\"transaction_type\":\"refund\"}");
             Assert.Equal(HttpStatusCode.NotFound, status);
             Assert.EndsWith("Valid types: purchase, credit, invoice, ivpay, layby, lbpay, cso, soquote, sopay", J(json, "message"));
         }

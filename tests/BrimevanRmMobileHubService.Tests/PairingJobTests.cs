@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // Pairing, server and shopfront jobs (P1-P6, F1-F2) over HTTP as a device calls them.
+    // Pairing, server and shopfront jobs over HTTP as a device calls them.
     public class PairingJobTests : IDisposable
     {
         static readonly string Db = TestDb.Create(@"
@@ -42,7 +42,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P1_P2_TheCodeIsShownInTheWindowAndPairingEnablesTheDevice()
+        public async Task TheCodeIsShownInTheWindowAndPairingEnablesTheDevice()
         {
             string? shown = null, completed = null;
             EventHandler<string> onCode = (_, code) => shown = code;
@@ -76,7 +76,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P3_ValidateNamesTheDevice()
+        public async Task ValidateNamesTheDevice()
         {
             var (status, json) = await _http.Call("validate", "", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);
@@ -84,7 +84,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P4_InfoCountsEnabledDevicesAndDiscoverNamesTheService()
+        public async Task InfoCountsEnabledDevicesAndDiscoverNamesTheService()
         {
             var info = (await _http.Call("info")).Json;
             Assert.Equal(AppConfig.Instance.PairedDevices.Count(d => d.IsEnabled), info.GetProperty("pairedDevicesCount").GetInt32());
@@ -94,7 +94,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P5_DataIsProcessedForAPairedDevice()
+        public async Task DataIsProcessedForAPairedDevice()
         {
             var (status, json) = await _http.Call("data", "{\"data\":\"scan 42\"}", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);
@@ -108,7 +108,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P6_MetricsAreFoundByRouteCountErrorsAndReset()
+        public async Task MetricsAreFoundByRouteCountErrorsAndReset()
         {
             await _http.Call("metrics/reset", "");
             await _http.Call("validate", "", _device.ApiKey);
@@ -129,7 +129,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task P6_ConnectionsNameTheDatabaseInUseAndResetClosesIt()
+        public async Task ConnectionsNameTheDatabaseInUseAndResetClosesIt()
         {
             using var held = OleDbConnectionManager.OpenConnection(Db, null, CancellationToken.None);
             var open = (await _http.Call("connections")).Json.GetProperty("openConnections").EnumerateArray()
@@ -142,7 +142,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task F1_ARestrictedDeviceSeesAndConnectsToOnlyItsShopfront()
+        public async Task ARestrictedDeviceSeesAndConnectsToOnlyItsShopfront()
         {
             var all = (await _http.Call("shopfronts", key: _device.ApiKey)).Json.GetProperty("shopfronts").EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
             Assert.Contains(Shop, all);
@@ -158,7 +158,7 @@ namespace BrimevanRmMobileHubService.Tests
         }
 
         [Fact]
-        public async Task F2_ConnectReadsTheShopSettingsAndAnUnknownShopIsNotFound()
+        public async Task ConnectReadsTheShopSettingsAndAnUnknownShopIsNotFound()
         {
             var (status, json) = await _http.Call($"shopfronts/{Shop}/connect", "", _device.ApiKey);
             Assert.Equal(HttpStatusCode.OK, status);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // The security jobs (C1, C2) over HTTP as a paired device calls them.
+    // The security jobs over HTTP as a paired device calls them.
     public class SecurityJobTests : IDisposable
     {
         // Stored as the database stores them, through the hub's own encoder.

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // The stock jobs (S1-S8) as a paired device calls them, on a shop with a plain item (1), a component (2),
+    // The stock jobs as a paired device calls them, on a shop with a plain item (1), a component (2),
     // a package of 1 + 2x2 (3), a serial-tracked drill (4) and a saw priced inc tax on promotion (5).
     [Collection("OleDbConnections")]
     public class StockJobTests : IDisposable

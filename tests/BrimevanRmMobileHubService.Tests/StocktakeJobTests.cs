@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BrimevanRmMobileHubService.Tests
 {
-    // The stocktake jobs (K1-K4) as a paired device calls them; the commit, licence-gated here, through the
+    // The stocktake jobs as a paired device calls them; the commit, licence-gated here, through the
     // service the controller calls. In the licensing collection: its fixture keeps the licence store in a temp folder.
     [Collection("Licensing")]
     public class StocktakeJobTests : IDisposable

@@ -73,14 +73,14 @@ namespace BrimevanRmMobileHubService.Tests
         [InlineData("salesorder", "SalesOrder", "7|SO|22", "", "1|TS|-2", "8|2")]
         [InlineData("quote", "SalesOrder", "7|QU|22", "", "", "10|0")]
         [InlineData("layby", "Layby", "7|LB|22", "", "1|TL|-2", "8|0")]
-        public void EachJobWritesItsTransactionAndMovesStock(string job, string t, string header, string payment, string audit, string stock)
+        public void EachJobWritesItsTransactionAndMovesStock(string job, string table, string header, string payment, string audit, string stock)
         {
             var r = Run(job, _shop, "{" + Widgets + @",'drawer':'B','emailAudit':{'subject':'Hi'}}");
             Assert.Equal((true, 1), (r.Success, r.Id));
-            Assert.Equal(header, Rows(_db, $"SELECT Customer_Id, [Transaction], Total_Inc FROM {t}"));
-            Assert.Equal("1|42|11|2", Rows(_db, $"SELECT Line_Id, Stock_Id, Sell_Inc, Quantity FROM {t}Line"));
-            Assert.Equal("1|Blue", Rows(_db, $"SELECT * FROM {t}Desc"));
-            Assert.Equal("1|1 Main|Jan", Rows(_db, $"SELECT Line_Id, Addr1, Attention FROM {t}Address"));
+            Assert.Equal(header, Rows(_db, $"SELECT Customer_Id, [Transaction], Total_Inc FROM {table}"));
+            Assert.Equal("1|42|11|2", Rows(_db, $"SELECT Line_Id, Stock_Id, Sell_Inc, Quantity FROM {table}Line"));
+            Assert.Equal("1|Blue", Rows(_db, $"SELECT * FROM {table}Desc"));
+            Assert.Equal("1|1 Main|Jan", Rows(_db, $"SELECT Line_Id, Addr1, Attention FROM {table}Address"));
             Assert.Equal(payment, Rows(_db, "SELECT Docket_Id, PaymentType, Amount, Drawer FROM Payments"));
             Assert.Equal(header.Substring(2, 2) + "|1|7", Rows(_db, "SELECT Transaction_Type, Transaction_Id, Contact_Id FROM AuditEmailTransactions"));
             Assert.Equal(audit, Rows(_db, "SELECT source_id, tran_type, movement FROM Audit"));
